@@ -34,6 +34,7 @@ namespace Hydrogen.Net.Services
         public override bool HasOwnLogin => false;
 
         public override bool CanLogout => true;
+        public override Task<ICallStatus> LoginAsync(string email, SecureString password, bool rememberMe, string token = "") => LoginAsync(null, email, password, rememberMe);
 
         public void Initialize()
         {

@@ -6,10 +6,10 @@ using AVAIL.Infrastructure.Interfaces;
 using AVAIL.Infrastructure.Models;
 using System.Security.Principal;
 using Avail.WebAPI.SDK.Clients;
-using Hydrogen.Net.Plugins;
 using Hydrogen.Net.Interface;
 using Hydrogen.Net.Utilities;
 using Hydrogen.Net.Core.Models;
+using IdentityModel.Client;
 
 namespace Hydrogen.Net.Services
 {

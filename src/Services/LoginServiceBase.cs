@@ -196,7 +196,7 @@ namespace Hydrogen.Net.Services
             return credentials;
         }
 
-        protected ILocalCredentials SaveCredentials(ILocalCredentials newCredentials, bool rememberMe)
+        protected ILocalCredentials SaveCredentials(ILocalCredentials newCredentials, bool rememberMe = false)
         {
             try
             {

@@ -1,4 +1,3 @@
-using Hydrogen.Net.Services.Notifications;
 using AVAIL.Infrastructure.Interfaces;
 using Microsoft.Toolkit.Uwp.Notifications;
 

@@ -9,7 +9,6 @@ namespace Hydrogen.Net.Services
     using System.Collections.Generic;
     using System.Threading;
     using Utilities;
-    using AsyncHelper;
     using System.Threading.Tasks;
     
     /// <summary>

@@ -10,7 +10,6 @@ namespace Hydrogen.Net.Services
     using System.Collections.Generic;
     using System.Linq;
     using System.Threading;
-    using AsyncHelper;
     using Core.Utilities;
     using System.Threading.Tasks;
 

@@ -10,7 +10,6 @@ using Avail.WebAPI.SDK.Exceptions;
 using Hydrogen.Net.Core.Events;
 using Hydrogen.Net.Core.Models;
 using Hydrogen.Net.Interface;
-using Hydrogen.Net.Plugins;
 using Hydrogen.Net.Utilities;
 
 namespace Hydrogen.Net.Services

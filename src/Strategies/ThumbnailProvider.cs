@@ -3,8 +3,6 @@ using AVAIL.Infrastructure.Interfaces.Strategies;
 using Hydrogen.Net.Core.Extensions;
 using Hydrogen.Net.Helpers;
 using Hydrogen.Net.Services;
-using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;

@@ -31,6 +31,7 @@ namespace Hydrogen.Net.DataAccess.Context {
         Version = 3
       }.ConnectionString
     }, true) {
+      System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(filename));
       Initialize();
     }
 

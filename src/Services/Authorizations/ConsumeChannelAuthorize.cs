@@ -18,6 +18,12 @@ namespace Hydrogen.Net.Services.Authorizations
             return Task.FromResult(Authorize(args));
         }
 
+        public override IAuthorizationResult Authorize(IAuthorizationArgs args)
+        {
+            var channelArgs = (Hydrogen.Net.Core.Authorization.ChannelAuthorizationArgs)args;
+            return Authorize(channelArgs.Credentials, channelArgs.TargetChannel);
+        }
+
         private IAuthorizationResult Authorize(ILocalCredentials appContext, IChannel channel)
         {
             IAuthorizationResult result = new AuthorizationResult();

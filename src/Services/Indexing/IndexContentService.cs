@@ -21,7 +21,6 @@ using Hydrogen.Net.Core.Models;
 using Hydrogen.Net.Core.Models.Analytics;
 using Hydrogen.Net.Core.Providers.Interfaces;
 using Hydrogen.Net.Helpers;
-using Hydrogen.Net.Properties;
 using System.Threading.Tasks.Dataflow;
 using Hydrogen.Net.Services.Indexing.Pipeline;
 using Common.Logging;
@@ -129,7 +128,7 @@ namespace Hydrogen.Net.Services.Indexing
 				ObjectId = job.DestinationChannel.Id,
 				ObjectType = string.Format("{0}, {1}", job.DestinationChannel.GetType(), job.DestinationChannel.GetType().Assembly.GetName().Name),
 			};
-			job.SequenceId = model.Id;
+			job.SequenceId = model.SequenceId;
 			// announce we are starting
 			EventAggregator.GetEvent<ObjectBeginSynchronizingEvent>().Publish(model);
 		}

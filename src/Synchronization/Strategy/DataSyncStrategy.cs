@@ -11,7 +11,7 @@ namespace Hydrogen.Net.Synchronization.Strategy
     /// </summary>
     public abstract class DataSyncStrategy : IPostStrategy
     {
-        public IDataSync DataSync { get; private set;}
+        public IDataSync DataSync { get; private set;} = DataSyncStore.Current;
 
         /// <summary>
         /// Posts a data change to the DataSync API for portability across other clients.

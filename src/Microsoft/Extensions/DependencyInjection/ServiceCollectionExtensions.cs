@@ -78,6 +78,9 @@ namespace Microsoft.Extensions.DependencyInjection
             services.AddSingleton<IJobQueueManager, JobQueueManager>();
             services.AddSingleton<ICloudJobFactory, CloudJobFactory>();
             services.AddSingleton<AWSCloudService>();
+            services.AddSingleton<AVAIL.Infrastructure.Interfaces.IPluginService, PluginService>();
+            services.AddSingleton<IScanService, ScanService>();
+            services.AddSingleton<HashingService>();
             // ***** END Open Avail UI Services ***** //
             return services;
         }

@@ -1,17 +1,10 @@
 using AVAIL.Infrastructure.Interfaces;
 using AVAIL.NamedPipe;
-using Hydrogen.Net.Common;
-using Hydrogen.Net.Common.Enums;
-using Hydrogen.Net.Common.Models;
 using Hydrogen.Net.Core.Extensions;
 using Hydrogen.Net.Core.Interfaces;
 using Hydrogen.Net.Core.Models;
-using Hydrogen.Net.Interfaces;
-using Hydrogen.Net.Monitoring;
 using Hydrogen.Net.Services;
-using Hydrogen.Net.Services.Configuration;
 using Hydrogen.Net.Services.Indexing.Pipeline.Blocks;
-using Hydrogen.Net.Shell;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks.Dataflow;

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks.Dataflow;
 using Avail.Plugin;
-using Hydrogen.Net.Monitoring;
 using Hydrogen.Net.Core;
 
 namespace Hydrogen.Net.Services.Indexing.Pipeline

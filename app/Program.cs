@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Threading;
+using AVAIL.Infrastructure.Events;
+using AVAIL.Infrastructure.Interfaces;
+using Hydrogen.Net.Core.Events;
+using Hydrogen.Net.Core.Models;
+using Hydrogen.Net.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Hydrogen.Net.App
+{
+    /// <summary>
+    /// The start of the service layer, as the desktop program composes it: signs in, starts the
+    /// parts that run by themselves, and runs until standard input closes or the process is asked
+    /// to stop.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var provider = Compose();
+            var status = SignIn(provider);
+            Console.WriteLine("signed in: " + (IsSuccess(status) ? "yes" : "no (" + status + ")"));
+
+            var hashing = Start(provider);
+            if (IsSuccess(status))
+            {
+                // Published once the self-running parts are listening, so each of them sees it.
+                EventAggregator.GetEvent<AuthenticationStatusChangeEvent>().Publish(new AuthenticationStatusChangeEventArgs());
+            }
+
+            using (var stop = new ManualResetEventSlim())
+            {
+                Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => stop.Set();
+                new Thread(() => { Console.In.ReadToEnd(); stop.Set(); }) { IsBackground = true }.Start();
+                stop.Wait();
+            }
+
+            Stop(hashing);
+            Console.WriteLine("stopped");
+            return 0;
+        }
+
+        public static ServiceProvider Compose()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROGRAMDATA")))
+            {
+                Environment.SetEnvironmentVariable("PROGRAMDATA", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
+            }
+            return new ServiceCollection().AddAvail().BuildServiceProvider();
+        }
+
+        public static ICallStatus SignIn(IServiceProvider provider)
+        {
+            return provider.GetRequiredService<ILoginService>().PersistentLoginCheckAsync().GetAwaiter().GetResult();
+        }
+
+        public static HashingService Start(IServiceProvider provider)
+        {
+            provider.GetRequiredService<ThumbnailService>();
+            Console.WriteLine("started: thumbnail loopback");
+            provider.GetRequiredService<IJobQueueManager>();
+            Console.WriteLine("started: cloud job queue");
+            provider.GetRequiredService<IIndexContentService>();
+            Console.WriteLine("started: index content service");
+            provider.GetRequiredService<IPluginService>();
+            Console.WriteLine("started: plug-in pipe server");
+            ((ScanService)provider.GetRequiredService<IScanService>()).Init();
+            Console.WriteLine("started: scan service");
+            var hashing = provider.GetRequiredService<HashingService>();
+            hashing.Start();
+            Console.WriteLine("started: hashing service");
+            return hashing;
+        }
+
+        public static void Stop(HashingService hashing)
+        {
+            EventAggregator.GetEvent<ApplicationExitingEvent>().Publish(new ApplicationExitingEventArgs());
+            hashing.Stop();
+        }
+
+        public static bool IsSuccess(ICallStatus status)
+        {
+            return (status as CallStatus)?.IsSuccess == true;
+        }
+    }
+}

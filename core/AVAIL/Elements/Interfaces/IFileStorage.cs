@@ -1,0 +1,9 @@
+namespace AVAIL.Elements.Interfaces
+{
+    /// <summary>
+    /// Storage of the element SDK's files.
+    /// </summary>
+    public interface IFileStorage
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace AVAIL.Infrastructure
+{
+    /// <summary>
+    /// Kind of a channel.
+    /// </summary>
+    public enum ChannelTypeEnum
+    {
+        INDEX,
+        Marketplace
+    }
+}

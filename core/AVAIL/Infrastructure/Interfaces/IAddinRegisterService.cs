@@ -1,0 +1,9 @@
+namespace AVAIL.Infrastructure.Interfaces
+{
+    /// <summary>
+    /// Registers add-ins.
+    /// </summary>
+    public interface IAddinRegisterService
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace AVAIL.Infrastructure.Interfaces
+{
+    /// <summary>
+    /// Configuration of the account's dynamic paths.
+    /// </summary>
+    public interface IDynamicPathConfig
+    {
+    }
+}

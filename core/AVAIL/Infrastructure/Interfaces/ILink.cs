@@ -1,0 +1,9 @@
+namespace AVAIL.Infrastructure.Interfaces
+{
+    /// <summary>
+    /// A shareable link to library items.
+    /// </summary>
+    public interface ILink
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace AVAIL.Infrastructure.Interfaces
+{
+    /// <summary>
+    /// The user's palettes.
+    /// </summary>
+    public interface IPaletteService
+    {
+    }
+}

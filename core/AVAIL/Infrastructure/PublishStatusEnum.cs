@@ -1,0 +1,10 @@
+namespace AVAIL.Infrastructure
+{
+    /// <summary>
+    /// Whether a channel has been published to the cloud.
+    /// </summary>
+    public enum PublishStatusEnum
+    {
+        NOT_PUBLISHED
+    }
+}

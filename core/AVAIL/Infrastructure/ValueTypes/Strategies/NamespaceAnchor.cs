@@ -1,0 +1,10 @@
+namespace AVAIL.Infrastructure.ValueTypes.Strategies
+{
+    /// <summary>
+    /// The first commit's files import this namespace but use no type of it; this declaration
+    /// only makes the namespace exist.
+    /// </summary>
+    internal static class NamespaceAnchor
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Hydrogen.Net.Synchronization.Work
+{
+    /// <summary>
+    /// One change of a synchronized entity, posted when performed.
+    /// </summary>
+    public interface ISyncWorkUnit
+    {
+        void Perform();
+    }
+}
