@@ -40,6 +40,9 @@ namespace Hydrogen.Net.App
 
             Stop(hashing);
             Console.WriteLine("stopped");
+            // Mono's message-queue provider keeps its broker connection on foreground threads,
+            // which would keep the process alive after Main returns.
+            Environment.Exit(0);
             return 0;
         }
 

@@ -9,7 +9,10 @@ namespace Hydrogen.Net.Services
     /// </summary>
     public static class ApplicationContext
     {
-        public static ILocalCredentials LocalCredentials { get; set; }
+        /// <summary>
+        /// The signed-in user; before the first sign-in an empty set of credentials (no token).
+        /// </summary>
+        public static ILocalCredentials LocalCredentials { get; set; } = new LocalCredentials();
 
         public static string IdToken { get; set; }
 

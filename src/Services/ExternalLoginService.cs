@@ -90,9 +90,20 @@ namespace Hydrogen.Net.Services
             return LoginAsync(null, null, true);
         }
 
-        public override Task<ICallStatus> PersistentLoginCheckAsync()
+        /// <summary>
+        /// Renews a remembered sign-in first; signs in at the provider when there is none or the
+        /// renewal gave no valid token.
+        /// </summary>
+        public override async Task<ICallStatus> PersistentLoginCheckAsync()
         {
-            return LoginAsync(null, null, true);
+            if (GetPersistedCredentials().IsPersistingLogin)
+            {
+                var status = await RefreshAsync();
+                if (ValidateAccessToken())
+                    return status;
+            }
+
+            return await LoginAsync(null, null, true);
         }
 
         public override Task<ICallStatus> RefreshAsync()

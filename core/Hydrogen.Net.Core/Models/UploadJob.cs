@@ -56,15 +56,16 @@ namespace Hydrogen.Net.Core.Models
             return JsonConvert.SerializeObject(this);
         }
 
-        public Task ProcessJob()
+        public async Task ProcessJob()
         {
+            var cloudService = GetCloudService();
             Directory.CreateDirectory(TempPath);
-            return Upload(GetCloudService());
+            await Upload(cloudService);
         }
 
-        public Task ProcessJobError(Exception ex)
+        public async Task ProcessJobError(Exception ex)
         {
-            return GetCloudService().LogUploadItemError(this, ex);
+            await GetCloudService().LogUploadItemError(this, ex);
         }
 
         protected abstract Task Upload(ICloudService cloudService);

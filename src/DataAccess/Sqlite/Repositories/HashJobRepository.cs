@@ -96,7 +96,8 @@ namespace Hydrogen.Net.DataAccess.Sqlite.Repositories {
     protected override void SetDatabasePath() {
       // The file lives under the machine-wide PROGRAMDATA folder, shared by all users on the
       // machine.
-      DatabasePath = System.Environment.GetEnvironmentVariable("PROGRAMDATA") + "\\Avail\\DefferedHashing.db";
+      DatabasePath = System.IO.Path.Combine(System.Environment.GetEnvironmentVariable("PROGRAMDATA"), "Avail", "DefferedHashing.db");
+      System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(DatabasePath));
     }
   }
 }
