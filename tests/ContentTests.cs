@@ -9,6 +9,8 @@ using AVAIL.Infrastructure.Models;
 using AVAIL.Infrastructure.Models.Requests;
 using Avail.WebAPI.SDK.Models;
 using Avail.WebAPI.SDK.Server;
+using Common.Logging;
+using Common.Logging.Simple;
 using Hydrogen.Net.Core.Models;
 using Hydrogen.Net.Core.Models.Download;
 using Hydrogen.Net.DataAccess.Interfaces;
@@ -93,14 +95,16 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
-        public async Task UnknownItemGivesNullOrEmptyFallback()
+        public async Task UnknownItemIsLoggedAndGivesNullOrEmptyFallback()
         {
             var unknown = Guid.NewGuid();
+            var log = (CapturingLoggerFactoryAdapter)LogManager.Adapter;
             var channelId = TestHost.AddChannel("Unknown", "Read");
             var item = TestHost.AddContent("Known", "/data/known.dwg", channelId);
             var content = new Content { Id = unknown };
 
             Assert.Null(await Contents.GetAsync(unknown));
+            Assert.Contains(log.LoggerEvents.ToList(), e => e.Level == LogLevel.Error && e.RenderedMessage.Contains("Content " + unknown + " was not found"));
             Assert.Null(await Contents.GetAsync(unknown, item));
             Assert.Null(await Contents.GetContentFromConnectorAsync(Guid.NewGuid(), "nothing"));
             Assert.Empty(await Contents.GetCommentsAsync(content));
