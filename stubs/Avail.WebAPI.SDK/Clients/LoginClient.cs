@@ -166,13 +166,14 @@ namespace Avail.WebAPI.SDK.Clients
         }
 
         /// <summary>
-        /// The anonymous user of an instance; <paramref name="register"/> makes it on first login.
+        /// The anonymous user of an instance; <paramref name="register"/> makes it on first login,
+        /// with a new instance id when the login names none.
         /// </summary>
         private static UserRecord AnonymousUser(ServerData data, LoginDTO login, bool register)
         {
-            if (login.InstanceId == Guid.Empty)
+            if (login.InstanceId == Guid.Empty && !register)
             {
-                throw ServerErrors.BadRequest("An anonymous login needs an instance id.");
+                throw ServerErrors.BadRequest("An anonymous refresh needs an instance id.");
             }
 
             var user = data.Users.FirstOrDefault(u => u.IsAnonymous && u.InstanceId == login.InstanceId);
@@ -183,7 +184,7 @@ namespace Avail.WebAPI.SDK.Clients
                     throw new UnauthorizedException("The instance is not known to the server.");
                 }
 
-                user = new UserRecord { Id = Guid.NewGuid(), IsAnonymous = true, InstanceId = login.InstanceId };
+                user = new UserRecord { Id = Guid.NewGuid(), IsAnonymous = true, InstanceId = login.InstanceId == Guid.Empty ? Guid.NewGuid() : login.InstanceId };
                 data.Users.Add(user);
             }
 

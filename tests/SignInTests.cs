@@ -1,0 +1,260 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security;
+using System.Threading;
+using System.Threading.Tasks;
+using AVAIL.Infrastructure.Interfaces;
+using Avail.WebAPI.SDK.Server;
+using Hydrogen.Net.Core.Models;
+using Hydrogen.Net.Services;
+using Hydrogen.Net.Services.Factories;
+using Hydrogen.Net.Stubs.Oidc;
+using Xunit;
+using LocalDatabase = Hydrogen.Net.DataAccess.Clients.AvailClient;
+
+namespace Hydrogen.Net.Tests
+{
+    /// <summary>
+    /// Jobs 2 and 3: sign-in through the login service LoginServiceFactory chooses, against the
+    /// server and sign-in service stand-ins. Each test starts on an empty avail.db (a first start of
+    /// its own) and ends with the test user of <see cref="TestHost"/> signed in again.
+    /// </summary>
+    public class SignInTests : IDisposable
+    {
+        private static readonly string[] Settings =
+        {
+            "XDG_CONFIG_HOME", "AVAIL_OIDC_AUTHORITY", "AVAIL_EXTERNAL_LOGIN", "AVAIL_EXTERNAL_AUTHORITY",
+            "AVAIL_EXTERNAL_CLIENT_ID", "AVAIL_EXTERNAL_REDIRECT_URI"
+        };
+
+        private const string RedirectUri = "http://127.0.0.1:7890/callback";
+
+        private readonly string[] mSavedSettings;
+        private readonly int mSavedTokenLifetime;
+
+        public SignInTests()
+        {
+            Assert.NotNull(TestHost.Provider);
+            mSavedSettings = Settings.Select(Environment.GetEnvironmentVariable).ToArray();
+            mSavedTokenLifetime = ServerStore.Read(d => d.TokenLifetimeMinutes);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestHost.PathOf("signin", Guid.NewGuid().ToString("N"), "x"));
+        }
+
+        public void Dispose()
+        {
+            for (var i = 0; i < Settings.Length; i++)
+            {
+                Environment.SetEnvironmentVariable(Settings[i], mSavedSettings[i]);
+            }
+            ServerStore.Change(d => d.TokenLifetimeMinutes = mSavedTokenLifetime);
+            var status = TestHost.Get<ILoginService>().LoginAsync(TestHost.Email, Secure(TestHost.Password), false).GetAwaiter().GetResult();
+            Assert.True(IsSuccess(status), "the test user could not sign in again: " + status);
+        }
+
+        [Fact]
+        public void FirstStartIsAnonymousAndRememberedSignInIsRestoredAtRestart()
+        {
+            var email = AddUser("pw-1");
+
+            Assert.True(IsSuccess(Start(LoginServiceFactory.GetLoginService())));
+            var stored = StoredCredentials().Single();
+            Assert.True(stored.IsAnonymous);
+            Assert.NotEqual(Guid.Empty, stored.InstanceId);
+            Assert.Equal(ApplicationContext.LocalCredentials.AvailUserId, stored.AvailUserId);
+
+            var status = LoginServiceFactory.GetLoginService().LoginAsync(email, Secure("pw-1"), true).Result;
+            Assert.True(IsSuccess(status), status.ToString());
+            var signedIn = ApplicationContext.LocalCredentials;
+            Assert.False(signedIn.IsAnonymous);
+            Assert.Equal(email, signedIn.Email);
+            Assert.Equal(TestHost.AccountId, signedIn.AccountId);
+
+            // A restart: a new login service reads avail.db and renews with the stored refresh token.
+            status = Start(LoginServiceFactory.GetLoginService());
+            Assert.True(IsSuccess(status), status?.ToString());
+            Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
+            Assert.Equal(signedIn.AvailUserId, ApplicationContext.LocalCredentials.AvailUserId);
+            Assert.NotEqual(signedIn.AccessToken, ApplicationContext.LocalCredentials.AccessToken);
+        }
+
+        [Fact]
+        public void SignInNotRememberedGivesAnonymousStartKeepingTheEmail()
+        {
+            var email = AddUser("pw-2");
+            var login = LoginServiceFactory.GetLoginService();
+            Assert.True(IsSuccess(login.LoginAsync(email, Secure("pw-2"), false).Result));
+
+            Assert.True(IsSuccess(Start(LoginServiceFactory.GetLoginService())));
+            Assert.True(ApplicationContext.LocalCredentials.IsAnonymous);
+            Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
+            Assert.Null(ApplicationContext.LocalCredentials.AccountId);
+            var stored = StoredCredentials().Single();
+            Assert.True(stored.IsAnonymous);
+            Assert.NotEqual(Guid.Empty, stored.InstanceId);
+        }
+
+        [Fact]
+        public void WrongPasswordGivesE0000017AndKeepsTheAnonymousSession()
+        {
+            var email = AddUser("pw-3");
+            var login = LoginServiceFactory.GetLoginService();
+            Assert.True(IsSuccess(Start(login)));
+
+            var status = login.LoginAsync(email, Secure("wrong"), true).Result;
+
+            Assert.Equal("E0000017", ((CallStatus)status).Code);
+            Assert.True(ApplicationContext.LocalCredentials.IsAnonymous);
+            Assert.True(StoredCredentials().Single().IsAnonymous);
+        }
+
+        [Fact]
+        public void ValidateAccessTokenFailsWithinThreeMinutesOfExpiry()
+        {
+            var email = AddUser("pw-4");
+            var login = LoginServiceFactory.GetLoginService();
+            Assert.True(IsSuccess(login.LoginAsync(email, Secure("pw-4"), true).Result));
+            Assert.True(login.ValidateAccessToken());
+
+            ServerStore.Change(d => d.TokenLifetimeMinutes = 2);
+            Assert.True(IsSuccess(login.LoginAsync(email, Secure("pw-4"), true).Result));
+            Assert.False(login.ValidateAccessToken());
+        }
+
+        [Fact]
+        public void BrowserSignInRefreshesAndSignOutDeletesStoredAndPluginCredentials()
+        {
+            var email = AddUser("unused");
+            using (var provider = OidcProviderStub.Start(email))
+            {
+                Environment.SetEnvironmentVariable("AVAIL_OIDC_AUTHORITY", provider.Authority);
+                var login = LoginServiceFactory.GetLoginService();
+
+                var status = login.LoginAsync(new LoopbackBrowser()).Result;
+                Assert.True(IsSuccess(status), status.ToString());
+                var signedIn = ApplicationContext.LocalCredentials;
+                Assert.Equal(email, signedIn.Email);
+                Assert.Equal(TestHost.AccountId, signedIn.AccountId);
+                Assert.NotNull(ApplicationContext.IdToken);
+
+                status = login.RefreshAsync().Result;
+                Assert.True(IsSuccess(status), status.ToString());
+                Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
+                Assert.NotEqual(signedIn.AccessToken, ApplicationContext.LocalCredentials.AccessToken);
+
+                using (var database = new LocalDatabase())
+                {
+                    database.PluginCredentialsRepository.Insert(new PluginCredentials { Id = Guid.NewGuid(), AccessToken = "a", RefreshToken = "r" });
+                    database.Save();
+                }
+
+                login.LogoutAsync(new LoopbackBrowser()).Wait();
+
+                Assert.Equal(1, provider.SignOutCount);
+                Assert.DoesNotContain(StoredCredentials(), c => c.AvailUserId == signedIn.AvailUserId);
+                using (var database = new LocalDatabase())
+                {
+                    Assert.Empty(database.PluginCredentialsRepository.Get());
+                }
+                Assert.True(ApplicationContext.LocalCredentials.IsAnonymous);
+            }
+        }
+
+        [Fact]
+        public void CancelledBrowserSignInGivesE0000027()
+        {
+            using (var provider = OidcProviderStub.Start(AddUser("unused")))
+            {
+                Environment.SetEnvironmentVariable("AVAIL_OIDC_AUTHORITY", provider.Authority);
+
+                var status = LoginServiceFactory.GetLoginService().LoginAsync(new LoopbackBrowser(cancel: true)).Result;
+
+                Assert.Equal("E0000027", ((CallStatus)status).Code);
+            }
+        }
+
+        [Fact]
+        public void EachExternalProviderNameChoosesItsServiceWhichSignsInAtTheServer()
+        {
+            var email = AddUser("unused");
+            using (var provider = OidcProviderStub.Start(email))
+            {
+                Environment.SetEnvironmentVariable("AVAIL_OIDC_AUTHORITY", provider.Authority);
+                Environment.SetEnvironmentVariable("AVAIL_EXTERNAL_AUTHORITY", provider.AuthorizeEndpoint);
+                Environment.SetEnvironmentVariable("AVAIL_EXTERNAL_CLIENT_ID", "hydrogen-external");
+                Environment.SetEnvironmentVariable("AVAIL_EXTERNAL_REDIRECT_URI", RedirectUri);
+
+                foreach (var name in new[] { "OIDC", "AZURE", "ADFS3" })
+                {
+                    var login = ExternalLogin(name, name == "OIDC" ? "OIDCLoginService" : "AzureLoginService");
+                    var status = login.LoginAsync(null).Result;
+                    Assert.True(IsSuccess(status), name + ": " + status);
+                    Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
+                    Assert.False(ApplicationContext.LocalCredentials.IsAnonymous);
+                }
+
+                // WS-Trust (WSTrustChannelFactory) is missing from Mono: the token request fails.
+                foreach (var name in new[] { "PING", "ADFS2" })
+                {
+                    var login = ExternalLogin(name, name == "PING" ? "PingFederatedLoginService" : "ADFS2LoginService");
+                    Assert.Equal("E0000001", ((CallStatus)login.LoginAsync(null).Result).Code);
+                }
+            }
+        }
+
+        /// <summary>
+        /// A start of the program: the persistent-login check of a new login service, on a thread of its
+        /// own, since it sets the thread principal, which Mono lets be set once per thread (.NET once per
+        /// process).
+        /// </summary>
+        private static ICallStatus Start(ILoginService login)
+        {
+            Task<ICallStatus> check = null;
+            var thread = new Thread(() => check = login.PersistentLoginCheckAsync());
+            thread.Start();
+            thread.Join();
+            return check.GetAwaiter().GetResult();
+        }
+
+        private static ILoginService ExternalLogin(string name, string serviceName)
+        {
+            Environment.SetEnvironmentVariable("AVAIL_EXTERNAL_LOGIN", name);
+            var login = LoginServiceFactory.GetLoginService();
+            var worker = typeof(LoginServiceWorker).GetField("mWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(login);
+            Assert.Equal(serviceName, worker.GetType().Name);
+            Assert.True(login.HasOwnLogin);
+            return login;
+        }
+
+        private static string AddUser(string password)
+        {
+            var email = "signin-" + Guid.NewGuid().ToString("N") + "@example.test";
+            ServerStore.Change(d => d.Users.Add(new UserRecord
+            {
+                Id = Guid.NewGuid(), Email = email, Password = password, DisplayName = "Sign-in User", AccountId = TestHost.AccountId
+            }));
+            return email;
+        }
+
+        private static LocalCredentials[] StoredCredentials()
+        {
+            using (var database = new LocalDatabase())
+            {
+                return database.CredentialsRepository.Get().ToArray();
+            }
+        }
+
+        private static SecureString Secure(string text)
+        {
+            var secure = new SecureString();
+            foreach (var c in text)
+            {
+                secure.AppendChar(c);
+            }
+            return secure;
+        }
+
+        private static bool IsSuccess(ICallStatus status) => (status as CallStatus)?.IsSuccess == true;
+    }
+}
