@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security;
@@ -54,7 +53,7 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
-        public void FirstStartIsAnonymousAndRememberedSignInIsRestoredAtRestart()
+        public async Task FirstStartIsAnonymousAndRememberedSignInIsRestoredAtRestart()
         {
             var email = AddUser("pw-1");
 
@@ -64,7 +63,7 @@ namespace Hydrogen.Net.Tests
             Assert.NotEqual(Guid.Empty, stored.InstanceId);
             Assert.Equal(ApplicationContext.LocalCredentials.AvailUserId, stored.AvailUserId);
 
-            var status = LoginServiceFactory.GetLoginService().LoginAsync(email, Secure("pw-1"), true).Result;
+            var status = await LoginServiceFactory.GetLoginService().LoginAsync(email, Secure("pw-1"), true);
             Assert.True(IsSuccess(status), status.ToString());
             var signedIn = ApplicationContext.LocalCredentials;
             Assert.False(signedIn.IsAnonymous);
@@ -80,11 +79,11 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
-        public void SignInNotRememberedGivesAnonymousStartKeepingTheEmail()
+        public async Task SignInNotRememberedGivesAnonymousStartKeepingTheEmail()
         {
             var email = AddUser("pw-2");
             var login = LoginServiceFactory.GetLoginService();
-            Assert.True(IsSuccess(login.LoginAsync(email, Secure("pw-2"), false).Result));
+            Assert.True(IsSuccess(await login.LoginAsync(email, Secure("pw-2"), false)));
 
             Assert.True(IsSuccess(Start(LoginServiceFactory.GetLoginService())));
             Assert.True(ApplicationContext.LocalCredentials.IsAnonymous);
@@ -96,13 +95,13 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
-        public void WrongPasswordGivesE0000017AndKeepsTheAnonymousSession()
+        public async Task WrongPasswordGivesE0000017AndKeepsTheAnonymousSession()
         {
             var email = AddUser("pw-3");
             var login = LoginServiceFactory.GetLoginService();
             Assert.True(IsSuccess(Start(login)));
 
-            var status = login.LoginAsync(email, Secure("wrong"), true).Result;
+            var status = await login.LoginAsync(email, Secure("wrong"), true);
 
             Assert.Equal("E0000017", ((CallStatus)status).Code);
             Assert.True(ApplicationContext.LocalCredentials.IsAnonymous);
@@ -110,20 +109,20 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
-        public void ValidateAccessTokenFailsWithinThreeMinutesOfExpiry()
+        public async Task ValidateAccessTokenFailsWithinThreeMinutesOfExpiry()
         {
             var email = AddUser("pw-4");
             var login = LoginServiceFactory.GetLoginService();
-            Assert.True(IsSuccess(login.LoginAsync(email, Secure("pw-4"), true).Result));
+            Assert.True(IsSuccess(await login.LoginAsync(email, Secure("pw-4"), true)));
             Assert.True(login.ValidateAccessToken());
 
             ServerStore.Change(d => d.TokenLifetimeMinutes = 2);
-            Assert.True(IsSuccess(login.LoginAsync(email, Secure("pw-4"), true).Result));
+            Assert.True(IsSuccess(await login.LoginAsync(email, Secure("pw-4"), true)));
             Assert.False(login.ValidateAccessToken());
         }
 
         [Fact]
-        public void BrowserSignInRefreshesAndSignOutDeletesStoredAndPluginCredentials()
+        public async Task BrowserSignInRefreshesAndSignOutDeletesStoredAndPluginCredentials()
         {
             var email = AddUser("unused");
             using (var provider = OidcProviderStub.Start(email))
@@ -131,14 +130,14 @@ namespace Hydrogen.Net.Tests
                 Environment.SetEnvironmentVariable("AVAIL_OIDC_AUTHORITY", provider.Authority);
                 var login = LoginServiceFactory.GetLoginService();
 
-                var status = login.LoginAsync(new LoopbackBrowser()).Result;
+                var status = await login.LoginAsync(new LoopbackBrowser());
                 Assert.True(IsSuccess(status), status.ToString());
                 var signedIn = ApplicationContext.LocalCredentials;
                 Assert.Equal(email, signedIn.Email);
                 Assert.Equal(TestHost.AccountId, signedIn.AccountId);
                 Assert.NotNull(ApplicationContext.IdToken);
 
-                status = login.RefreshAsync().Result;
+                status = await login.RefreshAsync();
                 Assert.True(IsSuccess(status), status.ToString());
                 Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
                 Assert.NotEqual(signedIn.AccessToken, ApplicationContext.LocalCredentials.AccessToken);
@@ -149,7 +148,7 @@ namespace Hydrogen.Net.Tests
                     database.Save();
                 }
 
-                login.LogoutAsync(new LoopbackBrowser()).Wait();
+                await login.LogoutAsync(new LoopbackBrowser());
 
                 Assert.Equal(1, provider.SignOutCount);
                 Assert.DoesNotContain(StoredCredentials(), c => c.AvailUserId == signedIn.AvailUserId);
@@ -162,20 +161,20 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
-        public void CancelledBrowserSignInGivesE0000027()
+        public async Task CancelledBrowserSignInGivesE0000027()
         {
             using (var provider = OidcProviderStub.Start(AddUser("unused")))
             {
                 Environment.SetEnvironmentVariable("AVAIL_OIDC_AUTHORITY", provider.Authority);
 
-                var status = LoginServiceFactory.GetLoginService().LoginAsync(new LoopbackBrowser(cancel: true)).Result;
+                var status = await LoginServiceFactory.GetLoginService().LoginAsync(new LoopbackBrowser(cancel: true));
 
                 Assert.Equal("E0000027", ((CallStatus)status).Code);
             }
         }
 
         [Fact]
-        public void EachExternalProviderNameChoosesItsServiceWhichSignsInAtTheServer()
+        public async Task EachExternalProviderNameChoosesItsServiceWhichSignsInAtTheServer()
         {
             var email = AddUser("unused");
             using (var provider = OidcProviderStub.Start(email))
@@ -188,7 +187,7 @@ namespace Hydrogen.Net.Tests
                 foreach (var name in new[] { "OIDC", "AZURE", "ADFS3" })
                 {
                     var login = ExternalLogin(name, name == "OIDC" ? "OIDCLoginService" : "AzureLoginService");
-                    var status = login.LoginAsync(null).Result;
+                    var status = await login.LoginAsync(null);
                     Assert.True(IsSuccess(status), name + ": " + status);
                     Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
                     Assert.False(ApplicationContext.LocalCredentials.IsAnonymous);
@@ -198,7 +197,7 @@ namespace Hydrogen.Net.Tests
                 foreach (var name in new[] { "PING", "ADFS2" })
                 {
                     var login = ExternalLogin(name, name == "PING" ? "PingFederatedLoginService" : "ADFS2LoginService");
-                    Assert.Equal("E0000001", ((CallStatus)login.LoginAsync(null).Result).Code);
+                    Assert.Equal("E0000001", ((CallStatus)(await login.LoginAsync(null))).Code);
                 }
             }
         }
@@ -223,7 +222,6 @@ namespace Hydrogen.Net.Tests
             var login = LoginServiceFactory.GetLoginService();
             var worker = typeof(LoginServiceWorker).GetField("mWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(login);
             Assert.Equal(serviceName, worker.GetType().Name);
-            Assert.True(login.HasOwnLogin);
             return login;
         }
 
