@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using AVAIL.Infrastructure;
 using AVAIL.Infrastructure.Events;
@@ -24,17 +23,16 @@ namespace Hydrogen.Net.Tests
     /// </summary>
     public class AccountDataTests
     {
-        private static readonly CapturingLoggerFactoryAdapter mLog = new CapturingLoggerFactoryAdapter();
+        /// <summary>
+        /// The capturing logger that tests/App.config sets up for the whole run.
+        /// </summary>
+        private static CapturingLoggerFactoryAdapter mLog => (CapturingLoggerFactoryAdapter)LogManager.Adapter;
 
         /// <summary>
-        /// Points the services' logger at <see cref="mLog"/> (the logger is bound once, when the
-        /// first service type is loaded) and forgets what was logged so far.
+        /// Forgets what was logged so far.
         /// </summary>
         private static void CaptureLog()
         {
-            LogManager.Adapter = mLog;
-            typeof(AServiceBase).GetField("LOG", BindingFlags.NonPublic | BindingFlags.Static)
-                .SetValue(null, LogManager.GetLogger("Hydrogen.Net"));
             mLog.Clear();
         }
 
