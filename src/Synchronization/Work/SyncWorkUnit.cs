@@ -137,7 +137,7 @@ namespace Hydrogen.Net.Synchronization.Work
         {
             SyncObjectAttribute attr = (SyncObjectAttribute)@class.GetType().GetCustomAttributes(typeof(SyncObjectAttribute), false).FirstOrDefault();
 
-            object value = attr.GenerateId();
+            object value = attr?.GenerateId();
             if (value != null)
             {
                 string key = attr.CustomIdProperty;
