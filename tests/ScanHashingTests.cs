@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -46,9 +47,9 @@ namespace Hydrogen.Net.Tests
             Assert.False(settings.IsBadPath(newPath));
             Assert.DoesNotContain(oldPath, ServerStore.Read(d => d.Content.First(c => c.Avaid == avaid).Locations.ToList()));
 
-            // A repeat request is answered from the found cache, after the found file's hash is checked.
+            // A repeat request is answered at once from the found cache, after the found file's hash is checked.
             TestHost.Get<IScanService>().BeginScanForContent(content, channel);
-            Assert.True(results.TryTake(out var again, WAIT), "no answer to the repeat request");
+            Assert.True(results.TryTake(out var again, TimeSpan.Zero), "the repeat was not answered from the cache");
             Assert.True(again.IsFound);
             Assert.Equal(newPath, again.NewPath);
         }
@@ -91,13 +92,12 @@ namespace Hydrogen.Net.Tests
             var deadline = DateTime.UtcNow + WAIT;
             while (ServerStore.Read(d => d.Content.First(c => c.Id == id).Avaid) != hash && DateTime.UtcNow < deadline)
             {
-                stored |= Rows(hashing).ContainsKey(path);
+                stored |= Rows().ContainsKey(path);
                 Thread.Sleep(10);
             }
             Assert.True(stored, "the job never reached the job table");
-            Assert.True(File.Exists(Path.Combine(Environment.GetEnvironmentVariable("PROGRAMDATA"), "Avail", "DefferedHashing.db")));
             Assert.Equal(hash, ServerStore.Read(d => d.Content.First(c => c.Id == id).Avaid));
-            Assert.True(WaitUntil(() => !Rows(hashing).ContainsKey(path)), "the job stayed in the table");
+            Assert.True(WaitUntil(() => !Rows().ContainsKey(path)), "the job stayed in the table");
         }
 
         [Fact]
@@ -112,12 +112,12 @@ namespace Hydrogen.Net.Tests
             hashing.SqliteClient.HashJobRepository.InsertJob(new HashJob { Location = vanished, InProcess = false });
             hashing.SqliteClient.HashJobRepository.InsertJob(new HashJob { Location = unreadable, InProcess = false });
 
-            Assert.True(WaitUntil(() => !Rows(hashing).ContainsKey(vanished)), "the vanished file's job stayed");
+            Assert.True(WaitUntil(() => !Rows().ContainsKey(vanished)), "the vanished file's job stayed");
             // A folder cannot be read as a file: the claimed (in process) job comes back as a new one.
-            Assert.True(WaitUntil(() => Rows(hashing).TryGetValue(unreadable, out var inProcess) && inProcess), "the job was never claimed");
-            Assert.True(WaitUntil(() => Rows(hashing).TryGetValue(unreadable, out var inProcess) && !inProcess), "the failed job was not queued again");
+            Assert.True(WaitUntil(() => Rows().TryGetValue(unreadable, out var inProcess) && inProcess), "the job was never claimed");
+            Assert.True(WaitUntil(() => Rows().TryGetValue(unreadable, out var inProcess) && !inProcess), "the failed job was not queued again");
             Directory.Delete(unreadable);
-            Assert.True(WaitUntil(() => !Rows(hashing).ContainsKey(unreadable)), "the job of the removed folder stayed");
+            Assert.True(WaitUntil(() => !Rows().ContainsKey(unreadable)), "the job of the removed folder stayed");
         }
 
         [Fact]
@@ -133,7 +133,7 @@ namespace Hydrogen.Net.Tests
             restarted.Start();
             try
             {
-                Assert.False(Rows(running).ContainsKey(path));
+                Assert.False(Rows().ContainsKey(path));
                 Assert.True(WaitUntil(() => ServerStore.Read(d => d.Content.First(c => c.Id == id).Avaid) == hash), "the hash did not reach the server");
             }
             finally
@@ -177,12 +177,25 @@ namespace Hydrogen.Net.Tests
         }
 
         /// <summary>
-        /// The job table: location to in process.
+        /// The job table in DefferedHashing.db, read at once: location to in process.
         /// </summary>
-        private static Dictionary<string, bool> Rows(HashingService hashing)
+        private static Dictionary<string, bool> Rows()
         {
-            var repository = hashing.SqliteClient.HashJobRepository;
-            return repository.GetInactiveHashJobs().Concat(repository.GetActiveHashJobs()).ToDictionary(j => j.Location, j => j.InProcess);
+            var rows = new Dictionary<string, bool>();
+            var path = Path.Combine(Environment.GetEnvironmentVariable("PROGRAMDATA"), "Avail", "DefferedHashing.db");
+            using (var connection = new SQLiteConnection("Data Source=" + path + ";Read Only=True"))
+            using (var command = new SQLiteCommand("SELECT location, in_process FROM content_hash_jobs", connection))
+            {
+                connection.Open();
+                using (var reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        rows[reader.GetString(0)] = reader.GetInt64(1) == 1;
+                    }
+                }
+            }
+            return rows;
         }
 
         private static bool WaitUntil(Func<bool> condition)
