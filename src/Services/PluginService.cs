@@ -602,7 +602,7 @@ namespace Hydrogen.Net.Services
 
         private IEnumerable<System.Security.Claims.Claim> GetPluginClaims()
         {
-            return ApplicationContext.LocalCredentials.ClaimsIdentity.Claims.Where(x => Constants.PLUGIN_CLAIMS.Contains(x.Type));
+            return ApplicationContext.LocalCredentials.ClaimsIdentity.Claims.Where(x => Constants.PLUGIN_CLAIMS.Contains(x.Type)).Select(x => x.Clone(null));
         }
 
         #endregion Methods
