@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using AVAIL.Infrastructure.Events;
 using AVAIL.Infrastructure.Interfaces;
@@ -197,24 +196,15 @@ namespace Hydrogen.Net.Tests
         [Fact]
         public void MalformedMessageIsLoggedAndIgnored()
         {
-            var field = typeof(AServiceBase).GetField("LOG", BindingFlags.NonPublic | BindingFlags.Static);
-            var original = field.GetValue(null);
-            var capture = new CapturingLoggerFactoryAdapter();
-            field.SetValue(null, capture.GetLogger("Hydrogen.Net"));
-            try
+            var capture = (CapturingLoggerFactoryAdapter)LogManager.Adapter;
+            capture.Clear();
+            using (var client = PluginClient.Connect())
             {
-                using (var client = PluginClient.Connect())
-                {
-                    client.Write("{\"type\": \"search\", \"query\": ");
-                    client.Write(new Dictionary<string, string> { { "type", "handshake" } });
+                client.Write("{\"type\": \"search\", \"query\": ");
+                client.Write(new Dictionary<string, string> { { "type", "handshake" } });
 
-                    Assert.Equal("handshake", client.Next("handshake")["type"]);
-                    Assert.Contains(capture.LoggerEvents, e => e.RenderedMessage.StartsWith("Badly formatted message"));
-                }
-            }
-            finally
-            {
-                field.SetValue(null, original);
+                Assert.Equal("handshake", client.Next("handshake")["type"]);
+                Assert.Contains(capture.LoggerEvents, e => e.RenderedMessage.StartsWith("Badly formatted message"));
             }
         }
 

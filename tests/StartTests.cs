@@ -36,6 +36,9 @@ namespace Hydrogen.Net.Tests
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.GetDirectoryName(root);
             info.EnvironmentVariables["PROGRAMDATA"] = Path.GetDirectoryName(root);
             info.EnvironmentVariables["AVAIL_SERVER_DATA"] = "";
+            // Under Mono a named pipe is a socket file in TMPDIR: a folder of its own keeps the
+            // child's plug-in pipe apart from the one of this test process.
+            info.EnvironmentVariables["TMPDIR"] = Path.GetDirectoryName(root);
 
             using (var process = Process.Start(info))
             {
