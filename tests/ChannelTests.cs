@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using AVAIL.Infrastructure;
+using AVAIL.Infrastructure.Interfaces;
+using Avail.WebAPI.SDK.Server;
+using Hydrogen.Net.Cache;
+using Hydrogen.Net.Core.Models;
+using Hydrogen.Net.Services.Factories;
+using Xunit;
+
+namespace Hydrogen.Net.Tests
+{
+    /// <summary>
+    /// Job 5: channels come from the server with the signed-in user's claims and are cached.
+    /// </summary>
+    public class ChannelTests
+    {
+        private static readonly string[] OwnerActions = { "Read", "Edit", "IndexContent", "Flag", "Download", "Copy" };
+
+        /// <summary>
+        /// A channel made by another user that the signed-in user owns (all actions), may only read
+        /// (shared by e-mail), or does not see.
+        /// </summary>
+        internal static Guid AddSharedChannel(string name, string[] testUserActions, params string[] flags)
+        {
+            var id = Guid.NewGuid();
+            var other = Guid.NewGuid().ToString();
+            ServerStore.Change(d =>
+            {
+                var channel = new ChannelRecord { Id = id, Name = name, CreatorUserId = Guid.Parse(other), DateCreated = DateTime.UtcNow, DateModified = DateTime.UtcNow };
+                channel.Permissions[other] = OwnerActions.ToList();
+                if (testUserActions != null)
+                {
+                    channel.Permissions[TestHost.Email] = testUserActions.ToList();
+                }
+                channel.Flags.AddRange(flags);
+                d.Channels.Add(channel);
+            });
+            return id;
+        }
+
+        private static IChannelService Channels => TestHost.Get<IChannelService>();
+
+        [Fact]
+        public void GetChannelGivesSeenChannelsWithTheirClaimsAndCachesThem()
+        {
+            var owned = TestHost.AddChannel("owned", OwnerActions);
+            var readOnly = AddSharedChannel("read only", new[] { "Read" });
+            var unseen = AddSharedChannel("unseen", null);
+
+            var ownedChannel = Channels.GetChannelAsync(owned).Result;
+            var readOnlyChannel = Channels.GetChannelAsync(readOnly).Result;
+
+            Assert.Equal(OwnerActions.Select(a => "Channel." + owned + "." + a), ownedChannel.Claims.Where(c => c.Type == "Permission").Select(c => c.Value));
+            Assert.Equal(new[] { "Channel." + readOnly + ".Read" }, readOnlyChannel.Claims.Select(c => c.Value));
+            Assert.True(ownedChannel.GetObject<bool>("Channel.{0}.Edit"));
+            Assert.False(readOnlyChannel.GetObject<bool>("Channel.{0}.Edit"));
+            Assert.Null(Channels.GetChannelAsync(unseen).Result);
+
+            Assert.True(MemoryCache.Channels.Get(owned.ToString(), out IChannel cached));
+            Assert.Same(ownedChannel, cached);
+            Assert.True(MemoryCache.Channels.Get(readOnly.ToString(), out cached));
+            Assert.Same(readOnlyChannel, cached);
+            Assert.False(MemoryCache.Channels.Get(unseen.ToString(), out cached));
+        }
+
+        [Fact]
+        public void GetAllWriteGivesOnlyChannelsTheUserMayAddContentTo()
+        {
+            var owned = TestHost.AddChannel("writable", OwnerActions);
+            var readOnly = AddSharedChannel("read only", new[] { "Read" });
+            var unseen = AddSharedChannel("unseen", null);
+
+            var ids = Channels.GetAllWriteAsync().Result.Select(c => c.Id).ToList();
+
+            Assert.Contains(owned, ids);
+            Assert.DoesNotContain(readOnly, ids);
+            Assert.DoesNotContain(unseen, ids);
+            Assert.True(MemoryCache.Channels.Get(readOnly.ToString(), out IChannel cached) && cached.IsClaimsIdentitySet);
+        }
+
+        [Fact]
+        public void AddContentStoresTheBatchOnlyWhereTheUserMayIndex()
+        {
+            var owned = TestHost.AddChannel("indexed", OwnerActions);
+            var readOnly = AddSharedChannel("read only", new[] { "Read" });
+            var ownedChannel = Channels.GetChannelAsync(owned).Result;
+            var readOnlyChannel = Channels.GetChannelAsync(readOnly).Result;
+            var batch = new IIndexContent[]
+            {
+                new IndexContent { Title = "a", SHA256Hash = Guid.NewGuid().ToString("N"), Locations = { new IndexLocation { Value = TestHost.PathOf("add", "a.rvt") } } },
+                new IndexContent { Title = "b", SHA256Hash = Guid.NewGuid().ToString("N"), Locations = { new IndexLocation { Value = TestHost.PathOf("add", "b.rvt") } } }
+            };
+
+            Assert.True(Channels.AddContentAsync(ownedChannel, batch, CancellationToken.None).Result);
+            Assert.False(Channels.AddContentAsync(readOnlyChannel, batch, CancellationToken.None).Result);
+
+            Assert.Equal(2, Channels.GetContentCount(ownedChannel).Result);
+            Assert.Equal(0, Channels.GetContentCount(readOnlyChannel).Result);
+            Assert.Equal(new[] { "a", "b" }, ServerStore.Read(d => d.Content.Where(c => c.ChannelIds.Contains(owned)).Select(c => c.Title).OrderBy(t => t).ToList()));
+        }
+
+        [Fact]
+        public void CreateChannelGivesNewUnpublishedChannelWithTheUsersName()
+        {
+            TestHost.Get<IChannelService>();
+            var channel = (Channel)new ChannelFactory().CreateChannel("new", "about", TestHost.Email);
+
+            Assert.NotEqual(Guid.Empty, channel.Id);
+            Assert.Equal("Test User", channel.AuthorName);
+            Assert.Equal(PublishStatusEnum.NOT_PUBLISHED, channel.PublishStatus);
+            Assert.Equal(ChannelTypeEnum.INDEX, channel.Type);
+            Assert.Equal(Guid.Empty, channel.SourceChannelId);
+        }
+    }
+}
