@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using AVAIL.Infrastructure.Interfaces;
 using Hydrogen.Net.Services.Authorizations;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Hydrogen.Net.Tests")]
+
 namespace Hydrogen.Net.Services
 {
     /// <summary>
