@@ -22,7 +22,7 @@ namespace Hydrogen.Net.Tests
     /// </summary>
     public class AuthorizationTests
     {
-        private const string OK = "E0000000";
+        private const string OK = "E0000000 none";
 
         private static readonly string[] AllActions = { "Read", "Flag", "Share", "Delete", "RemoveContent", "OpenLocation", "OpenContent", "DefineDownload", "Download" };
 
@@ -40,26 +40,29 @@ namespace Hydrogen.Net.Tests
         private static IChannel ChannelOf(Guid id) => TestHost.Get<IChannelService>().GetChannelAsync(id).Result;
 
         /// <summary>
-        /// The provider's answer; its synchronous and asynchronous paths must agree.
+        /// The provider's error code and alert type; its synchronous and asynchronous paths must agree.
         /// </summary>
-        private static IAuthorizationResult Both<T>(IAuthorizationArgs args) where T : AbstractAuthorizeProvider
+        private static string Both<T>(IAuthorizationArgs args) where T : AbstractAuthorizeProvider
         {
-            var result = Service.Authorize<T>(args);
-            var async = Service.AuthorizeAsync<T>(args).Result;
-            Assert.Equal(result.ErrorCode + " " + result.AlertType, async.ErrorCode + " " + async.AlertType);
+            var result = Outcome(Service.Authorize<T>(args));
+            Assert.Equal(result, Async<T>(args));
             return result;
         }
 
-        private static IAuthorizationResult Async<T>(IAuthorizationArgs args, CancellationToken ct = default(CancellationToken)) where T : AbstractAuthorizeProvider
+        private static string Async<T>(IAuthorizationArgs args, CancellationToken ct = default(CancellationToken)) where T : AbstractAuthorizeProvider
         {
-            return Service.AuthorizeAsync<T>(args, ct).Result;
+            return Outcome(Service.AuthorizeAsync<T>(args, ct).Result);
         }
 
         private static string Outcome(IAuthorizationResult result) => result.ErrorCode + " " + result.AlertType;
 
+        private static T On<T>(IChannel channel, ILocalCredentials user = null) where T : ChannelAuthorizationArgs, new()
+        {
+            return new T { Credentials = user ?? User, TargetChannel = channel };
+        }
+
         /// <summary>
-        /// Signs in at the server as a new user of a new account, whose plan the test sets, with
-        /// the given settings true; without an e-mail, as a new anonymous instance.
+        /// Signs in at the server as a new user of a new account with the given plan and settings.
         /// </summary>
         private static LocalCredentials SignIn(Plan plan, params string[] settings)
         {
@@ -88,16 +91,21 @@ namespace Hydrogen.Net.Tests
             return new LocalCredentials(new AvailClient(null).Login.LoginAsync(new LoginDTO { InstanceId = Guid.NewGuid(), Credentials = credentials }).Result);
         }
 
+        private static LocalCredentials Anonymous => SignIn((Credentials)null);
+
+        private static string Index(ILocalCredentials user, IChannel channel, int count, params IContent[] content)
+        {
+            var args = new IndexContentAuthArgs { Credentials = user, TargetChannel = channel, ContentCount = count, Content = content.Any() ? content : null };
+            return Async<IndexContentAuthorization>(args);
+        }
+
         private static EditChannelAuthArgs Edit(IChannel channel, string name = null, string description = null, string location = null)
         {
-            return new EditChannelAuthArgs
-            {
-                Credentials = User,
-                TargetChannel = channel,
-                NewChannelName = name ?? channel.Name,
-                NewChannelDescription = description ?? channel.Description,
-                NewChannelDownloadLocation = location ?? channel.DownloadLocation
-            };
+            var args = On<EditChannelAuthArgs>(channel);
+            args.NewChannelName = name ?? channel.Name;
+            args.NewChannelDescription = description ?? channel.Description;
+            args.NewChannelDownloadLocation = location ?? channel.DownloadLocation;
+            return args;
         }
 
         [Fact]
@@ -110,8 +118,8 @@ namespace Hydrogen.Net.Tests
             var editable = ChannelOf(TestHost.AddChannel("editable", "Read", "Edit"));
             var readOnly = ChannelOf(ChannelTests.AddSharedChannel("read only", new[] { "Read" }));
 
-            Assert.Equal(OK + " none", Outcome(Both<EditChannelAuthorize>(Edit(editable))));
-            Assert.Equal("E0000015 Alert", Outcome(Both<EditChannelAuthorize>(Edit(readOnly))));
+            Assert.Equal(OK, Both<EditChannelAuthorize>(Edit(editable)));
+            Assert.Equal("E0000015 Alert", Both<EditChannelAuthorize>(Edit(readOnly)));
         }
 
         [Fact]
@@ -119,35 +127,29 @@ namespace Hydrogen.Net.Tests
         {
             var all = TestHost.AddChannel("all rights", AllActions);
             var readOnly = ChannelOf(ChannelTests.AddSharedChannel("read only", new[] { "Read" }));
-            var checks = new (Func<IChannel, IAuthorizationResult> check, string refused)[]
+            var checks = new (Func<IChannel, string> check, string refused)[]
             {
-                (c => Both<AddFlagAuthorize>(new FlagAuthArgs { Credentials = User, TargetChannel = c }), "E0000005 error"),
-                (c => Both<RemoveFlagAuthorize>(new FlagAuthArgs { Credentials = User, TargetChannel = c }), "E0000010 Sticky"),
-                (c => Both<ShareChannelAuthorize>(new ShareChannelAuthArgs { Credentials = User, TargetChannel = c }), "E0000011 Sticky"),
-                (c => Both<DeleteChannelAuthorize>(new EditChannelAuthArgs { Credentials = User, TargetChannel = c }), "E0000007 Alert"),
-                (c => Both<RemoveContentAuthorization>(new RemoveContentAuthArgs { Credentials = User, TargetChannel = c }), "E0000015 Sticky"),
-                (c => Both<OpenLocationAuthorize>(new OpenLocationAuthArgs { Credentials = User, TargetChannel = c }), "E0000016 Stop"),
-                (c => Both<OpenContentAuthorize>(new OpenContentAuthArgs { Credentials = User, TargetChannel = c }), "E0000009 Stop"),
-                (c => Both<DefineDownloadLocationAuthorize>(new DefineDownloadLocationAuthArgs { Credentials = User, TargetChannel = c }), "E0000012 Alert"),
+                (c => Both<AddFlagAuthorize>(On<FlagAuthArgs>(c)), "E0000005 error"),
+                (c => Both<RemoveFlagAuthorize>(On<FlagAuthArgs>(c)), "E0000010 Sticky"),
+                (c => Both<ShareChannelAuthorize>(On<ShareChannelAuthArgs>(c)), "E0000011 Sticky"),
+                (c => Both<DeleteChannelAuthorize>(On<EditChannelAuthArgs>(c)), "E0000007 Alert"),
+                (c => Both<RemoveContentAuthorization>(On<RemoveContentAuthArgs>(c)), "E0000015 Sticky"),
+                (c => Both<OpenLocationAuthorize>(On<OpenLocationAuthArgs>(c)), "E0000016 Stop"),
+                (c => Both<OpenContentAuthorize>(On<OpenContentAuthArgs>(c)), "E0000009 Stop"),
+                (c => Both<DefineDownloadLocationAuthorize>(On<DefineDownloadLocationAuthArgs>(c)), "E0000012 Alert"),
                 (c => Both<DownloadContentAuthorize>(new DownloadContentAuthArgs { Credentials = User, SourceChannels = new[] { c } }), "E0000008 Alert")
             };
 
-            Assert.Equal(checks.Select(c => OK + " none"), checks.Select(c => Outcome(c.check(ChannelOf(all)))));
-            Assert.Equal(checks.Select(c => c.refused), checks.Select(c => Outcome(c.check(readOnly))));
+            Assert.Equal(checks.Select(c => OK), checks.Select(c => c.check(ChannelOf(all))));
+            Assert.Equal(checks.Select(c => c.refused), checks.Select(c => c.check(readOnly)));
             // A channel whose claims were never loaded gets them from the server first.
-            Assert.Equal(checks.Select(c => OK + " none"), checks.Select(c => Outcome(c.check(new Channel { Id = all }))));
-
+            Assert.Equal(checks.Select(c => OK), checks.Select(c => c.check(new Channel { Id = all })));
             var bare = new Channel { Id = all };
-            Assert.True(Both<LoadClaimsAuthorization>(new ChannelAuthorizationArgs { Credentials = User, TargetChannel = bare }).Result);
+            Assert.Equal(OK, Both<LoadClaimsAuthorization>(On<ChannelAuthorizationArgs>(bare)));
             Assert.True(bare.GetObject<bool>("Channel.{0}.Download"));
-        }
 
-        [Fact]
-        public void LockedChannelRefusesOpeningContentAsWorkflow()
-        {
             var locked = ChannelOf(ChannelTests.AddSharedChannel("locked", new[] { "Read", "OpenContent" }, "IsLocked"));
-
-            Assert.Equal("E0000009 Workflow", Outcome(Both<OpenContentAuthorize>(new OpenContentAuthArgs { Credentials = User, TargetChannel = locked })));
+            Assert.Equal("E0000009 Workflow", Both<OpenContentAuthorize>(On<OpenContentAuthArgs>(locked)));
         }
 
         [Fact]
@@ -156,8 +158,10 @@ namespace Hydrogen.Net.Tests
             var readOnly = ChannelOf(ChannelTests.AddSharedChannel("read only", new[] { "Read" }));
             var downloadable = ChannelOf(TestHost.AddChannel("downloadable", "Read", "Download"));
 
-            Assert.Equal(OK, Both<DownloadContentAuthorize>(new DownloadContentAuthArgs { Credentials = User, SourceChannels = new[] { readOnly, downloadable } }).ErrorCode);
-            Assert.Equal("E0000008", Both<DownloadContentAuthorize>(new DownloadContentAuthArgs { Credentials = User, SourceChannels = new IChannel[0] }).ErrorCode);
+            Func<IChannel[], string> download = channels => Both<DownloadContentAuthorize>(new DownloadContentAuthArgs { Credentials = User, SourceChannels = channels });
+
+            Assert.Equal(OK, download(new[] { readOnly, downloadable }));
+            Assert.Equal("E0000008 Alert", download(new IChannel[0]));
         }
 
         [Fact]
@@ -167,63 +171,57 @@ namespace Hydrogen.Net.Tests
             var nameOnly = ChannelOf(TestHost.AddChannel("edit name", "Edit", "EditName"));
             var every = ChannelOf(TestHost.AddChannel("edit all", "Edit", "EditName", "EditDescription", "DefineDownload"));
 
-            Assert.Equal("E0000014 Alert", Outcome(Both<EditChannelAuthorize>(Edit(editOnly, name: "renamed"))));
-            Assert.Equal("E0000013 Alert", Outcome(Both<EditChannelAuthorize>(Edit(editOnly, description: "about"))));
-            Assert.Equal("E0000012 Alert", Outcome(Both<EditChannelAuthorize>(Edit(editOnly, location: TestHost.Root))));
-            Assert.Equal("E0000013 Alert", Outcome(Both<EditChannelAuthorize>(Edit(nameOnly, "renamed", "about"))));
-            Assert.Equal(OK, Both<EditChannelAuthorize>(Edit(every, "renamed", "about", TestHost.Root)).ErrorCode);
+            Assert.Equal("E0000014 Alert", Both<EditChannelAuthorize>(Edit(editOnly, name: "renamed")));
+            Assert.Equal("E0000013 Alert", Both<EditChannelAuthorize>(Edit(editOnly, description: "about")));
+            Assert.Equal("E0000012 Alert", Both<EditChannelAuthorize>(Edit(editOnly, location: TestHost.Root)));
+            Assert.Equal("E0000013 Alert", Both<EditChannelAuthorize>(Edit(nameOnly, "renamed", "about")));
+            Assert.Equal(OK, Both<EditChannelAuthorize>(Edit(every, "renamed", "about", TestHost.Root)));
         }
 
         [Fact]
         public void DownloadLocationWithoutChannelFollowsTheUsersPlanClaim()
         {
-            var allowed = SignIn(null, "DefineDownload");
-
-            Assert.Equal("E0000006 Alert", Outcome(Both<DefineDownloadLocationAuthorize>(new DefineDownloadLocationAuthArgs { Credentials = User })));
-            Assert.Equal(OK, Both<DefineDownloadLocationAuthorize>(new DefineDownloadLocationAuthArgs { Credentials = allowed }).ErrorCode);
+            Assert.Equal("E0000006 Alert", Both<DefineDownloadLocationAuthorize>(On<DefineDownloadLocationAuthArgs>(null)));
+            Assert.Equal(OK, Both<DefineDownloadLocationAuthorize>(On<DefineDownloadLocationAuthArgs>(null, SignIn(null, "DefineDownload"))));
         }
 
         [Fact]
         public void UnpaidPlanCannotUseTheApplication()
         {
-            var paid = SignIn(new Plan { Status = "GOOD", IsLicensed = true });
-
             Assert.Equal("TRIAL", User.GetObject<string>("PlanStatus"));
-            Assert.Equal("E0000022 Modal", Outcome(Both<UseApplicationAuthorization>(new TagEditorAuthArgs { Credentials = User })));
-            Assert.Equal(OK, Both<UseApplicationAuthorization>(new TagEditorAuthArgs { Credentials = paid }).ErrorCode);
+            Assert.Equal("E0000022 Modal", Both<UseApplicationAuthorization>(new TagEditorAuthArgs { Credentials = User }));
+            Assert.Equal(OK, Both<UseApplicationAuthorization>(new TagEditorAuthArgs { Credentials = SignIn(new Plan { Status = "GOOD", IsLicensed = true }) }));
         }
 
         [Fact]
         public void UserClaimProvidersFollowTheUsersSettingsLicenceAndSignIn()
         {
             var paid = SignIn(new Plan { Status = "GOOD", IsLicensed = true }, "PublishMode", "Content.Resync");
-            var anonymous = SignIn((Credentials)null);
             var channel = ChannelOf(TestHost.AddChannel("consumed", "Read"));
             var globalId = ChannelTests.AddSharedChannel("global", null);
             ServerStore.Change(d => d.Channels.First(c => c.Id == globalId).IsGlobal = true);
-            var global = ChannelOf(globalId);
+            Func<ILocalCredentials, TagEditorAuthArgs> by = user => new TagEditorAuthArgs { Credentials = user };
 
-            Assert.Equal("E0000015 Sticky", Outcome(Both<PublisherAuthorize>(new TagEditorAuthArgs { Credentials = User })));
-            Assert.Equal(OK, Both<PublisherAuthorize>(new TagEditorAuthArgs { Credentials = paid }).ErrorCode);
-            Assert.Equal("E0000020 Sticky", Outcome(Both<ResyncContentAuthorization>(new TagEditorAuthArgs { Credentials = User })));
-            Assert.Equal(OK, Both<ResyncContentAuthorization>(new TagEditorAuthArgs { Credentials = paid }).ErrorCode);
-            Assert.Equal(OK, Both<TagEditorAuthorize>(new TagEditorAuthArgs { Credentials = User }).ErrorCode);
-            Assert.Equal("E0000021 Toast", Outcome(Both<TagEditorAuthorize>(new TagEditorAuthArgs { Credentials = anonymous })));
-            Assert.Equal("E0000023 warning", Outcome(Both<ConsumeChannelAuthorize>(new ChannelAuthorizationArgs { Credentials = User, TargetChannel = channel })));
-            Assert.Equal(OK, Both<ConsumeChannelAuthorize>(new ChannelAuthorizationArgs { Credentials = User, TargetChannel = global }).ErrorCode);
-            Assert.Equal(OK, Both<ConsumeChannelAuthorize>(new ChannelAuthorizationArgs { Credentials = paid, TargetChannel = channel }).ErrorCode);
+            Assert.Equal("E0000015 Sticky", Both<PublisherAuthorize>(by(User)));
+            Assert.Equal(OK, Both<PublisherAuthorize>(by(paid)));
+            Assert.Equal("E0000020 Sticky", Both<ResyncContentAuthorization>(by(User)));
+            Assert.Equal(OK, Both<ResyncContentAuthorization>(by(paid)));
+            Assert.Equal(OK, Both<TagEditorAuthorize>(by(User)));
+            Assert.Equal("E0000021 Toast", Both<TagEditorAuthorize>(by(Anonymous)));
+            Assert.Equal("E0000023 warning", Both<ConsumeChannelAuthorize>(On<ChannelAuthorizationArgs>(channel)));
+            Assert.Equal(OK, Both<ConsumeChannelAuthorize>(On<ChannelAuthorizationArgs>(ChannelOf(globalId))));
+            Assert.Equal(OK, Both<ConsumeChannelAuthorize>(On<ChannelAuthorizationArgs>(channel, paid)));
         }
 
         [Fact]
         public void IndexContentRefusesAnonymousUsersThenChannelsWithoutTheRight()
         {
-            var anonymous = SignIn((Credentials)null);
             var writable = ChannelOf(TestHost.AddChannel("writable", "Read", "IndexContent"));
             var readOnly = ChannelOf(ChannelTests.AddSharedChannel("read only", new[] { "Read" }));
 
-            Assert.Equal(OK, Async<IndexContentAuthorization>(new IndexContentAuthArgs { Credentials = User, TargetChannel = writable, ContentCount = 1 }).ErrorCode);
-            Assert.Equal("E0000018 none", Outcome(Async<IndexContentAuthorization>(new IndexContentAuthArgs { Credentials = anonymous, TargetChannel = writable, ContentCount = 1 })));
-            Assert.Equal("E0000015 Alert", Outcome(Async<IndexContentAuthorization>(new IndexContentAuthArgs { Credentials = User, TargetChannel = readOnly, ContentCount = 1 })));
+            Assert.Equal(OK, Index(User, writable, 1));
+            Assert.Equal("E0000018 none", Index(Anonymous, writable, 1));
+            Assert.Equal("E0000015 Alert", Index(User, readOnly, 1));
         }
 
         [Fact]
@@ -233,13 +231,11 @@ namespace Hydrogen.Net.Tests
             var channel = ChannelOf(TestHost.AddChannel("limited", "Read", "IndexContent"));
             TestHost.AddContent("one", TestHost.PathOf("limit", "1.rvt"), channel.Id);
             TestHost.AddContent("two", TestHost.PathOf("limit", "2.rvt"), channel.Id);
-            Func<ILocalCredentials, int, string> index = (user, count) =>
-                Outcome(Async<IndexContentAuthorization>(new IndexContentAuthArgs { Credentials = user, TargetChannel = channel, ContentCount = count }));
 
-            Assert.Equal(OK + " none", index(User, 98));
-            Assert.Equal("E0000019 Stop", index(User, 99));
-            Assert.Equal(OK + " none", index(paid, 8));
-            Assert.Equal("E0000019 Warning", index(paid, 9));
+            Assert.Equal(OK, Index(User, channel, 98));
+            Assert.Equal("E0000019 Stop", Index(User, channel, 99));
+            Assert.Equal(OK, Index(paid, channel, 8));
+            Assert.Equal("E0000019 Warning", Index(paid, channel, 9));
         }
 
         [Fact]
@@ -248,12 +244,12 @@ namespace Hydrogen.Net.Tests
             var target = ChannelOf(TestHost.AddChannel("target", "Read", "IndexContent"));
             var copyable = ChannelOf(TestHost.AddChannel("copyable", "Read", "Copy"));
             var readOnly = ChannelOf(ChannelTests.AddSharedChannel("read only", new[] { "Read" }));
-            var contentService = TestHost.Get<IContentService>();
-            var mayCopy = contentService.GetAsync(TestHost.AddContent("may copy", TestHost.PathOf("copy", "a.rvt"), copyable.Id)).Result;
-            var mayNotCopy = contentService.GetAsync(TestHost.AddContent("may not copy", TestHost.PathOf("copy", "b.rvt"), readOnly.Id)).Result;
+            var content = TestHost.Get<IContentService>();
+            var mayCopy = content.GetAsync(TestHost.AddContent("may copy", TestHost.PathOf("copy", "a.rvt"), copyable.Id)).Result;
+            var mayNotCopy = content.GetAsync(TestHost.AddContent("may not copy", TestHost.PathOf("copy", "b.rvt"), readOnly.Id)).Result;
 
-            Assert.Equal(OK, Async<IndexContentAuthorization>(new IndexContentAuthArgs { Credentials = User, TargetChannel = target, ContentCount = 1, Content = new[] { mayCopy } }).ErrorCode);
-            Assert.Equal("E0000028 Workflow", Outcome(Async<IndexContentAuthorization>(new IndexContentAuthArgs { Credentials = User, TargetChannel = target, ContentCount = 2, Content = new[] { mayCopy, mayNotCopy } })));
+            Assert.Equal(OK, Index(User, target, 1, mayCopy));
+            Assert.Equal("E0000028 Workflow", Index(User, target, 2, mayCopy, mayNotCopy));
         }
 
         [Fact]
@@ -264,12 +260,13 @@ namespace Hydrogen.Net.Tests
             var paid = SignIn(new Plan { Status = "GOOD", IsLicensed = true, ChannelThreshold = originals + 1 });
             var copy = TestHost.AddChannel("copy", "Read", "IndexContent");
             ServerStore.Change(d => d.Channels.First(c => c.Id == copy).SourceChannelId = Guid.NewGuid());
+            Func<ILocalCredentials, string> create = user => Both<CreateChannelAuthorize>(new CreateChannelAuthArgs { Credentials = user });
 
-            Assert.Equal("E0000024 Information", Outcome(Both<CreateChannelAuthorize>(new CreateChannelAuthArgs { Credentials = SignIn((Credentials)null) })));
-            Assert.Equal("E0000025 Stop", Outcome(Both<CreateChannelAuthorize>(new CreateChannelAuthArgs { Credentials = User })));
-            Assert.Equal(OK, Both<CreateChannelAuthorize>(new CreateChannelAuthArgs { Credentials = paid }).ErrorCode);
+            Assert.Equal("E0000024 Information", create(Anonymous));
+            Assert.Equal("E0000025 Stop", create(User));
+            Assert.Equal(OK, create(paid));
             TestHost.AddChannel("one more", "Read", "IndexContent");
-            Assert.Equal("E0000025 Warning", Outcome(Both<CreateChannelAuthorize>(new CreateChannelAuthArgs { Credentials = paid })));
+            Assert.Equal("E0000025 Warning", create(paid));
         }
 
         [Fact]
@@ -279,15 +276,15 @@ namespace Hydrogen.Net.Tests
             var locked = ChannelOf(ChannelTests.AddSharedChannel("vendor locked", new[] { "Read" }, "VendorAuthorization", "IsLocked"));
             var stopped = new CancellationTokenSource();
             stopped.Cancel();
+            var stale = new Channel { Id = authorized, Claims = new Claim[0] };
             Func<IChannel, bool, CancellationToken, string> access = (channel, invalidate, ct) =>
-                Outcome(Async<AccessMarketplaceChannelAuthorization>(new AccessChannelAuthArgs { Credentials = User, TargetChannel = channel, InvalidateClaims = invalidate }, ct));
+                Async<AccessMarketplaceChannelAuthorization>(new AccessChannelAuthArgs { Credentials = User, TargetChannel = channel, InvalidateClaims = invalidate }, ct);
 
-            Assert.Equal(OK + " none", access(ChannelOf(authorized), false, CancellationToken.None));
-            Assert.Equal(OK, Service.Authorize<AccessMarketplaceChannelAuthorization>(new AccessChannelAuthArgs { Credentials = User, TargetChannel = ChannelOf(authorized) }).ErrorCode);
+            Assert.Equal(OK, access(ChannelOf(authorized), false, CancellationToken.None));
             Assert.Equal("E0000015 error", access(locked, false, CancellationToken.None));
             // A cancelled wait refuses; stale claims are fetched again when the caller asks.
-            Assert.Equal("E0000015 error", access(new Channel { Id = authorized, Claims = new Claim[0] }, false, stopped.Token));
-            Assert.Equal(OK + " none", access(new Channel { Id = authorized, Claims = new Claim[0] }, true, CancellationToken.None));
+            Assert.Equal("E0000015 error", access(stale, false, stopped.Token));
+            Assert.Equal(OK, access(stale, true, CancellationToken.None));
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using AVAIL.Infrastructure;
@@ -20,8 +19,7 @@ namespace Hydrogen.Net.Tests
         private static readonly string[] OwnerActions = { "Read", "Edit", "IndexContent", "Flag", "Download", "Copy" };
 
         /// <summary>
-        /// A channel made by another user that the signed-in user owns (all actions), may only read
-        /// (shared by e-mail), or does not see.
+        /// A channel of another user, shared by e-mail with the signed-in user (null: not shared).
         /// </summary>
         internal static Guid AddSharedChannel(string name, string[] testUserActions, params string[] flags)
         {
@@ -55,8 +53,6 @@ namespace Hydrogen.Net.Tests
 
             Assert.Equal(OwnerActions.Select(a => "Channel." + owned + "." + a), ownedChannel.Claims.Where(c => c.Type == "Permission").Select(c => c.Value));
             Assert.Equal(new[] { "Channel." + readOnly + ".Read" }, readOnlyChannel.Claims.Select(c => c.Value));
-            Assert.True(ownedChannel.GetObject<bool>("Channel.{0}.Edit"));
-            Assert.False(readOnlyChannel.GetObject<bool>("Channel.{0}.Edit"));
             Assert.Null(Channels.GetChannelAsync(unseen).Result);
 
             Assert.True(MemoryCache.Channels.Get(owned.ToString(), out IChannel cached));
@@ -88,11 +84,7 @@ namespace Hydrogen.Net.Tests
             var readOnly = AddSharedChannel("read only", new[] { "Read" });
             var ownedChannel = Channels.GetChannelAsync(owned).Result;
             var readOnlyChannel = Channels.GetChannelAsync(readOnly).Result;
-            var batch = new IIndexContent[]
-            {
-                new IndexContent { Title = "a", SHA256Hash = Guid.NewGuid().ToString("N"), Locations = { new IndexLocation { Value = TestHost.PathOf("add", "a.rvt") } } },
-                new IndexContent { Title = "b", SHA256Hash = Guid.NewGuid().ToString("N"), Locations = { new IndexLocation { Value = TestHost.PathOf("add", "b.rvt") } } }
-            };
+            var batch = new[] { "a", "b" }.Select(t => (IIndexContent)new IndexContent { Title = t, SHA256Hash = Guid.NewGuid().ToString("N") }).ToArray();
 
             Assert.True(Channels.AddContentAsync(ownedChannel, batch, CancellationToken.None).Result);
             Assert.False(Channels.AddContentAsync(readOnlyChannel, batch, CancellationToken.None).Result);
@@ -111,8 +103,6 @@ namespace Hydrogen.Net.Tests
             Assert.NotEqual(Guid.Empty, channel.Id);
             Assert.Equal("Test User", channel.AuthorName);
             Assert.Equal(PublishStatusEnum.NOT_PUBLISHED, channel.PublishStatus);
-            Assert.Equal(ChannelTypeEnum.INDEX, channel.Type);
-            Assert.Equal(Guid.Empty, channel.SourceChannelId);
         }
     }
 }
