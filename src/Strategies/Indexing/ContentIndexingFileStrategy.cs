@@ -67,13 +67,13 @@ namespace Hydrogen.Net.Strategies.Indexing
                 // matching neither filter would stay in the hasher's output and hold up its
                 // completion.
                 DataflowBlock.LinkTo(fileHasher, harvestFileTags, linkOptions, i => !i.HasError);
-                DataflowBlock.LinkTo(fileHasher, errorBlock, linkOptions, i => i.HasError);
+                DataflowBlock.LinkTo(fileHasher, errorBlock, i => i.HasError);
                 harvestFileTags.LinkTo(indexAddinTags, linkOptions);
             }
             else
             {
                 DataflowBlock.LinkTo(fileHasher, indexAddinTags, linkOptions, i => !i.HasError);
-                DataflowBlock.LinkTo(fileHasher, errorBlock, linkOptions, i => i.HasError);
+                DataflowBlock.LinkTo(fileHasher, errorBlock, i => i.HasError);
             }
             // Items leaving the plugin tag stage are passed on whether or not they carry an error.
             indexAddinTags.LinkTo(dynamicTagApplicator, linkOptions);
@@ -82,15 +82,15 @@ namespace Hydrogen.Net.Strategies.Indexing
             DataflowBlock.LinkTo(dynamicTagApplicator, errorBlock, i => i.HasError);
             dynamicTagApplicator.LinkTo(addGlobalTags, linkOptions);
 
-            // Failed items are diverted here, yet the unfiltered link after it still offers them
-            // on to the thumbnail stage.
-            DataflowBlock.LinkTo(addGlobalTags, errorBlock, linkOptions, i => i.HasError);
+            // The error links carry no completion: with several sources, the first to complete
+            // would close the error block and later failed items would stall the stage holding them.
+            DataflowBlock.LinkTo(addGlobalTags, errorBlock, i => i.HasError);
             addGlobalTags.LinkTo(thumbnailHarvester, linkOptions);
             // Only error-free items are turned into content records and saved; failed ones go to
             // the error block.
             DataflowBlock.LinkTo(thumbnailHarvester, fileToContentTransformer, linkOptions, i => !i.HasError);
 
-            DataflowBlock.LinkTo(thumbnailHarvester, errorBlock, linkOptions, i => i.HasError);
+            DataflowBlock.LinkTo(thumbnailHarvester, errorBlock, i => i.HasError);
             fileToContentTransformer.LinkTo(mFinalAction, linkOptions);
         }
     }
