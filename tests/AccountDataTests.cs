@@ -36,7 +36,11 @@ namespace Hydrogen.Net.Tests
             mLog.Clear();
         }
 
-        private static List<CapturingLoggerEvent> Errors => mLog.LoggerEvents.Where(e => e.Level == LogLevel.Error).ToList();
+        /// <summary>
+        /// The server errors logged since <see cref="CaptureLog"/> (other parts of the program log
+        /// on their own threads meanwhile).
+        /// </summary>
+        private static List<CapturingLoggerEvent> Errors => mLog.LoggerEvents.Where(e => e.Level == LogLevel.Error && e.MessageObject?.ToString().Contains("StatusCode") == true).ToList();
 
         private static Guid AddGroup(string name, params Guid[] channelIds)
         {
