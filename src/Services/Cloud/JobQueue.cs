@@ -3,6 +3,7 @@ using Common.Logging;
 using AVAIL.Infrastructure.Interfaces;
 using System.Messaging;
 using System;
+using System.Linq;
 
 namespace Hydrogen.Net.Services.Cloud
 {
@@ -73,7 +74,8 @@ namespace Hydrogen.Net.Services.Cloud
         {
             try
             {
-                return messageQueue.GetAllMessages();
+                // Mono's System.Messaging has no GetAllMessages; its enumerator peeks without removing.
+                return messageQueue.Cast<Message>().ToArray();
             }
             catch (Exception ex)
             {

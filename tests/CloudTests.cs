@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security;
+using System.Threading;
+using Amazon;
+using Amazon.S3;
+using AVAIL.Infrastructure;
+using AVAIL.Infrastructure.Events;
+using AVAIL.Infrastructure.Interfaces;
+using AVAIL.Infrastructure.Interfaces.Factories;
+using Avail.WebAPI.SDK.Server;
+using Hydrogen.Net.Core.Events;
+using Hydrogen.Net.Core.Events.PublishEvents;
+using Hydrogen.Net.Core.Models;
+using Hydrogen.Net.Core.Models.Cloud;
+using Xunit;
+
+namespace Hydrogen.Net.Tests
+{
+    /// <summary>
+    /// Job 26: publish jobs made by the cloud job factory, pushed on the message queue and run by
+    /// the consumer that the sign-in started, upload to S3 (moto) and add the item to the cloud
+    /// channel of the server stand-in.
+    /// </summary>
+    public class CloudTests
+    {
+        private static readonly Lazy<string> mBucket = new Lazy<string>(PrepareCloud);
+
+        private static string Endpoint => "https://" + mBucket.Value + ".s3.amazonaws.com";
+
+        /// <summary>
+        /// Gives the test account S3 credentials, signs in again so they reach the local
+        /// credentials, and makes a fresh bucket in moto.
+        /// </summary>
+        private static string PrepareCloud()
+        {
+            var provider = TestHost.Provider;
+            ServerStore.Change(d =>
+            {
+                var account = d.Accounts.First(a => a.Id == TestHost.AccountId);
+                account.S3AccessKey = "testing";
+                account.S3SecretKey = "testing";
+                account.S3SessionToken = "testing";
+            });
+            var password = new SecureString();
+            foreach (var c in TestHost.Password)
+            {
+                password.AppendChar(c);
+            }
+            TestHost.Get<ILoginService>().LoginAsync(TestHost.Email, password, false).GetAwaiter().GetResult();
+
+            var bucket = "hydrogen-" + Guid.NewGuid().ToString("N");
+            using (var client = S3Client())
+            {
+                client.PutBucketAsync(bucket).GetAwaiter().GetResult();
+            }
+            return bucket;
+        }
+
+        private static AmazonS3Client S3Client()
+        {
+            return new AmazonS3Client("testing", "testing", RegionEndpoint.USEast1);
+        }
+
+        private static List<string> Keys()
+        {
+            using (var client = S3Client())
+            {
+                return client.ListObjectsAsync(mBucket.Value).GetAwaiter().GetResult().S3Objects.Select(o => o.Key).ToList();
+            }
+        }
+
+        private static Content NewContent(string path)
+        {
+            return new Content
+            {
+                Id = Guid.NewGuid(),
+                Title = Path.GetFileNameWithoutExtension(path),
+                IndexPath = path,
+                Locations = { new Location { Value = path } }
+            };
+        }
+
+        private static readonly ConcurrentDictionary<Guid, BlockingCollection<JobStatus>> mStatuses = Subscribe();
+
+        private static ConcurrentDictionary<Guid, BlockingCollection<JobStatus>> Subscribe()
+        {
+            var statuses = new ConcurrentDictionary<Guid, BlockingCollection<JobStatus>>();
+            EventAggregator.GetEvent<PublishStatusChange>().Subscribe(s => statuses.GetOrAdd(s.JobStatusId, id => new BlockingCollection<JobStatus>()).Add(s));
+            return statuses;
+        }
+
+        /// <summary>
+        /// The status posts of a batch until one ends it (or a minute passes without a post).
+        /// </summary>
+        private static List<JobStatus> StatusesUntilEnd(Guid jobStatusId)
+        {
+            var statuses = mStatuses.GetOrAdd(jobStatusId, id => new BlockingCollection<JobStatus>());
+            var seen = new List<JobStatus>();
+            while (statuses.TryTake(out var status, 60000))
+            {
+                seen.Add(status);
+                if (status.JobStatusEnum == IndexJobStatusEnum.Complete || status.JobStatusEnum == IndexJobStatusEnum.Error)
+                {
+                    break;
+                }
+            }
+            return seen;
+        }
+
+        private static List<JobStatus> RunJob(IUploadItem job)
+        {
+            TestHost.Get<IJobQueueManager>().PushJobToQueue(job);
+            return StatusesUntilEnd(job.JobStatusId);
+        }
+
+        [Fact]
+        public void PublishUploadsFileAndTextAndAddsItToCloudChannel()
+        {
+            var endpoint = Endpoint;
+            var sourceId = TestHost.AddChannel("publish source", "Read");
+            var cloudId = TestHost.AddChannel("publish cloud", "Read", "Edit");
+            var path = TestHost.PathOf("publish", Guid.NewGuid().ToString("N"), "part.dwg");
+            File.WriteAllText(path, "drawing");
+            File.WriteAllText(Path.ChangeExtension(path, ".txt"), "notes");
+            var content = NewContent(path);
+
+            var job = TestHost.Get<ICloudJobFactory>().CreatePublishJob(TestHost.AccountId, new AWSJobContext(endpoint), content,
+                "publish source", sourceId, cloudId, ChannelTypeEnum.INDEX);
+            var statuses = RunJob(job);
+
+            Assert.Equal(new[] { IndexJobStatusEnum.pending, IndexJobStatusEnum.Starting, IndexJobStatusEnum.Complete }, statuses.Select(s => s.JobStatusEnum).ToArray());
+            var prefix = "Content_Internal/" + TestHost.AccountId + "/" + content.Id;
+            Assert.Contains(prefix + ".dwg", Keys());
+            Assert.Contains(prefix + ".txt", Keys());
+            var published = ServerStore.Read(d => d.Channels.First(c => c.Id == cloudId).PublishedContent.Single());
+            Assert.Equal(endpoint + "/" + prefix + ".dwg", published.Content.IndexPath);
+            Assert.Contains(endpoint + "/" + prefix + ".txt", published.AssociatedFiles);
+        }
+
+        [Fact]
+        public void MarketplacePublishKeysFollowTheFolderLayoutUnderTheRootFolderId()
+        {
+            var endpoint = Endpoint;
+            var cloudId = TestHost.AddChannel("marketplace cloud", "Read", "Edit");
+            var folder = Guid.NewGuid().ToString("N");
+            var path = TestHost.PathOf("market", folder, "valve.rfa");
+            File.WriteAllText(path, "family");
+            File.WriteAllText(Path.ChangeExtension(path, ".txt"), "notes");
+
+            var job = TestHost.Get<ICloudJobFactory>().CreatePublishJob(TestHost.AccountId, new AWSJobContext(endpoint), NewContent(path),
+                "market source", Guid.NewGuid(), cloudId, ChannelTypeEnum.Marketplace);
+            Assert.Equal(IndexJobStatusEnum.Complete, RunJob(job).Last().JobStatusEnum);
+
+            var rootId = ServerStore.Read(d => d.FileRootFolders.Single(f => f.AccountId == TestHost.AccountId && f.PathRoot == Path.GetPathRoot(path)).Id);
+            var prefix = "Content/" + TestHost.AccountId + "/" + rootId + "/" + Path.GetDirectoryName(path).TrimStart('/') + "/valve";
+            Assert.Contains(prefix + ".rfa", Keys());
+            Assert.Contains(prefix + ".txt", Keys());
+            var published = ServerStore.Read(d => d.Channels.First(c => c.Id == cloudId).PublishedContent.Single());
+            Assert.Equal(endpoint + "/" + prefix + ".rfa", published.Content.IndexPath);
+            Assert.Contains(endpoint + "/" + prefix + ".txt", published.AssociatedFiles);
+        }
+
+        [Fact]
+        public void MissingFileEndsInErrorWithItsLogFileAndChangeLog()
+        {
+            var sourceId = TestHost.AddChannel("missing source", "Read");
+            var path = TestHost.PathOf("missing", Guid.NewGuid().ToString("N"), "gone.dwg");
+            var content = NewContent(path);
+
+            var job = TestHost.Get<ICloudJobFactory>().CreatePublishJob(TestHost.AccountId, new AWSJobContext(Endpoint), content,
+                "missing source", sourceId, TestHost.AddChannel("missing cloud", "Read", "Edit"), ChannelTypeEnum.INDEX);
+            var statuses = RunJob(job);
+
+            Assert.Equal(IndexJobStatusEnum.Error, statuses.Last().JobStatusEnum);
+            Assert.Equal("Error", statuses.Last().StatusMessage);
+            var logFile = Path.Combine(Path.GetTempPath(), job.JobStatusId + ".txt");
+            for (var i = 0; i < 100 && !File.Exists(logFile); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal("File not found: " + path, File.ReadAllText(logFile).Trim());
+            var change = ServerStore.Read(d => d.ChangeLogs.Single(c => c.ChannelId == sourceId));
+            Assert.Equal(ChangeLogType.PublishError, change.Type);
+            Assert.Equal(content.Title, change.Change.Content[content.Id]);
+        }
+
+        [Fact]
+        public void PendingMessagesAreCountedIntoTheirBatchAtStart()
+        {
+            var endpoint = Endpoint;
+            var factory = TestHost.Get<ICloudJobFactory>();
+            var cloudId = TestHost.AddChannel("batch cloud", "Read", "Edit");
+            var folder = Guid.NewGuid().ToString("N");
+
+            // The consumer runs one job at a time; holding the first job at its Starting post
+            // keeps the batch in the queue while the start counts it.
+            var blocker = factory.CreatePublishJob(TestHost.AccountId, new AWSJobContext(endpoint), NewContent(TestHost.PathOf("batch", folder, "missing.dwg")),
+                "batch source", Guid.NewGuid(), cloudId, ChannelTypeEnum.INDEX);
+            var release = new ManualResetEventSlim();
+            EventAggregator.GetEvent<PublishStatusChange>().Subscribe(s =>
+            {
+                if (s.JobStatusId == blocker.JobStatusId && s.JobStatusEnum == IndexJobStatusEnum.Starting)
+                {
+                    release.Wait(30000);
+                }
+            });
+            TestHost.Get<IJobQueueManager>().PushJobToQueue(blocker);
+            var batchId = Guid.NewGuid();
+            var batch = new List<IUploadItem>();
+            for (var i = 0; i < 3; i++)
+            {
+                var path = TestHost.PathOf("batch", folder, "item" + i + ".dwg");
+                File.WriteAllText(path, "item");
+                batch.Add(factory.CreatePublishJob(TestHost.AccountId, new AWSJobContext(endpoint), NewContent(path), "batch source", Guid.NewGuid(), cloudId,
+                    ChannelTypeEnum.INDEX, 5, batchId));
+            }
+            var statuses = mStatuses.GetOrAdd(batchId, id => new BlockingCollection<JobStatus>());
+            try
+            {
+                var blockerStatuses = mStatuses.GetOrAdd(blocker.JobStatusId, id => new BlockingCollection<JobStatus>());
+                JobStatus status;
+                while (blockerStatuses.TryTake(out status, 10000) && status.JobStatusEnum != IndexJobStatusEnum.Starting)
+                {
+                }
+                batch.ForEach(TestHost.Get<IJobQueueManager>().PushJobToQueue);
+                EventAggregator.GetEvent<AuthenticationStatusChangeEvent>().Publish(new AuthenticationStatusChangeEventArgs());
+            }
+            finally
+            {
+                release.Set();
+            }
+
+            var posted = new List<JobStatus>();
+            while (posted.Count < 6 && statuses.TryTake(out var status, 10000))
+            {
+                posted.Add(status);
+            }
+            Assert.All(posted, s => Assert.Equal(IndexJobStatusEnum.pending, s.JobStatusEnum));
+            Assert.Equal(new[] { 5, 5, 5, 3, 3, 3 }, posted.Select(s => s.TotalJobs).ToArray());
+        }
+    }
+}
