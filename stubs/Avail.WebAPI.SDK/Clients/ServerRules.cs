@@ -257,7 +257,8 @@ namespace Avail.WebAPI.SDK.Clients
                     .ToList(),
                 Parameters = r.Parameters.Select(p => (IParameter)ToParameter(p)).ToList(),
                 Metadata = Copy(r.Metadata) ?? new List<OwnersMetadata>(),
-                Thumbnail = r.Thumbnail == null ? null : new Thumbnail { SmallPreview = r.Thumbnail.SmallPreview, LargePreview = r.Thumbnail.LargePreview }
+                // An item always comes with its thumbnail, empty when it has no previews.
+                Thumbnail = new Thumbnail { SmallPreview = r.Thumbnail?.SmallPreview, LargePreview = r.Thumbnail?.LargePreview }
             };
         }
 
