@@ -29,21 +29,18 @@ namespace Hydrogen.Net.Tests
     {
         private static readonly Lazy<string> mBucket = new Lazy<string>(PrepareCloud);
 
+        private static readonly ConcurrentDictionary<Guid, BlockingCollection<JobStatus>> mStatuses = Subscribe();
+
         private static string Endpoint => "https://" + mBucket.Value + ".s3.amazonaws.com";
 
-        /// <summary>
-        /// Gives the test account S3 credentials, signs in again so they reach the local
-        /// credentials, and makes a fresh bucket in moto.
-        /// </summary>
+        // Gives the test account S3 credentials, signs in again so the local credentials carry
+        // them, and makes a fresh bucket in moto.
         private static string PrepareCloud()
         {
-            var provider = TestHost.Provider;
             ServerStore.Change(d =>
             {
                 var account = d.Accounts.First(a => a.Id == TestHost.AccountId);
-                account.S3AccessKey = "testing";
-                account.S3SecretKey = "testing";
-                account.S3SessionToken = "testing";
+                account.S3AccessKey = account.S3SecretKey = account.S3SessionToken = "testing";
             });
             var password = new SecureString();
             foreach (var c in TestHost.Password)
@@ -53,38 +50,20 @@ namespace Hydrogen.Net.Tests
             TestHost.Get<ILoginService>().LoginAsync(TestHost.Email, password, false).GetAwaiter().GetResult();
 
             var bucket = "hydrogen-" + Guid.NewGuid().ToString("N");
-            using (var client = S3Client())
+            using (var client = new AmazonS3Client("testing", "testing", RegionEndpoint.USEast1))
             {
                 client.PutBucketAsync(bucket).GetAwaiter().GetResult();
             }
             return bucket;
         }
 
-        private static AmazonS3Client S3Client()
-        {
-            return new AmazonS3Client("testing", "testing", RegionEndpoint.USEast1);
-        }
-
         private static List<string> Keys()
         {
-            using (var client = S3Client())
+            using (var client = new AmazonS3Client("testing", "testing", RegionEndpoint.USEast1))
             {
                 return client.ListObjectsAsync(mBucket.Value).GetAwaiter().GetResult().S3Objects.Select(o => o.Key).ToList();
             }
         }
-
-        private static Content NewContent(string path)
-        {
-            return new Content
-            {
-                Id = Guid.NewGuid(),
-                Title = Path.GetFileNameWithoutExtension(path),
-                IndexPath = path,
-                Locations = { new Location { Value = path } }
-            };
-        }
-
-        private static readonly ConcurrentDictionary<Guid, BlockingCollection<JobStatus>> mStatuses = Subscribe();
 
         private static ConcurrentDictionary<Guid, BlockingCollection<JobStatus>> Subscribe()
         {
@@ -93,14 +72,28 @@ namespace Hydrogen.Net.Tests
             return statuses;
         }
 
-        /// <summary>
-        /// The status posts of a batch until one ends it (or a minute passes without a post).
-        /// </summary>
-        private static List<JobStatus> StatusesUntilEnd(Guid jobStatusId)
+        private static BlockingCollection<JobStatus> Statuses(Guid jobStatusId)
         {
-            var statuses = mStatuses.GetOrAdd(jobStatusId, id => new BlockingCollection<JobStatus>());
+            return mStatuses.GetOrAdd(jobStatusId, id => new BlockingCollection<JobStatus>());
+        }
+
+        private static Content NewContent(string path)
+        {
+            return new Content { Id = Guid.NewGuid(), Title = Path.GetFileNameWithoutExtension(path), IndexPath = path, Locations = { new Location { Value = path } } };
+        }
+
+        private static IUploadItem NewPublishJob(Content content, Guid sourceId, Guid cloudId, ChannelTypeEnum publishType, int itemCount = 1, Guid? jobId = null)
+        {
+            return TestHost.Get<ICloudJobFactory>().CreatePublishJob(TestHost.AccountId, new AWSJobContext(Endpoint), content, "source", sourceId, cloudId,
+                publishType, itemCount, jobId);
+        }
+
+        // Pushes the job; its status posts until one ends it (or a minute passes without a post).
+        private static List<JobStatus> RunJob(IUploadItem job)
+        {
+            TestHost.Get<IJobQueueManager>().PushJobToQueue(job);
             var seen = new List<JobStatus>();
-            while (statuses.TryTake(out var status, 60000))
+            while (Statuses(job.JobStatusId).TryTake(out var status, 60000))
             {
                 seen.Add(status);
                 if (status.JobStatusEnum == IndexJobStatusEnum.Complete || status.JobStatusEnum == IndexJobStatusEnum.Error)
@@ -111,57 +104,47 @@ namespace Hydrogen.Net.Tests
             return seen;
         }
 
-        private static List<JobStatus> RunJob(IUploadItem job)
+        // A file with a same-named .txt beside it, in a fresh folder.
+        private static string FileWithText(string name)
         {
-            TestHost.Get<IJobQueueManager>().PushJobToQueue(job);
-            return StatusesUntilEnd(job.JobStatusId);
+            var path = TestHost.PathOf("publish", Guid.NewGuid().ToString("N"), name);
+            File.WriteAllText(path, name);
+            File.WriteAllText(Path.ChangeExtension(path, ".txt"), "notes");
+            return path;
         }
 
         [Fact]
         public void PublishUploadsFileAndTextAndAddsItToCloudChannel()
         {
-            var endpoint = Endpoint;
-            var sourceId = TestHost.AddChannel("publish source", "Read");
             var cloudId = TestHost.AddChannel("publish cloud", "Read", "Edit");
-            var path = TestHost.PathOf("publish", Guid.NewGuid().ToString("N"), "part.dwg");
-            File.WriteAllText(path, "drawing");
-            File.WriteAllText(Path.ChangeExtension(path, ".txt"), "notes");
-            var content = NewContent(path);
+            var content = NewContent(FileWithText("part.dwg"));
 
-            var job = TestHost.Get<ICloudJobFactory>().CreatePublishJob(TestHost.AccountId, new AWSJobContext(endpoint), content,
-                "publish source", sourceId, cloudId, ChannelTypeEnum.INDEX);
-            var statuses = RunJob(job);
+            var statuses = RunJob(NewPublishJob(content, TestHost.AddChannel("publish source", "Read"), cloudId, ChannelTypeEnum.INDEX));
 
             Assert.Equal(new[] { IndexJobStatusEnum.pending, IndexJobStatusEnum.Starting, IndexJobStatusEnum.Complete }, statuses.Select(s => s.JobStatusEnum).ToArray());
             var prefix = "Content_Internal/" + TestHost.AccountId + "/" + content.Id;
             Assert.Contains(prefix + ".dwg", Keys());
             Assert.Contains(prefix + ".txt", Keys());
             var published = ServerStore.Read(d => d.Channels.First(c => c.Id == cloudId).PublishedContent.Single());
-            Assert.Equal(endpoint + "/" + prefix + ".dwg", published.Content.IndexPath);
-            Assert.Contains(endpoint + "/" + prefix + ".txt", published.AssociatedFiles);
+            Assert.Equal(Endpoint + "/" + prefix + ".dwg", published.Content.IndexPath);
+            Assert.Contains(Endpoint + "/" + prefix + ".txt", published.AssociatedFiles);
         }
 
         [Fact]
         public void MarketplacePublishKeysFollowTheFolderLayoutUnderTheRootFolderId()
         {
-            var endpoint = Endpoint;
             var cloudId = TestHost.AddChannel("marketplace cloud", "Read", "Edit");
-            var folder = Guid.NewGuid().ToString("N");
-            var path = TestHost.PathOf("market", folder, "valve.rfa");
-            File.WriteAllText(path, "family");
-            File.WriteAllText(Path.ChangeExtension(path, ".txt"), "notes");
+            var path = FileWithText("valve.rfa");
 
-            var job = TestHost.Get<ICloudJobFactory>().CreatePublishJob(TestHost.AccountId, new AWSJobContext(endpoint), NewContent(path),
-                "market source", Guid.NewGuid(), cloudId, ChannelTypeEnum.Marketplace);
-            Assert.Equal(IndexJobStatusEnum.Complete, RunJob(job).Last().JobStatusEnum);
+            Assert.Equal(IndexJobStatusEnum.Complete, RunJob(NewPublishJob(NewContent(path), Guid.NewGuid(), cloudId, ChannelTypeEnum.Marketplace)).Last().JobStatusEnum);
 
             var rootId = ServerStore.Read(d => d.FileRootFolders.Single(f => f.AccountId == TestHost.AccountId && f.PathRoot == Path.GetPathRoot(path)).Id);
             var prefix = "Content/" + TestHost.AccountId + "/" + rootId + "/" + Path.GetDirectoryName(path).TrimStart('/') + "/valve";
             Assert.Contains(prefix + ".rfa", Keys());
             Assert.Contains(prefix + ".txt", Keys());
             var published = ServerStore.Read(d => d.Channels.First(c => c.Id == cloudId).PublishedContent.Single());
-            Assert.Equal(endpoint + "/" + prefix + ".rfa", published.Content.IndexPath);
-            Assert.Contains(endpoint + "/" + prefix + ".txt", published.AssociatedFiles);
+            Assert.Equal(Endpoint + "/" + prefix + ".rfa", published.Content.IndexPath);
+            Assert.Contains(Endpoint + "/" + prefix + ".txt", published.AssociatedFiles);
         }
 
         [Fact]
@@ -170,13 +153,11 @@ namespace Hydrogen.Net.Tests
             var sourceId = TestHost.AddChannel("missing source", "Read");
             var path = TestHost.PathOf("missing", Guid.NewGuid().ToString("N"), "gone.dwg");
             var content = NewContent(path);
+            var job = NewPublishJob(content, sourceId, TestHost.AddChannel("missing cloud", "Read", "Edit"), ChannelTypeEnum.INDEX);
 
-            var job = TestHost.Get<ICloudJobFactory>().CreatePublishJob(TestHost.AccountId, new AWSJobContext(Endpoint), content,
-                "missing source", sourceId, TestHost.AddChannel("missing cloud", "Read", "Edit"), ChannelTypeEnum.INDEX);
-            var statuses = RunJob(job);
+            var last = RunJob(job).Last();
 
-            Assert.Equal(IndexJobStatusEnum.Error, statuses.Last().JobStatusEnum);
-            Assert.Equal("Error", statuses.Last().StatusMessage);
+            Assert.Equal((IndexJobStatusEnum.Error, "Error"), (last.JobStatusEnum, last.StatusMessage));
             var logFile = Path.Combine(Path.GetTempPath(), job.JobStatusId + ".txt");
             for (var i = 0; i < 100 && !File.Exists(logFile); i++)
             {
@@ -191,15 +172,12 @@ namespace Hydrogen.Net.Tests
         [Fact]
         public void PendingMessagesAreCountedIntoTheirBatchAtStart()
         {
-            var endpoint = Endpoint;
-            var factory = TestHost.Get<ICloudJobFactory>();
             var cloudId = TestHost.AddChannel("batch cloud", "Read", "Edit");
             var folder = Guid.NewGuid().ToString("N");
 
             // The consumer runs one job at a time; holding the first job at its Starting post
             // keeps the batch in the queue while the start counts it.
-            var blocker = factory.CreatePublishJob(TestHost.AccountId, new AWSJobContext(endpoint), NewContent(TestHost.PathOf("batch", folder, "missing.dwg")),
-                "batch source", Guid.NewGuid(), cloudId, ChannelTypeEnum.INDEX);
+            var blocker = NewPublishJob(NewContent(TestHost.PathOf("batch", folder, "missing.dwg")), Guid.NewGuid(), cloudId, ChannelTypeEnum.INDEX);
             var release = new ManualResetEventSlim();
             EventAggregator.GetEvent<PublishStatusChange>().Subscribe(s =>
             {
@@ -208,22 +186,18 @@ namespace Hydrogen.Net.Tests
                     release.Wait(30000);
                 }
             });
-            TestHost.Get<IJobQueueManager>().PushJobToQueue(blocker);
             var batchId = Guid.NewGuid();
             var batch = new List<IUploadItem>();
             for (var i = 0; i < 3; i++)
             {
                 var path = TestHost.PathOf("batch", folder, "item" + i + ".dwg");
                 File.WriteAllText(path, "item");
-                batch.Add(factory.CreatePublishJob(TestHost.AccountId, new AWSJobContext(endpoint), NewContent(path), "batch source", Guid.NewGuid(), cloudId,
-                    ChannelTypeEnum.INDEX, 5, batchId));
+                batch.Add(NewPublishJob(NewContent(path), Guid.NewGuid(), cloudId, ChannelTypeEnum.INDEX, 5, batchId));
             }
-            var statuses = mStatuses.GetOrAdd(batchId, id => new BlockingCollection<JobStatus>());
             try
             {
-                var blockerStatuses = mStatuses.GetOrAdd(blocker.JobStatusId, id => new BlockingCollection<JobStatus>());
-                JobStatus status;
-                while (blockerStatuses.TryTake(out status, 10000) && status.JobStatusEnum != IndexJobStatusEnum.Starting)
+                TestHost.Get<IJobQueueManager>().PushJobToQueue(blocker);
+                while (Statuses(blocker.JobStatusId).TryTake(out var status, 10000) && status.JobStatusEnum != IndexJobStatusEnum.Starting)
                 {
                 }
                 batch.ForEach(TestHost.Get<IJobQueueManager>().PushJobToQueue);
@@ -235,7 +209,7 @@ namespace Hydrogen.Net.Tests
             }
 
             var posted = new List<JobStatus>();
-            while (posted.Count < 6 && statuses.TryTake(out var status, 10000))
+            while (posted.Count < 6 && Statuses(batchId).TryTake(out var status, 10000))
             {
                 posted.Add(status);
             }

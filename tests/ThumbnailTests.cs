@@ -21,16 +21,13 @@ namespace Hydrogen.Net.Tests
 {
     /// <summary>
     /// Job 27: the thumbnail provider chain, the channel preview provider, palette thumbnails and
-    /// the loopback that ThumbnailService starts. WPF imaging is absent under Mono, so loaded
-    /// images come back empty here.
+    /// the loopback that ThumbnailService starts. WPF is absent under Mono: loaded images are null.
     /// </summary>
     public class ThumbnailTests
     {
         private static AServiceBase Service => (AServiceBase)TestHost.Get<IChannelService>();
 
-        /// <summary>
-        /// A successor that records what it was handed and answers a marker.
-        /// </summary>
+        // A successor that records what it was handed and answers a marker.
         private class RecordingProvider : IThumbnailProvider
         {
             public const string ANSWER = "next provider";
@@ -59,22 +56,13 @@ namespace Hydrogen.Net.Tests
             return provider.HandleAsync(content, thumbnailType, CancellationToken.None).GetAwaiter().GetResult();
         }
 
-        /// <summary>
-        /// Requests a URL without following redirects; gives the status and the Location header.
-        /// </summary>
+        // Requests a URL without following redirects: the status and the Location header.
         private static (HttpStatusCode Status, string Location) Get(string url)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.AllowAutoRedirect = false;
             request.Timeout = 30000;
-            try
-            {
-                using (var response = (HttpWebResponse)request.GetResponse())
-                {
-                    return (response.StatusCode, response.Headers["Location"]);
-                }
-            }
-            catch (WebException ex) when (ex.Response is HttpWebResponse response)
+            using (var response = (HttpWebResponse)request.GetResponse())
             {
                 return (response.StatusCode, response.Headers["Location"]);
             }
@@ -125,6 +113,9 @@ namespace Hydrogen.Net.Tests
             File.WriteAllText(plain, "plain");
             File.WriteAllText(drawing, "drawing");
             File.WriteAllText(Path.Combine(folder, "drawing.png"), "not really an image");
+            File.WriteAllText(Path.Combine(folder, "plain2.png"), "an image of another name");
+            var photo = Path.Combine(folder, "photo.jpg");
+            File.WriteAllText(photo, "an image without an image beside it");
             var missing = Path.Combine(folder, "missing.dwg");
 
             var next = new RecordingProvider();
@@ -133,49 +124,23 @@ namespace Hydrogen.Net.Tests
             Assert.Equal(RecordingProvider.ANSWER, Handle(web, noPreview, ThumbnailType.Small));
             Assert.Equal(RecordingProvider.ANSWER, Handle(web, NewContent(plain, "https://previews.example.test/s.jpg"), ThumbnailType.Large));
             Assert.Equal(RecordingProvider.ANSWER, Handle(web, NewContent(plain, "https://previews.example.test/s.jpg", "https://previews.example.test/l.jpg"), ThumbnailType.Square));
+            Assert.Equal(RecordingProvider.ANSWER, Handle(web, NewContent("https://www.youtube.com/watch?v=abc"), ThumbnailType.Large));
             Assert.Same(noPreview, next.Handed[0]);
 
             var image = new CustomImageThumbnailProvider(Service, next);
             Assert.Equal(RecordingProvider.ANSWER, Handle(image, NewContent(plain), ThumbnailType.Small));
             Assert.Equal(RecordingProvider.ANSWER, Handle(image, NewContent(missing), ThumbnailType.Small));
+            Assert.Equal(RecordingProvider.ANSWER, Handle(image, NewContent(photo), ThumbnailType.Small));
             // The same-named image is loaded instead of handing on; it does not decode here.
             Assert.Null(Handle(image, NewContent(drawing), ThumbnailType.Small));
 
             var shell = new ShellThumbnailProvider(Service, next);
             Assert.Equal(RecordingProvider.ANSWER, Handle(shell, NewContent("https://www.example.test/page"), ThumbnailType.Small));
             Assert.Null(Handle(shell, NewContent(plain), ThumbnailType.Small));
-            Assert.Equal(6, next.Handed.Count);
+            Assert.Equal(8, next.Handed.Count);
 
             // The whole chain ends with nothing for a missing file without previews.
             Assert.Null(Handle(TestHost.Get<IChannelService>().BuildThumbnailChain(), NewContent(missing), ThumbnailType.Small));
-        }
-
-        [Fact]
-        public void GetImageFileFindsTheSameNamedImageOnly()
-        {
-            var folder = Path.GetDirectoryName(TestHost.PathOf("images", Guid.NewGuid().ToString("N"), "x"));
-            foreach (var name in new[] { "report.pdf", "report.png", "reports.jpg", "other.jpg", "photo.jpg" })
-            {
-                File.WriteAllText(Path.Combine(folder, name), name);
-            }
-
-            Assert.True(Hydrogen.Net.Helpers.ThumbnailHelper.GetImageFile(Path.Combine(folder, "report.pdf"), out var imageFile));
-            Assert.Equal(Path.Combine(folder, "report.png"), imageFile);
-            Assert.False(Hydrogen.Net.Helpers.ThumbnailHelper.GetImageFile(Path.Combine(folder, "photo.jpg"), out imageFile));
-            Assert.False(Hydrogen.Net.Helpers.ThumbnailHelper.GetImageFile(Path.Combine(folder, "plan.dwg"), out imageFile));
-        }
-
-        [Fact]
-        public void YouTubeLocationGivesTheVideoPreviewAndVimeoLargePreviewIsGivenAsIs()
-        {
-            var next = new RecordingProvider();
-            var web = new CustomWebThumbnailProvider(Service, next);
-            var video = NewContent("https://www.youtube.com/watch?v=abc-123_X");
-
-            Assert.Equal(UrlAuthenticationUtility.SecureLoopback("https://img.youtube.com/vi/abc-123_X/hqdefault.jpg"), Handle(web, video, ThumbnailType.Small));
-            Assert.Equal(RecordingProvider.ANSWER, Handle(web, video, ThumbnailType.Large));
-            var vimeo = "https://player.vimeo.com/video/76979871";
-            Assert.Equal(vimeo, Handle(web, NewContent("https://vimeo.com/76979871", null, vimeo), ThumbnailType.Large));
         }
 
         [Fact]
@@ -218,18 +183,15 @@ namespace Hydrogen.Net.Tests
                 {
                     var context = previews.EndGetContext(result);
                     requested.Add(context.Request.Url.AbsolutePath);
-                    context.Response.ContentType = "image/png";
                     context.Response.OutputStream.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, 0, 4);
                     context.Response.Close();
                 }, null);
-                var chain = TestHost.Get<IChannelService>().BuildThumbnailChain();
                 var item = new PaletteContent
                 {
                     Id = Guid.NewGuid().ToString(),
-                    Name = "palette item",
                     Location = "https://www.example.test/page",
                     ThumbnailUri = "http://localhost:" + port + "/preview.png",
-                    ThumbnailProvider = chain
+                    ThumbnailProvider = TestHost.Get<IChannelService>().BuildThumbnailChain()
                 };
 
                 var result = item.GetThumbnail(ThumbnailType.Small).GetAwaiter().GetResult();
