@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security;
 using System.Threading;
 using Amazon;
 using Amazon.S3;
@@ -42,12 +41,7 @@ namespace Hydrogen.Net.Tests
                 var account = d.Accounts.First(a => a.Id == TestHost.AccountId);
                 account.S3AccessKey = account.S3SecretKey = account.S3SessionToken = "testing";
             });
-            var password = new SecureString();
-            foreach (var c in TestHost.Password)
-            {
-                password.AppendChar(c);
-            }
-            TestHost.Get<ILoginService>().LoginAsync(TestHost.Email, password, false).GetAwaiter().GetResult();
+            TestHost.SignIn();
 
             var bucket = "hydrogen-" + Guid.NewGuid().ToString("N");
             using (var client = new AmazonS3Client("testing", "testing", RegionEndpoint.USEast1))

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security;
-using AVAIL.Infrastructure.Interfaces;
 using Avail.WebAPI.SDK.Server;
 using Hydrogen.Net.Services;
 using Hydrogen.Net.Synchronization;
@@ -172,12 +170,7 @@ namespace Hydrogen.Net.Tests
 
             var priravioUserId = Guid.NewGuid();
             ServerStore.Change(d => d.Users.First(u => u.Id == TestHost.UserId).PriravioUserId = priravioUserId);
-            var password = new SecureString();
-            foreach (var c in TestHost.Password)
-            {
-                password.AppendChar(c);
-            }
-            TestHost.Get<ILoginService>().LoginAsync(TestHost.Email, password, false).GetAwaiter().GetResult();
+            TestHost.SignIn();
             Assert.Equal(priravioUserId, ApplicationContext.LocalCredentials.PriravioUserId);
             return priravioUserId;
         }

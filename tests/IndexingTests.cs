@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -100,7 +99,7 @@ namespace Hydrogen.Net.Tests
         [Fact]
         public void WebPageJobAddsItemsTitledFromTheirHtmlWithThumbnailUrls()
         {
-            var port = FreePort();
+            var port = TestHost.FreePort();
             var prefix = "http://localhost:" + port + "/";
             var pages = new Dictionary<string, string>
             {
@@ -304,15 +303,6 @@ namespace Hydrogen.Net.Tests
             FilterAppliesTo appliesTo = FilterAppliesTo.FILES_ONLY)
         {
             return new IndexFilter { Function = function, Parameter = parameter, PreviousAssociation = previous, AppliesTo = appliesTo };
-        }
-
-        private static int FreePort()
-        {
-            var socket = new TcpListener(IPAddress.Loopback, 0);
-            socket.Start();
-            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
-            socket.Stop();
-            return port;
         }
 
         private static void Serve(HttpListener listener, Dictionary<string, string> pages)

@@ -1,11 +1,11 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using AVAIL.Infrastructure.Interfaces;
 using Avail.WebAPI.SDK.Server;
+using Hydrogen.Net.App;
 using Hydrogen.Net.Core.Models;
 using Hydrogen.Net.Services;
 using Hydrogen.Net.Services.Factories;
@@ -48,8 +48,7 @@ namespace Hydrogen.Net.Tests
                 Environment.SetEnvironmentVariable(Settings[i], mSavedSettings[i]);
             }
             ServerStore.Change(d => d.TokenLifetimeMinutes = mSavedTokenLifetime);
-            var status = TestHost.Get<ILoginService>().LoginAsync(TestHost.Email, Secure(TestHost.Password), false).GetAwaiter().GetResult();
-            Assert.True(IsSuccess(status), "the test user could not sign in again: " + status);
+            TestHost.SignIn();
         }
 
         [Fact]
@@ -57,14 +56,14 @@ namespace Hydrogen.Net.Tests
         {
             var email = AddUser("pw-1");
 
-            Assert.True(IsSuccess(Start(LoginServiceFactory.GetLoginService())));
+            Assert.True(Program.IsSuccess(Start(LoginServiceFactory.GetLoginService())));
             var stored = StoredCredentials().Single();
             Assert.True(stored.IsAnonymous);
             Assert.NotEqual(Guid.Empty, stored.InstanceId);
             Assert.Equal(ApplicationContext.LocalCredentials.AvailUserId, stored.AvailUserId);
 
-            var status = await LoginServiceFactory.GetLoginService().LoginAsync(email, Secure("pw-1"), true);
-            Assert.True(IsSuccess(status), status.ToString());
+            var status = await LoginServiceFactory.GetLoginService().LoginAsync(email, TestHost.Secure("pw-1"), true);
+            Assert.True(Program.IsSuccess(status), status.ToString());
             var signedIn = ApplicationContext.LocalCredentials;
             Assert.False(signedIn.IsAnonymous);
             Assert.Equal(email, signedIn.Email);
@@ -72,7 +71,7 @@ namespace Hydrogen.Net.Tests
 
             // A restart: a new login service reads avail.db and renews with the stored refresh token.
             status = Start(LoginServiceFactory.GetLoginService());
-            Assert.True(IsSuccess(status), status?.ToString());
+            Assert.True(Program.IsSuccess(status), status?.ToString());
             Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
             Assert.Equal(signedIn.AvailUserId, ApplicationContext.LocalCredentials.AvailUserId);
             Assert.NotEqual(signedIn.AccessToken, ApplicationContext.LocalCredentials.AccessToken);
@@ -83,9 +82,9 @@ namespace Hydrogen.Net.Tests
         {
             var email = AddUser("pw-2");
             var login = LoginServiceFactory.GetLoginService();
-            Assert.True(IsSuccess(await login.LoginAsync(email, Secure("pw-2"), false)));
+            Assert.True(Program.IsSuccess(await login.LoginAsync(email, TestHost.Secure("pw-2"), false)));
 
-            Assert.True(IsSuccess(Start(LoginServiceFactory.GetLoginService())));
+            Assert.True(Program.IsSuccess(Start(LoginServiceFactory.GetLoginService())));
             Assert.True(ApplicationContext.LocalCredentials.IsAnonymous);
             Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
             Assert.Null(ApplicationContext.LocalCredentials.AccountId);
@@ -99,9 +98,9 @@ namespace Hydrogen.Net.Tests
         {
             var email = AddUser("pw-3");
             var login = LoginServiceFactory.GetLoginService();
-            Assert.True(IsSuccess(Start(login)));
+            Assert.True(Program.IsSuccess(Start(login)));
 
-            var status = await login.LoginAsync(email, Secure("wrong"), true);
+            var status = await login.LoginAsync(email, TestHost.Secure("wrong"), true);
 
             Assert.Equal("E0000017", ((CallStatus)status).Code);
             Assert.True(ApplicationContext.LocalCredentials.IsAnonymous);
@@ -113,11 +112,11 @@ namespace Hydrogen.Net.Tests
         {
             var email = AddUser("pw-4");
             var login = LoginServiceFactory.GetLoginService();
-            Assert.True(IsSuccess(await login.LoginAsync(email, Secure("pw-4"), true)));
+            Assert.True(Program.IsSuccess(await login.LoginAsync(email, TestHost.Secure("pw-4"), true)));
             Assert.True(login.ValidateAccessToken());
 
             ServerStore.Change(d => d.TokenLifetimeMinutes = 2);
-            Assert.True(IsSuccess(await login.LoginAsync(email, Secure("pw-4"), true)));
+            Assert.True(Program.IsSuccess(await login.LoginAsync(email, TestHost.Secure("pw-4"), true)));
             Assert.False(login.ValidateAccessToken());
         }
 
@@ -131,14 +130,14 @@ namespace Hydrogen.Net.Tests
                 var login = LoginServiceFactory.GetLoginService();
 
                 var status = await login.LoginAsync(new LoopbackBrowser());
-                Assert.True(IsSuccess(status), status.ToString());
+                Assert.True(Program.IsSuccess(status), status.ToString());
                 var signedIn = ApplicationContext.LocalCredentials;
                 Assert.Equal(email, signedIn.Email);
                 Assert.Equal(TestHost.AccountId, signedIn.AccountId);
                 Assert.NotNull(ApplicationContext.IdToken);
 
                 status = await login.RefreshAsync();
-                Assert.True(IsSuccess(status), status.ToString());
+                Assert.True(Program.IsSuccess(status), status.ToString());
                 Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
                 Assert.NotEqual(signedIn.AccessToken, ApplicationContext.LocalCredentials.AccessToken);
 
@@ -188,7 +187,7 @@ namespace Hydrogen.Net.Tests
                 {
                     var login = ExternalLogin(name, name == "OIDC" ? "OIDCLoginService" : "AzureLoginService");
                     var status = await login.LoginAsync(null);
-                    Assert.True(IsSuccess(status), name + ": " + status);
+                    Assert.True(Program.IsSuccess(status), name + ": " + status);
                     Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
                     Assert.False(ApplicationContext.LocalCredentials.IsAnonymous);
                 }
@@ -243,16 +242,5 @@ namespace Hydrogen.Net.Tests
             }
         }
 
-        private static SecureString Secure(string text)
-        {
-            var secure = new SecureString();
-            foreach (var c in text)
-            {
-                secure.AppendChar(c);
-            }
-            return secure;
-        }
-
-        private static bool IsSuccess(ICallStatus status) => (status as CallStatus)?.IsSuccess == true;
     }
 }

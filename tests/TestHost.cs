@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Security;
 using AVAIL.Infrastructure.Events;
 using AVAIL.Infrastructure.Interfaces;
@@ -98,18 +100,48 @@ namespace Hydrogen.Net.Tests
             });
         }
 
+        /// <summary>
+        /// Signs <see cref="Email"/> in again, so the session carries what the server's data says now.
+        /// </summary>
+        public static void SignIn()
+        {
+            SignIn(Get<ILoginService>());
+        }
+
+        public static SecureString Secure(string text)
+        {
+            var secure = new SecureString();
+            foreach (var c in text)
+            {
+                secure.AppendChar(c);
+            }
+            return secure;
+        }
+
+        /// <summary>
+        /// A loopback port that is free now.
+        /// </summary>
+        public static int FreePort()
+        {
+            var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            var port = ((IPEndPoint)socket.LocalEndpoint).Port;
+            socket.Stop();
+            return port;
+        }
+
+        private static void SignIn(ILoginService loginService)
+        {
+            var status = loginService.LoginAsync(Email, Secure(Password), false).GetAwaiter().GetResult();
+            Assert.True(Program.IsSuccess(status), "sign-in of the test user failed: " + status);
+        }
+
         private static ServiceProvider Start()
         {
             var provider = Program.Compose();
             Program.SignIn(provider);
             Program.Start(provider);
-            var password = new SecureString();
-            foreach (var c in Password)
-            {
-                password.AppendChar(c);
-            }
-            var status = provider.GetRequiredService<ILoginService>().LoginAsync(Email, password, false).GetAwaiter().GetResult();
-            Assert.True(Program.IsSuccess(status), "sign-in of the test user failed: " + status);
+            SignIn(provider.GetRequiredService<ILoginService>());
             EventAggregator.GetEvent<AuthenticationStatusChangeEvent>().Publish(new AuthenticationStatusChangeEventArgs());
             return provider;
         }

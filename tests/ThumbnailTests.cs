@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using AVAIL.Infrastructure.Interfaces;
@@ -170,10 +169,7 @@ namespace Hydrogen.Net.Tests
         [Fact]
         public void PaletteThumbnailLoadsThePreviewThroughTheLoopback()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = TestHost.FreePort();
             var requested = new List<string>();
             using (var previews = new HttpListener())
             {
