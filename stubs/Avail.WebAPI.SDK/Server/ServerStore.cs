@@ -13,8 +13,9 @@
 //                   "settings": { "<claim type>": "<value>" } } ],
 //   "users": [ { "id", "email", "password", "displayName", "accountId", "priravioUserId",
 //                "isAnonymous", "instanceId", "settings": { "ThumbnailLocation": "...", "IsRegistered": "true" } } ],
-//   "plans": [ { "accountId", "status": "TRIAL", "isLicensed": false, "downloadLocation",
-//                "contentThreshold": 100, "channelThreshold": 1 } ],                  // absent = those defaults
+//   "plans": [ { "accountId", "downloadLocation", "contentThreshold": 100, "channelThreshold": 1 } ],
+//                // absent = those defaults; a plan read from the file is unpaid ("TRIAL") and unlicensed
+//                // whatever its "status" and "isLicensed" say: only an in-process Change sets them
 //   "tokens": [ { "accessToken", "refreshToken", "userId", "instanceId", "expiry", "authorityAccessToken" } ],
 //   "channels": [ { "id", "name", "description", "type": "INDEX|Marketplace", "publishStatus", "creatorUserId",
 //                   "authorName", "userEmail", "dateCreated", "dateModified", "downloadLocation", "previewImage",
@@ -153,6 +154,7 @@ namespace Avail.WebAPI.SDK.Server
             var path = DataFile;
             var json = path != null && File.Exists(path) ? File.ReadAllText(path) : null;
             mData = string.IsNullOrWhiteSpace(json) ? new ServerData() : Deserialize(json);
+            mData.Plans.ForEach(plan => { plan.Status = "TRIAL"; plan.IsLicensed = false; });
             mSaved = JsonConvert.SerializeObject(mData, mJsonSettings);
         }
 
