@@ -11,7 +11,7 @@ namespace Hydrogen.Net.Stubs.Oidc
 {
     public class LoopbackBrowser : IBrowser
     {
-        private const int MaxRedirects = 10;
+        private const int MAX_REDIRECTS = 10;
 
         /// <summary>
         /// When true the user "closes the window": every call answers UserCancel without any request.
@@ -22,11 +22,6 @@ namespace Hydrogen.Net.Stubs.Oidc
         {
             Cancel = cancel;
         }
-
-        /// <summary>
-        /// The URL the last call ended on (the callback URL, or the last page loaded).
-        /// </summary>
-        public string LastUrl { get; private set; }
 
         public async Task<BrowserResult> InvokeAsync(BrowserOptions options, CancellationToken cancellationToken = default)
         {
@@ -42,9 +37,8 @@ namespace Hydrogen.Net.Stubs.Oidc
 
                 try
                 {
-                    for (int hop = 0; hop <= MaxRedirects; hop++)
+                    for (int hop = 0; hop <= MAX_REDIRECTS; hop++)
                     {
-                        LastUrl = url;
                         if (hop > 0 && IsEndUrl(url, options.EndUrl))
                         {
                             return new BrowserResult { ResultType = BrowserResultType.Success, Response = url };
