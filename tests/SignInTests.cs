@@ -121,6 +121,25 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
+        public async Task RememberedPasswordSessionIsRenewedAtTheSignInServiceForItsOwnUser()
+        {
+            var email = AddUser("pw-5");
+            using (var provider = OidcProviderStub.Start(AddUser("unused")))
+            {
+                Environment.SetEnvironmentVariable("AVAIL_OIDC_AUTHORITY", provider.Authority);
+                var login = LoginServiceFactory.GetLoginService();
+                Assert.True(Program.IsSuccess(await login.LoginAsync(email, TestHost.Secure("pw-5"), true)));
+                var signedIn = ApplicationContext.LocalCredentials;
+
+                var status = await login.RefreshAsync();
+
+                Assert.True(Program.IsSuccess(status), status.ToString());
+                Assert.Equal(email, ApplicationContext.LocalCredentials.Email);
+                Assert.NotEqual(signedIn.AccessToken, ApplicationContext.LocalCredentials.AccessToken);
+            }
+        }
+
+        [Fact]
         public async Task BrowserSignInRefreshesAndSignOutDeletesStoredAndPluginCredentials()
         {
             var email = AddUser("unused");

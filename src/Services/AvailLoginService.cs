@@ -306,8 +306,8 @@ namespace Hydrogen.Net.Services
             return status;
         }
         /// <summary>
-        /// Uses the sign-in service's refresh token of this session (else the persisted one) with
-        /// the OIDC client; any failure becomes status E0000000.
+        /// Uses the persisted refresh token with the OIDC client; any failure becomes status
+        /// E0000000.
         /// </summary>
         public override async Task<ICallStatus> RefreshAsync()
         {
@@ -316,7 +316,7 @@ namespace Hydrogen.Net.Services
             {
                 var storedCredentials = GetPersistedCredentials();
                 AvailLoginClient loginClient = new AvailLoginClient(ClientOptions);
-                var result = await loginClient.RefreshAsync(ApplicationContext.LocalCredentials.GetObject<string>("AuthorityRefreshToken") ?? storedCredentials.RefreshToken);
+                var result = await loginClient.RefreshAsync(storedCredentials.RefreshToken);
                 callStatus = await ProcessClientResponse(result);
             }
             catch (Exception ex)

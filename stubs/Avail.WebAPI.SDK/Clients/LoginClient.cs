@@ -15,6 +15,7 @@ using AVAIL.Infrastructure.Interfaces;
 using Avail.WebAPI.SDK.Models;
 using Avail.WebAPI.SDK.Server;
 using Hydrogen.Net.Core.Models;
+using Hydrogen.Net.Stubs.Oidc;
 using Newtonsoft.Json.Linq;
 
 namespace Avail.WebAPI.SDK.Clients
@@ -42,6 +43,8 @@ namespace Avail.WebAPI.SDK.Clients
         public IProvider GetLoginProvider(string name)
         {
             CheckServed(nameof(GetLoginProvider));
+            // The program checks the provider's RS256 tokens with its OIDC client, which needs this under Mono.
+            MonoRsaCompat.Register();
             var issuer = Issuer;
             return new LoginProvider
             {
