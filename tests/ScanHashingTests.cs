@@ -24,8 +24,10 @@ namespace Hydrogen.Net.Tests
     {
         private static readonly TimeSpan WAIT = TimeSpan.FromSeconds(40);
 
-        [Fact]
-        public void MovedFileIsFoundInSiblingFolderAndAnnouncedWithItsNewPath()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void MovedFileIsFoundInSiblingFolderAndAnnouncedWithItsNewPath(bool inChannel)
         {
             var folder = "scan-" + Guid.NewGuid().ToString("N");
             var oldPath = WriteFile(TestHost.PathOf(folder, "a", "model.rvt"));
@@ -36,6 +38,8 @@ namespace Hydrogen.Net.Tests
             var settings = TestHost.Get<ISettingsService>();
             settings.AddBadPath(newPath);
             var results = Announcements(avaid);
+            // An item without a channel (a palette's item) is scanned with none.
+            channel = inChannel ? channel : null;
 
             TestHost.Get<IScanService>().BeginScanForContent(content, channel);
 
@@ -45,7 +49,8 @@ namespace Hydrogen.Net.Tests
             Assert.Equal(newPath, found.NewPath);
             Assert.Equal("model.rvt", found.NewTitle);
             Assert.False(settings.IsBadPath(newPath));
-            Assert.DoesNotContain(oldPath, ServerStore.Read(d => d.Content.First(c => c.Avaid == avaid).Locations.ToList()));
+            // Only a found file indexed again into a channel takes the place of the old location.
+            Assert.Equal(!inChannel, ServerStore.Read(d => d.Content.First(c => c.Avaid == avaid).Locations.Contains(oldPath)));
 
             // A repeat request is answered at once from the found cache, after the found file's hash is checked.
             TestHost.Get<IScanService>().BeginScanForContent(content, channel);

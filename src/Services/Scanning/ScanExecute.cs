@@ -13,7 +13,7 @@ namespace Hydrogen.Net.Services.Scanning
     /// <summary>
     /// Runs one scan job: looks for the file whose hash is the content's Avaid around the location
     /// that was lost, tells the server of a found file (its bad location removed, the file indexed
-    /// again into the channel) and announces the result on OnScanComplete.
+    /// again into the channel; with no channel neither) and announces the result on OnScanComplete.
     /// </summary>
     public class ScanExecute
     {
@@ -47,7 +47,11 @@ namespace Hydrogen.Net.Services.Scanning
             {
                 args.NewPath = found;
                 args.NewTitle = Path.GetFileName(found);
-                mContentService.RemoveInvalidContentLocationAsync(job.Avaid, job.LocationToScan).Wait();
+                // With no channel there is nothing to index into, so the item keeps its location.
+                if (job.DestinationChannel != null)
+                {
+                    mContentService.RemoveInvalidContentLocationAsync(job.Avaid, job.LocationToScan).Wait();
+                }
                 Reindex(job, found);
                 mScanService.SettingsService.MarkPathAsGood(found);
             }
@@ -57,6 +61,11 @@ namespace Hydrogen.Net.Services.Scanning
 
         private void Reindex(ScanJob job, string path)
         {
+            if (job.DestinationChannel == null)
+            {
+                return;
+            }
+
             mIndexContentService.ProcessIndexJob(new IndexJob
             {
                 SourceToScan = new List<string> { path },
