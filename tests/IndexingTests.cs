@@ -111,10 +111,12 @@ namespace Hydrogen.Net.Tests
                 listener.Prefixes.Add(prefix);
                 listener.Start();
                 new Thread(() => Serve(listener, pages)) { IsBackground = true }.Start();
-                var job = Job("Web job", prefix + "one.html", prefix + "two.html");
+                var job = Job("Web job", prefix + "one.html", prefix + "two.html", prefix + "missing.html");
 
                 var items = Run(job, c => c.Locations.Single());
 
+                // A page answered with an error is titled by its URL, not by the error page.
+                Assert.Equal(prefix + "missing.html", items[prefix + "missing.html"].Title);
                 Assert.Equal("First & page", items[prefix + "one.html"].Title);
                 Assert.Equal(prefix + "img/one.png", items[prefix + "one.html"].Thumbnail.SmallPreview);
                 Assert.Equal("Second page", items[prefix + "two.html"].Title);
@@ -320,7 +322,7 @@ namespace Hydrogen.Net.Tests
                 }
                 string page;
                 var found = pages.TryGetValue(context.Request.Url.AbsolutePath, out page);
-                var body = Encoding.UTF8.GetBytes(page ?? "not found");
+                var body = Encoding.UTF8.GetBytes(page ?? "<html><head><title>Error response</title></head><body/></html>");
                 context.Response.StatusCode = found ? 200 : 404;
                 context.Response.ContentType = "text/html; charset=utf-8";
                 context.Response.OutputStream.Write(body, 0, body.Length);

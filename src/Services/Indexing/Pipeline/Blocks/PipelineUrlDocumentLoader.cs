@@ -36,7 +36,12 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline.Blocks
             try
             {
                 var web = new HtmlWeb { UseCookies = true };
-                item.Document = await web.LoadFromWebAsync(item.FileInfo.AbsoluteUri);
+                var document = await web.LoadFromWebAsync(item.FileInfo.AbsoluteUri);
+                // An answer that is not a success (e.g. a 404 error page) is not the page.
+                if ((int)web.StatusCode >= 200 && (int)web.StatusCode <= 299)
+                {
+                    item.Document = document;
+                }
             }
             catch (Exception ex)
             {
