@@ -95,6 +95,32 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
+        public async Task ChannelsCachedForAnotherUserAreNotUsedAfterADifferentUserSignsIn()
+        {
+            var bob = "bob-" + Guid.NewGuid().ToString("N") + "@example.test";
+            var channelId = TestHost.AddChannel("Shared", "Read", "Copy");
+            ServerStore.Change(d =>
+            {
+                var bobId = Guid.NewGuid();
+                d.Users.Add(new UserRecord { Id = bobId, Email = bob, Password = TestHost.Password, AccountId = TestHost.AccountId });
+                d.Channels.First(c => c.Id == channelId).Permissions[bobId.ToString()] = new List<string> { "Read" };
+            });
+            var item = TestHost.AddContent("Shared plan", "/data/shared.dwg", channelId);
+            await Channels.GetChannelAsync(channelId);
+            Assert.Equal(new[] { CopyClaim(item) }, (await Contents.GetAsync(item)).Claims.Select(c => c.Value));
+            try
+            {
+                await TestHost.Get<ILoginService>().LoginAsync(bob, TestHost.Secure(TestHost.Password), false);
+
+                Assert.Empty((await Contents.GetAsync(item)).Claims);
+            }
+            finally
+            {
+                TestHost.SignIn();
+            }
+        }
+
+        [Fact]
         public async Task UnknownItemIsLoggedAndGivesNullOrEmptyFallback()
         {
             var unknown = Guid.NewGuid();

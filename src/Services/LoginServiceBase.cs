@@ -68,9 +68,15 @@ namespace Hydrogen.Net.Services
         protected async Task<bool> ProcessResponse(System.Security.Claims.ClaimsIdentity claims, bool storeRefreshToken = true)
         {
             var rval = false;
+            var previousUserId = ApplicationContext.LocalCredentials.AvailUserId;
             // The context credentials are replaced before saving, so every later step reads the
             // new identity.
             ApplicationContext.LocalCredentials = new Hydrogen.Net.Core.Models.LocalCredentials(claims);
+            // Cached channels carry the claims of the user who loaded them.
+            if (ApplicationContext.LocalCredentials.AvailUserId != previousUserId)
+            {
+                Cache.MemoryCache.Channels.Process(channels => channels.Clear());
+            }
             // The refresh token is written only when storeRefreshToken is true. The other identity
             // fields are always written.
             SaveCredentials(ApplicationContext.LocalCredentials, storeRefreshToken);
