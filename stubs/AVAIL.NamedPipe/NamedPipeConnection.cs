@@ -24,11 +24,7 @@ namespace AVAIL.NamedPipe
         private readonly object mWriteLock = new object();
         private int mClosed;
 
-        public int Id { get; }
-
         public string Name { get; }
-
-        public bool IsConnected => mClosed == 0 && mStream.IsConnected;
 
         internal event ConnectionEventHandler<TRead, TWrite> Disconnected;
 
@@ -38,7 +34,6 @@ namespace AVAIL.NamedPipe
 
         internal NamedPipeConnection(int id, NamedPipeServerStream stream)
         {
-            Id = id;
             Name = "Client " + id;
             mStream = stream;
         }

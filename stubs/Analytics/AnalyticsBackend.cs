@@ -69,13 +69,5 @@ namespace Hydrogen.Net.Stubs.Analytics
                 }
             }
         }
-
-        public static void Clear()
-        {
-            lock (mRecords)
-            {
-                mRecords.Clear();
-            }
-        }
     }
 }

@@ -54,14 +54,6 @@ namespace Microsoft.Toolkit.Uwp.Notifications
             }
         }
 
-        public static void ClearShownToasts()
-        {
-            lock (mShown)
-            {
-                mShown.Clear();
-            }
-        }
-
         public ToastContentBuilder AddText(string text)
         {
             mTexts.Add(text);

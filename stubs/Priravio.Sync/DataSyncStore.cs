@@ -17,13 +17,9 @@ namespace Priravio.Sync
 
         public Guid ObjectId { get; set; }
 
-        public int SourceVersion { get; set; }
-
         public Dictionary<string, string> Changes { get; set; }
 
         public ActionType Action { get; set; }
-
-        public DateTime PostedAt { get; set; }
     }
 
     public class DataSyncStore : IDataSync
@@ -31,9 +27,9 @@ namespace Priravio.Sync
         private readonly List<PostedChange> mChanges = new List<PostedChange>();
 
         /// <summary>
-        /// The process-wide data-sync store; a test may replace it.
+        /// The process-wide data-sync store.
         /// </summary>
-        public static DataSyncStore Current { get; set; } = new DataSyncStore();
+        public static DataSyncStore Current { get; } = new DataSyncStore();
 
         /// <summary>
         /// The posted changes, oldest first (a copy).
@@ -65,23 +61,13 @@ namespace Priravio.Sync
                 AgentId = agentId,
                 UserId = userId,
                 ObjectId = objectId,
-                SourceVersion = sourceVersion,
                 Changes = new Dictionary<string, string>(changes),
-                Action = actionType,
-                PostedAt = DateTime.UtcNow
+                Action = actionType
             };
 
             lock (mChanges)
             {
                 mChanges.Add(change);
-            }
-        }
-
-        public void Clear()
-        {
-            lock (mChanges)
-            {
-                mChanges.Clear();
             }
         }
     }

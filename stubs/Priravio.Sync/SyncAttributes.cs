@@ -10,15 +10,6 @@ namespace Priravio.Sync.Configuration.Attributes
     [AttributeUsage(AttributeTargets.Class, Inherited = true)]
     public class SyncObjectAttribute : Attribute
     {
-        public SyncObjectAttribute()
-        {
-        }
-
-        public SyncObjectAttribute(string agentId)
-        {
-            AgentID = agentId;
-        }
-
         /// <summary>
         /// The known id of the application or service that owns objects of this type.
         /// </summary>

@@ -122,7 +122,7 @@ namespace Avail.WebAPI.SDK.Clients
                 var parameters = TagsInChannel(d, record.Id)
                     .Where(p => !keyRestricted || record.RestrictedKeys.Contains(p.Key, StringComparer.OrdinalIgnoreCase))
                     .GroupBy(p => new { Key = p.Key.ToLowerInvariant(), p.Value })
-                    .Select(g => new ChannelParameter { ChannelId = record.Id, Key = g.First().Key, Value = g.Key.Value })
+                    .Select(g => new ChannelParameter { Key = g.First().Key, Value = g.Key.Value })
                     .ToList();
                 if (!parameters.Any())
                 {

@@ -45,7 +45,6 @@ namespace Avail.WebAPI.SDK.Clients
             var issuer = Issuer;
             return new LoginProvider
             {
-                Name = name,
                 Issuer = issuer,
                 ClientId = Setting("AVAIL_OIDC_CLIENT_ID") ?? (issuer == null ? null : DEFAULT_CLIENT_ID),
                 RedirectUri = Setting("AVAIL_OIDC_REDIRECT_URI") ?? (issuer == null ? null : DEFAULT_REDIRECT_URI),

@@ -6,10 +6,6 @@ namespace Avail.WebAPI.SDK.Enumerations
     /// </summary>
     public enum ResponseStatus
     {
-        None,
-        Completed,
-        Error,
-        TimedOut,
-        Aborted
+        Completed
     }
 }

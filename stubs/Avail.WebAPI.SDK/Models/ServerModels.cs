@@ -53,8 +53,6 @@ namespace Avail.WebAPI.SDK.Models
     /// </summary>
     public class ChannelParameter : IChannelParameter
     {
-        public Guid ChannelId { get; set; }
-
         public string Key { get; set; }
 
         public string Value { get; set; }
@@ -65,8 +63,6 @@ namespace Avail.WebAPI.SDK.Models
     /// </summary>
     public class LoginProvider : IProvider
     {
-        public string Name { get; set; }
-
         public string Issuer { get; set; }
 
         public string ClientId { get; set; }
