@@ -24,7 +24,7 @@ namespace Hydrogen.Net.Tests
     {
         private const string OK = "E0000000 none";
 
-        private static readonly string[] AllActions = { "Read", "Flag", "Share", "Delete", "RemoveContent", "OpenLocation", "OpenContent", "DefineDownload", "Download" };
+        private static readonly string[] ALL_ACTIONS = { "Read", "Flag", "Share", "Delete", "RemoveContent", "OpenLocation", "OpenContent", "DefineDownload", "Download" };
 
         private static ILocalCredentials User
         {
@@ -125,7 +125,7 @@ namespace Hydrogen.Net.Tests
         [Fact]
         public void ChannelRightsAllowWithTheClaimAndRefuseWithoutLoadingMissingClaims()
         {
-            var all = TestHost.AddChannel("all rights", AllActions);
+            var all = TestHost.AddChannel("all rights", ALL_ACTIONS);
             var readOnly = ChannelOf(ChannelTests.AddSharedChannel("read only", new[] { "Read" }));
             var checks = new (Func<IChannel, string> check, string refused)[]
             {

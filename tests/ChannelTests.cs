@@ -16,7 +16,7 @@ namespace Hydrogen.Net.Tests
     /// </summary>
     public class ChannelTests
     {
-        private static readonly string[] OwnerActions = { "Read", "Edit", "IndexContent", "Flag", "Download", "Copy" };
+        private static readonly string[] OWNER_ACTIONS = { "Read", "Edit", "IndexContent", "Flag", "Download", "Copy" };
 
         /// <summary>
         /// A channel of another user, shared by e-mail with the signed-in user (null: not shared).
@@ -28,10 +28,10 @@ namespace Hydrogen.Net.Tests
             ServerStore.Change(d =>
             {
                 var channel = new ChannelRecord { Id = id, Name = name, CreatorUserId = Guid.Parse(other), DateCreated = DateTime.UtcNow, DateModified = DateTime.UtcNow };
-                channel.Permissions[other] = OwnerActions.ToList();
+                channel.Permissions[other] = OWNER_ACTIONS.ToList();
                 if (testUserActions != null)
                 {
-                    channel.Permissions[TestHost.Email] = testUserActions.ToList();
+                    channel.Permissions[TestHost.EMAIL] = testUserActions.ToList();
                 }
                 channel.Flags.AddRange(flags);
                 d.Channels.Add(channel);
@@ -44,14 +44,14 @@ namespace Hydrogen.Net.Tests
         [Fact]
         public void GetChannelGivesSeenChannelsWithTheirClaimsAndCachesThem()
         {
-            var owned = TestHost.AddChannel("owned", OwnerActions);
+            var owned = TestHost.AddChannel("owned", OWNER_ACTIONS);
             var readOnly = AddSharedChannel("read only", new[] { "Read" });
             var unseen = AddSharedChannel("unseen", null);
 
             var ownedChannel = Channels.GetChannelAsync(owned).Result;
             var readOnlyChannel = Channels.GetChannelAsync(readOnly).Result;
 
-            Assert.Equal(OwnerActions.Select(a => "Channel." + owned + "." + a), ownedChannel.Claims.Where(c => c.Type == "Permission").Select(c => c.Value));
+            Assert.Equal(OWNER_ACTIONS.Select(a => "Channel." + owned + "." + a), ownedChannel.Claims.Where(c => c.Type == "Permission").Select(c => c.Value));
             Assert.Equal(new[] { "Channel." + readOnly + ".Read" }, readOnlyChannel.Claims.Select(c => c.Value));
             Assert.Null(Channels.GetChannelAsync(unseen).Result);
 
@@ -65,7 +65,7 @@ namespace Hydrogen.Net.Tests
         [Fact]
         public void GetAllWriteGivesOnlyChannelsTheUserMayAddContentTo()
         {
-            var owned = TestHost.AddChannel("writable", OwnerActions);
+            var owned = TestHost.AddChannel("writable", OWNER_ACTIONS);
             var readOnly = AddSharedChannel("read only", new[] { "Read" });
             var unseen = AddSharedChannel("unseen", null);
 
@@ -80,7 +80,7 @@ namespace Hydrogen.Net.Tests
         [Fact]
         public void AddContentStoresTheBatchOnlyWhereTheUserMayIndex()
         {
-            var owned = TestHost.AddChannel("indexed", OwnerActions);
+            var owned = TestHost.AddChannel("indexed", OWNER_ACTIONS);
             var readOnly = AddSharedChannel("read only", new[] { "Read" });
             var ownedChannel = Channels.GetChannelAsync(owned).Result;
             var readOnlyChannel = Channels.GetChannelAsync(readOnly).Result;
@@ -98,7 +98,7 @@ namespace Hydrogen.Net.Tests
         public void CreateChannelGivesNewUnpublishedChannelWithTheUsersName()
         {
             TestHost.Get<IChannelService>();
-            var channel = (Channel)new ChannelFactory().CreateChannel("new", "about", TestHost.Email);
+            var channel = (Channel)new ChannelFactory().CreateChannel("new", "about", TestHost.EMAIL);
 
             Assert.NotEqual(Guid.Empty, channel.Id);
             Assert.Equal("Test User", channel.AuthorName);

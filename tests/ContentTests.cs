@@ -102,7 +102,7 @@ namespace Hydrogen.Net.Tests
             ServerStore.Change(d =>
             {
                 var bobId = Guid.NewGuid();
-                d.Users.Add(new UserRecord { Id = bobId, Email = bob, Password = TestHost.Password, AccountId = TestHost.AccountId });
+                d.Users.Add(new UserRecord { Id = bobId, Email = bob, Password = TestHost.PASSWORD, AccountId = TestHost.AccountId });
                 d.Channels.First(c => c.Id == channelId).Permissions[bobId.ToString()] = new List<string> { "Read" };
             });
             var item = TestHost.AddContent("Shared plan", "/data/shared.dwg", channelId);
@@ -110,7 +110,7 @@ namespace Hydrogen.Net.Tests
             Assert.Equal(new[] { CopyClaim(item) }, (await Contents.GetAsync(item)).Claims.Select(c => c.Value));
             try
             {
-                await TestHost.Get<ILoginService>().LoginAsync(bob, TestHost.Secure(TestHost.Password), false);
+                await TestHost.Get<ILoginService>().LoginAsync(bob, TestHost.Secure(TestHost.PASSWORD), false);
 
                 Assert.Empty((await Contents.GetAsync(item)).Claims);
             }

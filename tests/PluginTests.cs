@@ -31,8 +31,8 @@ namespace Hydrogen.Net.Tests
     /// </summary>
     public class PluginTests : IDisposable
     {
-        private const string HarvestOwner = "365311e3-32da-4d4a-9ff0-16a53cc7ddb3";
-        private const string HarvestSource = "91dae71c-4129-4010-97e1-df6a6f7abab2";
+        private const string HARVEST_OWNER = "365311e3-32da-4d4a-9ff0-16a53cc7ddb3";
+        private const string HARVEST_SOURCE = "91dae71c-4129-4010-97e1-df6a6f7abab2";
 
         private readonly IPluginService mPlugin = TestHost.Get<IPluginService>();
 
@@ -68,11 +68,11 @@ namespace Hydrogen.Net.Tests
 
                 var answer = client.Next("handshake");
                 var claims = JArray.Parse(answer["Claims"]);
-                Assert.Contains(claims, c => (string)c["Type"] == "Email" && (string)c["Value"] == TestHost.Email);
+                Assert.Contains(claims, c => (string)c["Type"] == "Email" && (string)c["Value"] == TestHost.EMAIL);
                 Assert.Contains(claims, c => (string)c["Type"] == "AvailUserId" && (string)c["Value"] == TestHost.UserId.ToString());
                 Assert.DoesNotContain(claims, c => (string)c["Type"] == "AccessToken" || (string)c["Type"] == "RefreshToken");
                 var credentials = JObject.Parse(answer["LocalCredentials"]);
-                Assert.Equal(TestHost.Email, (string)credentials["Email"]);
+                Assert.Equal(TestHost.EMAIL, (string)credentials["Email"]);
                 Assert.Equal(TestHost.AccountId, (Guid)credentials["AccountId"]);
                 Assert.Equal("False", answer["Plugin.SeeProjectMode"]);
             }
@@ -221,7 +221,7 @@ namespace Hydrogen.Net.Tests
                 client.Write(new Dictionary<string, string> { { "type", "handshake" } });
 
                 Assert.Equal("handshake", client.Next()["type"]);
-                var harvest = Item("Harvested", "https://example.test/harvest", Harvest(("Source", HarvestSource)));
+                var harvest = Item("Harvested", "https://example.test/harvest", Harvest(("Source", HARVEST_SOURCE)));
                 Assert.Throws<PluginException>(() => mPlugin.CanHandleDrag(harvest));
                 Assert.Throws<PluginException>(() => mPlugin.CanHandleDoubleClick(harvest));
             }
@@ -238,7 +238,7 @@ namespace Hydrogen.Net.Tests
             Assert.True(mPlugin.CanHandleDownloadComplete(Item("Rpc", "/lib/Tree.rpc"), "/dl/Tree.RPC"));
             Assert.False(mPlugin.CanHandleDownloadComplete(Item("Family", "/lib/Family.rfa"), "/dl/Family.rfa"));
 
-            var harvest = Item("Harvested", "https://example.test/harvest", Harvest(("Source", HarvestSource)));
+            var harvest = Item("Harvested", "https://example.test/harvest", Harvest(("Source", HARVEST_SOURCE)));
             var otherSource = Item("Other", "https://example.test/other", Harvest(("Source", Guid.NewGuid().ToString())));
             Assert.True(mPlugin.CanHandleDrag(harvest));
             Assert.True(mPlugin.CanHandleDoubleClick(harvest));
@@ -264,7 +264,7 @@ namespace Hydrogen.Net.Tests
 
         private static OwnersMetadata Harvest(params (string Key, string Value)[] items)
         {
-            return new OwnersMetadata { Owner = HarvestOwner, Collection = items.Select(i => new MetadataItem { Key = i.Key, Value = i.Value }).ToList() };
+            return new OwnersMetadata { Owner = HARVEST_OWNER, Collection = items.Select(i => new MetadataItem { Key = i.Key, Value = i.Value }).ToList() };
         }
 
         private static Dictionary<string, string> Analytics(string label, string sourceMode, PluginContentDTO content)

@@ -22,13 +22,13 @@ namespace Hydrogen.Net.Tests
     /// </summary>
     public class SignInTests : IDisposable
     {
-        private static readonly string[] Settings =
+        private static readonly string[] SETTINGS =
         {
             "XDG_CONFIG_HOME", "AVAIL_OIDC_AUTHORITY", "AVAIL_EXTERNAL_LOGIN", "AVAIL_EXTERNAL_AUTHORITY",
             "AVAIL_EXTERNAL_CLIENT_ID", "AVAIL_EXTERNAL_REDIRECT_URI"
         };
 
-        private const string RedirectUri = "http://127.0.0.1:7890/callback";
+        private const string REDIRECT_URI = "http://127.0.0.1:7890/callback";
 
         private readonly string[] mSavedSettings;
         private readonly int mSavedTokenLifetime;
@@ -36,16 +36,16 @@ namespace Hydrogen.Net.Tests
         public SignInTests()
         {
             Assert.NotNull(TestHost.Provider);
-            mSavedSettings = Settings.Select(Environment.GetEnvironmentVariable).ToArray();
+            mSavedSettings = SETTINGS.Select(Environment.GetEnvironmentVariable).ToArray();
             mSavedTokenLifetime = ServerStore.Read(d => d.TokenLifetimeMinutes);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestHost.PathOf("signin", Guid.NewGuid().ToString("N"), "x"));
         }
 
         public void Dispose()
         {
-            for (var i = 0; i < Settings.Length; i++)
+            for (var i = 0; i < SETTINGS.Length; i++)
             {
-                Environment.SetEnvironmentVariable(Settings[i], mSavedSettings[i]);
+                Environment.SetEnvironmentVariable(SETTINGS[i], mSavedSettings[i]);
             }
             ServerStore.Change(d => d.TokenLifetimeMinutes = mSavedTokenLifetime);
             TestHost.SignIn();
@@ -181,7 +181,7 @@ namespace Hydrogen.Net.Tests
                 Environment.SetEnvironmentVariable("AVAIL_OIDC_AUTHORITY", provider.Authority);
                 Environment.SetEnvironmentVariable("AVAIL_EXTERNAL_AUTHORITY", provider.AuthorizeEndpoint);
                 Environment.SetEnvironmentVariable("AVAIL_EXTERNAL_CLIENT_ID", "hydrogen-external");
-                Environment.SetEnvironmentVariable("AVAIL_EXTERNAL_REDIRECT_URI", RedirectUri);
+                Environment.SetEnvironmentVariable("AVAIL_EXTERNAL_REDIRECT_URI", REDIRECT_URI);
 
                 foreach (var name in new[] { "OIDC", "AZURE", "ADFS3" })
                 {

@@ -18,12 +18,12 @@ namespace Hydrogen.Net.Tests
 {
     /// <summary>
     /// One composition per test run, made the way the start makes it, against the stand-ins, with
-    /// every data folder under a fresh temporary root. It signs in as <see cref="Email"/>.
+    /// every data folder under a fresh temporary root. It signs in as <see cref="EMAIL"/>.
     /// </summary>
     public static class TestHost
     {
-        public const string Email = "tester@example.test";
-        public const string Password = "secret";
+        public const string EMAIL = "tester@example.test";
+        public const string PASSWORD = "secret";
 
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "hydrogen-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly Guid UserId = Guid.NewGuid();
@@ -96,12 +96,12 @@ namespace Hydrogen.Net.Tests
             ServerStore.Change(d =>
             {
                 d.Accounts.Add(new AccountRecord { Id = AccountId, Name = "Test account", NamespaceId = Guid.NewGuid() });
-                d.Users.Add(new UserRecord { Id = UserId, Email = Email, Password = Password, DisplayName = "Test User", AccountId = AccountId });
+                d.Users.Add(new UserRecord { Id = UserId, Email = EMAIL, Password = PASSWORD, DisplayName = "Test User", AccountId = AccountId });
             });
         }
 
         /// <summary>
-        /// Signs <see cref="Email"/> in again, so the session carries what the server's data says now.
+        /// Signs <see cref="EMAIL"/> in again, so the session carries what the server's data says now.
         /// </summary>
         public static void SignIn()
         {
@@ -132,7 +132,7 @@ namespace Hydrogen.Net.Tests
 
         private static void SignIn(ILoginService loginService)
         {
-            var status = loginService.LoginAsync(Email, Secure(Password), false).GetAwaiter().GetResult();
+            var status = loginService.LoginAsync(EMAIL, Secure(PASSWORD), false).GetAwaiter().GetResult();
             Assert.True(Program.IsSuccess(status), "sign-in of the test user failed: " + status);
         }
 

@@ -24,7 +24,7 @@ namespace Hydrogen.Net.Stubs.Analytics
 
     public static class AnalyticsBackend
     {
-        public const string LogSetting = "AVAIL_ANALYTICS_LOG";
+        public const string LOG_SETTING = "AVAIL_ANALYTICS_LOG";
 
         private static readonly List<AnalyticsRecord> mRecords = new List<AnalyticsRecord>();
 
@@ -62,7 +62,7 @@ namespace Hydrogen.Net.Stubs.Analytics
             {
                 mRecords.Add(record);
 
-                string logFile = Environment.GetEnvironmentVariable(LogSetting);
+                string logFile = Environment.GetEnvironmentVariable(LOG_SETTING);
                 if (!string.IsNullOrEmpty(logFile))
                 {
                     File.AppendAllText(logFile, JsonConvert.SerializeObject(record, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }) + Environment.NewLine);

@@ -20,8 +20,8 @@ namespace Hydrogen.Net.Stubs.CadHost
 
     public static class CadHostStub
     {
-        public const string ProcessSetting = "AVAIL_CAD_HOST_PROCESS";
-        public const string LogSetting = "AVAIL_CAD_HOST_LOG";
+        public const string PROCESS_SETTING = "AVAIL_CAD_HOST_PROCESS";
+        public const string LOG_SETTING = "AVAIL_CAD_HOST_LOG";
 
         private static readonly List<CadHostMessage> mMessages = new List<CadHostMessage>();
 
@@ -51,7 +51,7 @@ namespace Hydrogen.Net.Stubs.CadHost
                 return Present.Value;
             }
 
-            string processName = Environment.GetEnvironmentVariable(ProcessSetting);
+            string processName = Environment.GetEnvironmentVariable(PROCESS_SETTING);
             if (string.IsNullOrEmpty(processName))
             {
                 return false;
@@ -80,7 +80,7 @@ namespace Hydrogen.Net.Stubs.CadHost
             {
                 mMessages.Add(received);
 
-                string logFile = Environment.GetEnvironmentVariable(LogSetting);
+                string logFile = Environment.GetEnvironmentVariable(LOG_SETTING);
                 if (!string.IsNullOrEmpty(logFile))
                 {
                     File.AppendAllText(logFile, JsonConvert.SerializeObject(received) + Environment.NewLine);

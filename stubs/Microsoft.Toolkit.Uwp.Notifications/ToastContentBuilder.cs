@@ -31,9 +31,9 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
     public class ToastContentBuilder
     {
-        public const string LogSetting = "AVAIL_TOAST_LOG";
+        public const string LOG_SETTING = "AVAIL_TOAST_LOG";
 
-        private const int MaxKept = 100;
+        private const int MAX_KEPT = 100;
         private static readonly List<ShownToast> mShown = new List<ShownToast>();
         private static readonly object mFileLock = new object();
 
@@ -73,13 +73,13 @@ namespace Microsoft.Toolkit.Uwp.Notifications
             lock (mShown)
             {
                 mShown.Add(toast);
-                if (mShown.Count > MaxKept)
+                if (mShown.Count > MAX_KEPT)
                 {
                     mShown.RemoveAt(0);
                 }
             }
 
-            string logFile = Environment.GetEnvironmentVariable(LogSetting);
+            string logFile = Environment.GetEnvironmentVariable(LOG_SETTING);
             if (!string.IsNullOrEmpty(logFile))
             {
                 lock (mFileLock)

@@ -16,7 +16,7 @@ namespace Hydrogen.Net.DataAccess.Context {
     /// Created by hand because the EF initializer does not create SQLite tables; the columns must
     /// match the mapped properties.
     /// </summary>
-    private static readonly string _createTableStatement =
+    private static readonly string CREATE_TABLE_STATEMENT =
       "CREATE TABLE IF NOT EXISTS local_credentials ([id] uniqueidentifier NOT NULL PRIMARY KEY, [instance_id] uniqueidentifier, [is_anonymous] bit, [email] nvarchar, [avail_user_id] uniqueidentifier, [account_id] uniqueidentifier, [namespace_id] uniqueidentifier, [access_token] nvarchar, [refresh_token] nvarchar, [expiry] datetime, [display_name] nvarchar, [claims] nvarchar);" +
       "CREATE TABLE IF NOT EXISTS plugin_credentials ([id] uniqueidentifier NOT NULL PRIMARY KEY, [access_token] nvarchar, [refresh_token] nvarchar);";
 
@@ -43,7 +43,7 @@ namespace Hydrogen.Net.DataAccess.Context {
       var connection = new SQLiteConnection { ConnectionString = Database.Connection.ConnectionString };
       try {
         connection.Open();
-        new SQLiteCommand(_createTableStatement, connection).ExecuteNonQuery();
+        new SQLiteCommand(CREATE_TABLE_STATEMENT, connection).ExecuteNonQuery();
       } catch (Exception e) {
         LOG.Error(e);
       } finally {

@@ -16,8 +16,8 @@ namespace Hydrogen.Net.Interface
     internal class ExternalLoginWebUI : WinFormsWebViewBase
     {
         private const int MAX_REDIRECTS = 20;
-        private static readonly object sUiLock = new object();
-        private static SynchronizationContext sUiContext;
+        private static readonly object mUiLock = new object();
+        private static SynchronizationContext mUiContext;
         private readonly string mTitle;
 
         public ExternalLoginWebUI(string title)
@@ -100,9 +100,9 @@ namespace Hydrogen.Net.Interface
         {
             get
             {
-                lock (sUiLock)
+                lock (mUiLock)
                 {
-                    if (sUiContext == null)
+                    if (mUiContext == null)
                     {
                         var ready = new ManualResetEventSlim();
                         Exception failure = null;
@@ -111,7 +111,7 @@ namespace Hydrogen.Net.Interface
                             try
                             {
                                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                                sUiContext = SynchronizationContext.Current;
+                                mUiContext = SynchronizationContext.Current;
                                 ready.Set();
                                 Application.Run();
                             }
@@ -125,11 +125,11 @@ namespace Hydrogen.Net.Interface
                         thread.SetApartmentState(ApartmentState.STA);
                         thread.Start();
                         ready.Wait();
-                        if (sUiContext == null)
+                        if (mUiContext == null)
                             throw new InvalidOperationException("The sign-in window cannot be shown.", failure);
                     }
 
-                    return sUiContext;
+                    return mUiContext;
                 }
             }
         }
