@@ -11,8 +11,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Hydrogen.Net.App
 {
     /// <summary>
-    /// The start of the service layer, as the desktop program composes it: signs in, starts the
-    /// parts that run by themselves, and runs until standard input closes or the process is asked
+    /// The start of the service layer, as the desktop program composes it: starts the parts that
+    /// run by themselves, signs in, and runs until standard input closes or the process is asked
     /// to stop.
     /// </summary>
     public static class Program
@@ -20,15 +20,17 @@ namespace Hydrogen.Net.App
         public static int Main(string[] args)
         {
             var provider = Compose();
+            // The parts are created before the sign-in: the index queue holds restored jobs back
+            // while there is no access token, and each part subscribes to the event below.
+            Start(provider);
             var status = SignIn(provider);
             Console.WriteLine("signed in: " + (IsSuccess(status) ? "yes" : "no (" + status + ")"));
-
-            var hashing = Start(provider);
             if (IsSuccess(status))
             {
-                // Published once the self-running parts are listening, so each of them sees it.
                 EventAggregator.GetEvent<AuthenticationStatusChangeEvent>().Publish(new AuthenticationStatusChangeEventArgs());
             }
+            // Started after the sign-in: it sends the hashes of abandoned jobs to the server at once.
+            var hashing = StartHashing(provider);
 
             using (var stop = new ManualResetEventSlim())
             {
@@ -60,7 +62,7 @@ namespace Hydrogen.Net.App
             return provider.GetRequiredService<ILoginService>().PersistentLoginCheckAsync().GetAwaiter().GetResult();
         }
 
-        public static HashingService Start(IServiceProvider provider)
+        public static void Start(IServiceProvider provider)
         {
             provider.GetRequiredService<ThumbnailService>();
             Console.WriteLine("started: thumbnail loopback");
@@ -72,6 +74,10 @@ namespace Hydrogen.Net.App
             Console.WriteLine("started: plug-in pipe server");
             ((ScanService)provider.GetRequiredService<IScanService>()).Init();
             Console.WriteLine("started: scan service");
+        }
+
+        public static HashingService StartHashing(IServiceProvider provider)
+        {
             var hashing = provider.GetRequiredService<HashingService>();
             hashing.Start();
             Console.WriteLine("started: hashing service");

@@ -96,7 +96,8 @@ namespace Hydrogen.Net.Tests
             ServerStore.Change(d =>
             {
                 d.Accounts.Add(new AccountRecord { Id = AccountId, Name = "Test account", NamespaceId = Guid.NewGuid() });
-                d.Users.Add(new UserRecord { Id = UserId, Email = Email, Password = Password, DisplayName = "Test User", AccountId = AccountId });
+                d.Users.Add(new UserRecord { Id = UserId, Email = Email, Password = Password, DisplayName = "Test User", AccountId = AccountId,
+                    Settings = { ["IsRegistered"] = "true" } });
             });
         }
 
@@ -139,10 +140,11 @@ namespace Hydrogen.Net.Tests
         private static ServiceProvider Start()
         {
             var provider = Program.Compose();
-            Program.SignIn(provider);
             Program.Start(provider);
+            Program.SignIn(provider);
             SignIn(provider.GetRequiredService<ILoginService>());
             EventAggregator.GetEvent<AuthenticationStatusChangeEvent>().Publish(new AuthenticationStatusChangeEventArgs());
+            Program.StartHashing(provider);
             return provider;
         }
     }
