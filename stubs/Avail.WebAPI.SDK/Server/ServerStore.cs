@@ -171,11 +171,15 @@ namespace Avail.WebAPI.SDK.Server
             Directory.CreateDirectory(folder);
             var temp = path + ".tmp";
             File.WriteAllText(temp, mSaved);
+            // Replaced in one step: another process (the sign-in stand-in's host, a test) may read it meanwhile.
             if (File.Exists(path))
             {
-                File.Delete(path);
+                File.Replace(temp, path, null);
             }
-            File.Move(temp, path);
+            else
+            {
+                File.Move(temp, path);
+            }
         }
 
         private static ServerData Deserialize(string json)
