@@ -74,6 +74,8 @@ namespace Hydrogen.Net.Tests
                 var credentials = JObject.Parse(answer["LocalCredentials"]);
                 Assert.Equal(TestHost.EMAIL, (string)credentials["Email"]);
                 Assert.Equal(TestHost.AccountId, (Guid)credentials["AccountId"]);
+                Assert.Null(credentials["AccessToken"]);
+                Assert.Null(credentials["RefreshToken"]);
                 Assert.Equal("False", answer["Plugin.SeeProjectMode"]);
             }
         }

@@ -84,6 +84,11 @@ namespace Hydrogen.Net.Services
 
         public void OnShutdown(ApplicationExitingEventArgs arg)
         {
+            if (_server == null)
+            {
+                return;
+            }
+
             _server.Stop();
             _server.ClientConnected -= OnClientConnected;
             _server.ClientDisconnected -= OnClientDisconnected;
@@ -224,13 +229,17 @@ namespace Hydrogen.Net.Services
                         break;
 
                     case "handshake":
+                        // The plug-in keeps credentials of its own; the session's tokens are not sent to a pipe client.
+                        Newtonsoft.Json.Linq.JObject localCredentials = Newtonsoft.Json.Linq.JObject.FromObject(ApplicationContext.LocalCredentials);
+                        localCredentials.Remove(nameof(LocalCredentials.AccessToken));
+                        localCredentials.Remove(nameof(LocalCredentials.RefreshToken));
                         Dictionary<string, string> pluginInit = new Dictionary<string, string>
                         {
                             {"type","handshake" },
                             {"Plugin.SeeProjectMode", ApplicationContext.LocalCredentials.GetObject<bool>("Plugin.SeeProjectMode").ToString() },
                             {"ThumbnailLocation", ApplicationContext.LocalCredentials.GetObject<string>("ThumbnailLocation") },
                             {"Claims", JsonConvert.SerializeObject(GetPluginClaims())},
-                            {"LocalCredentials", JsonConvert.SerializeObject(ApplicationContext.LocalCredentials)}
+                            {"LocalCredentials", localCredentials.ToString(Formatting.None)}
                         };
 
                         _server.PushMessage(JsonConvert.SerializeObject(pluginInit));
@@ -480,7 +489,7 @@ namespace Hydrogen.Net.Services
                                 if (revitParentContent != null)
                                 {
                                     var filapath = revitParentContent.Locations.FirstOrDefault()?.Value;
-                                    _harvestCache.Add(parentId, filapath);
+                                    _harvestCache[parentId] = filapath;
                                     item.Filepath = filapath;
                                 }
                             }
