@@ -125,6 +125,9 @@ namespace Hydrogen.Net.Tests
             Assert.Equal(RecordingProvider.ANSWER, Handle(web, NewContent(plain, "https://previews.example.test/s.jpg", "https://previews.example.test/l.jpg"), ThumbnailType.Square));
             Assert.Equal(RecordingProvider.ANSWER, Handle(web, NewContent("https://www.youtube.com/watch?v=abc"), ThumbnailType.Large));
             Assert.Same(noPreview, next.Handed[0]);
+            var noThumbnail = NewContent("https://youtu.be/Vid-42_x");
+            noThumbnail.Thumbnail = null;
+            Assert.Equal(RecordingProvider.ANSWER, Handle(new CustomWebThumbnailProvider(Service, new RecordingProvider()), noThumbnail, ThumbnailType.Large));
 
             var image = new CustomImageThumbnailProvider(Service, next);
             Assert.Equal(RecordingProvider.ANSWER, Handle(image, NewContent(plain), ThumbnailType.Small));
@@ -136,10 +139,29 @@ namespace Hydrogen.Net.Tests
             var shell = new ShellThumbnailProvider(Service, next);
             Assert.Equal(RecordingProvider.ANSWER, Handle(shell, NewContent("https://www.example.test/page"), ThumbnailType.Small));
             Assert.Null(Handle(shell, NewContent(plain), ThumbnailType.Small));
+            Assert.Null(shell.HandleAsync(NewContent(plain), ThumbnailType.Small, new CancellationToken(true)).GetAwaiter().GetResult());
             Assert.Equal(8, next.Handed.Count);
 
             // The whole chain ends with nothing for a missing file without previews.
             Assert.Null(Handle(TestHost.Get<IChannelService>().BuildThumbnailChain(), NewContent(missing), ThumbnailType.Small));
+        }
+
+        [Fact]
+        public void DownloadEndsWhenItsTokenIsCancelled()
+        {
+            var port = TestHost.FreePort();
+            using (var server = new HttpListener())
+            using (var client = new WebClient())
+            using (var cancel = new CancellationTokenSource())
+            {
+                server.Prefixes.Add("http://localhost:" + port + "/");
+                server.Start();
+                var download = client.DownloadFileTaskAsync(new Uri("http://localhost:" + port + "/slow.bin"), TestHost.PathOf("slow.bin"), null, null, cancel.Token);
+                server.GetContext(); // never answered
+                cancel.Cancel();
+                Assert.True(download.ContinueWith(t => { }).Wait(10000));
+                Assert.NotEqual(TaskStatus.RanToCompletion, download.Status);
+            }
         }
 
         [Fact]

@@ -55,9 +55,9 @@ namespace Hydrogen.Net.Extensions {
             });
           }
 
-          content.Thumbnail.CacheThumbnail(thumbnailType, thumbnailResult, bitmapUrl);
+          content.Thumbnail.CacheThumbnail(thumbnailType, thumbnailBitmap, bitmapUrl);
           return Result.Ok(new GetThumbnailResult() {
-            Bitmap = thumbnailResult,
+            Bitmap = thumbnailBitmap,
             Url = bitmapUrl
           });
         default:

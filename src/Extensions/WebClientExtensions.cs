@@ -22,9 +22,11 @@ namespace Hydrogen.Net.Extensions {
           tcs.TrySetResult(null);
       };
 
-      // Handlers are attached per call and always detached in finally, so reusing the same
-      // WebClient does not stack handlers from earlier downloads.
+      // Handlers and the token's cancel registration are attached per call and always detached in
+      // finally, so reusing the same WebClient does not stack handlers from earlier downloads.
+      CancellationTokenRegistration registration = default;
       try {
+        registration = ct.Register(webClient.CancelAsync);
         webClient.DownloadFileCompleted += completedHandler;
         webClient.DownloadProgressChanged += progressChangedEventHandler;
 
@@ -32,6 +34,7 @@ namespace Hydrogen.Net.Extensions {
 
         await tcs.Task;
       } finally {
+        registration.Dispose();
         webClient.DownloadFileCompleted -= completedHandler;
         webClient.DownloadProgressChanged -= progressChangedEventHandler;
       }

@@ -92,13 +92,13 @@ namespace Hydrogen.Net.Strategies
             string location = content.Locations.FirstOrDefault()?.Value;
             // Fills SmallPreview from a YouTube location before the checks below. A YouTube item
             // with no stored small preview is therefore still served by this provider.
-            if (string.IsNullOrEmpty(content.Thumbnail.SmallPreview) && ThumbnailHelper.IsYouTubeUrl(location))
+            if (content.Thumbnail != null && string.IsNullOrEmpty(content.Thumbnail.SmallPreview) && ThumbnailHelper.IsYouTubeUrl(location))
             {
                 content.Thumbnail.SmallPreview = ThumbnailHelper.ExtractYoutubeThumbnail(location);
             }
 
             // Vimeo
-            if (ThumbnailType == ThumbnailType.Large && !string.IsNullOrEmpty(content.Thumbnail.LargePreview) && ThumbnailHelper.IsVimeoUrl(content.Thumbnail.LargePreview))
+            if (ThumbnailType == ThumbnailType.Large && !string.IsNullOrEmpty(content.Thumbnail?.LargePreview) && ThumbnailHelper.IsVimeoUrl(content.Thumbnail.LargePreview))
             {
                 // A Vimeo large preview is returned directly, without passing through
                 // SecureLoopback.
@@ -199,7 +199,7 @@ namespace Hydrogen.Net.Strategies
                     catch (Exception ex)
                     {
                         LOG.Error("Error loading custom image - ERROR ", ex);
-                        return null;
+                        return this.NextAsync(token);
                     }
                 }
 
@@ -228,7 +228,7 @@ namespace Hydrogen.Net.Strategies
             this.ThumbnailType = thumbnailType;
             if (token.IsCancellationRequested)
             {
-                return default;
+                return Task.FromResult<object>(null);
             }
             var file = FirstFile();
             if (file != null)

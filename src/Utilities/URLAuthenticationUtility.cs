@@ -174,9 +174,12 @@ namespace Hydrogen.Net.Utilities
                 var req = (HttpWebRequest)WebRequest.Create(new Uri(url, UriKind.Absolute));
                 req.Headers.Add("Authorization", "Bearer " + accessToken);
                 req.Timeout = 30000;
-                var rsp = req.GetResponse();
-                response.ContentType = rsp.ContentType;
-                rsp.GetResponseStream().CopyTo(response.OutputStream);
+                using (var rsp = req.GetResponse())
+                using (var stream = rsp.GetResponseStream())
+                {
+                    response.ContentType = rsp.ContentType;
+                    stream.CopyTo(response.OutputStream);
+                }
             }
             else
             {
