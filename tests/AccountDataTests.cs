@@ -288,6 +288,15 @@ namespace Hydrogen.Net.Tests
             Assert.Equal(location, (await settings.SavePlanDownloadLocationAsync(location)).DownloadLocation);
             Assert.Equal(location, await settings.GetPlanDownloadLocationAsync());
             Assert.Equal(location, ServerStore.Read(d => d.Plans.Single(p => p.AccountId == TestHost.AccountId).DownloadLocation));
+            ServerStore.Change(d => d.UnsupportedCalls.Add("Plans.SavePlanAsync"));
+            try
+            {
+                Assert.Null(await settings.SavePlanDownloadLocationAsync(location + "x"));
+            }
+            finally
+            {
+                ServerStore.Change(d => d.UnsupportedCalls.Remove("Plans.SavePlanAsync"));
+            }
         }
 
         [Fact]

@@ -155,13 +155,14 @@ namespace Hydrogen.Net.Services
             catch (AvailWebException awex)
             {
                 LogAvailWebException(awex);
+                plan = null;
             }
             catch (Exception e)
             {
                 LOG.Error(e);
+                plan = null;
             }
-            // Null when the plan did not exist or either call failed; a failed save after a
-            // successful read also leaves plan as the fetched, unsaved copy with the new location.
+            // Null when the plan did not exist or either call failed.
             return plan;
         }
 
