@@ -33,7 +33,7 @@ namespace Hydrogen.Net.Services
             // Transport security with Windows message credentials and no security-context or
             // service-credential negotiation. The current Windows user's network credentials are
             // sent to the token service.
-            binding.Security.Mode = SecurityMode.Transport;
+            binding.Security.Mode = SecurityMode.TransportWithMessageCredential;
             binding.Security.Message.ClientCredentialType = MessageCredentialType.Windows;
             binding.Security.Message.EstablishSecurityContext = false;
             binding.Security.Message.NegotiateServiceCredential = false;
