@@ -51,8 +51,8 @@ namespace Hydrogen.Net.Extensions {
       MemoryCache.Channels.Process(cache => {
         var channelIds = content.Channels.Select(channel => channel.Id.ToString()).Intersect(cache.Keys);
 
-        // A set collapses identical claims granted by several channels before they are added to
-        // the content.
+        // Identical claims (same type and value) granted by several channels are collapsed before
+        // they are added to the content.
         var claimSet = new HashSet<Claim>();
         foreach (var channelId in channelIds) {
           var channel = cache[channelId] as IChannel;
@@ -64,7 +64,7 @@ namespace Hydrogen.Net.Extensions {
           }
         }
 
-        foreach (var claim in claimSet) {
+        foreach (var claim in claimSet.GroupBy(c => new { c.Type, c.Value }).Select(g => g.First())) {
           content.Claims.Add(claim);
         }
       });

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using System.Web;
 using AVAIL.Infrastructure.Events;
 using Hydrogen.Net.Core.Events;
 using AVAIL.Infrastructure.Interfaces;
@@ -53,9 +54,9 @@ namespace Hydrogen.Net.Services
 
 		public async Task Logout(string token)
 		{
-			// The query values are joined unencoded, so a token, state or redirect URI that
-			// contains reserved characters changes the URL.
-			var target = mAuthorizationOptions.LogoutEndpoint + "?id_token_hint=" + token + "&" + "state=" + mAuthorizationOptions.State + "&" + "post_logout_redirect_uri=" + mAuthorizationOptions.PostLogoutRedirectUri;
+			// The query values are encoded, so a token, state or redirect URI that contains
+			// reserved characters keeps the URL intact.
+			var target = mAuthorizationOptions.LogoutEndpoint + "?id_token_hint=" + HttpUtility.UrlEncode(token) + "&" + "state=" + HttpUtility.UrlEncode(mAuthorizationOptions.State) + "&" + "post_logout_redirect_uri=" + HttpUtility.UrlEncode(mAuthorizationOptions.PostLogoutRedirectUri);
 			await mWebUI.Logout(new Uri(target), new Uri(mAuthorizationOptions.PostLogoutRedirectUri));
 		}
 	}
