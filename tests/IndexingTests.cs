@@ -177,6 +177,29 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
+        public void JobWhoseMiddleBatchIsRefusedIsNotReportedComplete()
+        {
+            var job = Job("Refused", Tree("refused", Enumerable.Range(0, 25).Select(i => i + ".txt").ToArray()));
+            var channelId = job.DestinationChannel.Id;
+            var batches = 0;
+            var completed = false;
+            // The right to index is taken away after the first batch and given back after the second.
+            EventAggregator.GetEvent<ChannelIndexingAlert>().Subscribe(a =>
+            {
+                if (a.Channel.Id == channelId)
+                {
+                    var actions = ++batches == 1 ? new List<string> { "Read" } : new List<string> { "Read", "IndexContent" };
+                    ServerStore.Change(d => d.Channels.Single(c => c.Id == channelId).Permissions[TestHost.UserId.ToString()] = actions);
+                }
+            });
+            EventAggregator.GetEvent<ChannelIndexingCompleteAlert>().Subscribe(a => completed |= a.Channel.Id == channelId);
+
+            Run(job);
+
+            Assert.False(completed);
+        }
+
+        [Fact]
         public void JobPendingAtShutdownRunsAtTheNextStart()
         {
             var job = Job("Pending", Tree("pending", "p.txt"));

@@ -261,9 +261,13 @@ namespace Hydrogen.Net.Services.Indexing
 				var fileToAdd = this._queuedContent.Take(_bulkCount).ToArray();
 				
 				currentCount += fileToAdd.Count();
-				// Only the last batch's result is returned, so an earlier failed batch is not
-				// reported if the final one succeeds.
+				// A failed batch ends the loop with its items and the later ones still queued, so
+				// the job reports the failure.
 				result = await mIndexContentService.ChannelService.AddContentAsync(channel, fileToAdd, CancellationToken.None);
+				if (!result)
+				{
+					break;
+				}
 				foreach (var item in fileToAdd)
 				{
 					this._queuedContent.Remove(item);
