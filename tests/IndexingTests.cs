@@ -200,6 +200,33 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
+        public void ItemsACancelledJobLeftUnsentAreNotTheNextJobs()
+        {
+            var context = new IndexExecuteContext(TestHost.Get<IIndexContentService>());
+            var first = Job("Left unsent", Tree("unsent", Enumerable.Range(0, 25).Select(i => i + ".txt").ToArray()));
+            var next = Job("Next", Tree("next", "n.txt"));
+            IIndexJob remaining = null;
+            context.StatusChanged += s =>
+            {
+                if (s.JobID == first.ID && s.PercentComplete == 0.4m)
+                {
+                    context.CancelJob(first.ID);
+                }
+                if (s.JobID == next.ID && s.PercentComplete == 0.1m)
+                {
+                    // What a shutdown during the next job's scan would keep.
+                    remaining = context.GetRemainingIndexJob();
+                }
+            };
+
+            context.Execute(first);
+            context.Execute(next);
+
+            Assert.Null(remaining);
+            Assert.Equal("n.txt", ChannelItems(next.DestinationChannel.Id).Single().Title);
+        }
+
+        [Fact]
         public void JobPendingAtShutdownRunsAtTheNextStart()
         {
             var job = Job("Pending", Tree("pending", "p.txt"));

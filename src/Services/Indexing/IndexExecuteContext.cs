@@ -109,6 +109,8 @@ namespace Hydrogen.Net.Services.Indexing
 		{
 			// indexing is done via workflow pipeline
 			mItemSavedCount = 0;
+			// Items a previous job left unsent (cancelled or failed) are not this job's.
+			_queuedContent = new List<IIndexContent>();
 			mJobToProcess = job;
 			_cancellationTokenSource = new CancellationTokenSource();
 			// With no source to scan the pipeline is never built, so such a job must supply its
