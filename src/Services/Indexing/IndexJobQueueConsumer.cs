@@ -12,6 +12,7 @@ using Hydrogen.Net.Core.Extensions;
 using Hydrogen.Net.Core.Models;
 using Hydrogen.Net.Helpers;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -67,9 +68,9 @@ namespace Hydrogen.Net.Services.Indexing
 		/// </summary>
 		private const int WORKER_JOIN_TIMEOUT = 5000;
 		/// <summary>
-		/// The ids of the cancelled jobs.
+		/// The ids of the cancelled jobs; added to on a caller's thread while the worker reads it.
 		/// </summary>
-		private static List<Guid> _cancelledJobs = new List<Guid>();
+		private static ConcurrentBag<Guid> _cancelledJobs = new ConcurrentBag<Guid>();
 
 		#region Events
 
