@@ -44,6 +44,11 @@ namespace Hydrogen.Net.Services.Indexing
 		/// A flag to indicate the status of the workers.
 		/// </summary>
 		private bool mIsRunning = false;
+		/// <summary>
+		/// Set by a poke and cleared by the worker, so a poke sent while the worker is not waiting
+		/// is not lost.
+		/// </summary>
+		private bool mPoked = false;
 		
 		/// <summary>
 		/// The work queue
@@ -139,8 +144,9 @@ namespace Hydrogen.Net.Services.Indexing
 			// pulse the worker to start processing the next item in the queue
 			lock (mLocker)
 			{
-				// Pulse wakes only a thread already waiting; a poke sent while the worker is busy
-				// is not stored, so the worker rechecks the queue before waiting.
+				// Pulse wakes only a thread already waiting; a poke sent while the worker is not
+				// waiting is kept in mPoked, so the worker rechecks the queue instead of waiting.
+				mPoked = true;
 				Monitor.Pulse(mLocker);
 			}
 		}
@@ -233,7 +239,12 @@ namespace Hydrogen.Net.Services.Indexing
 					// to work when someone enqueues data on the queue
 					lock (mLocker)
 					{
-						Monitor.Wait(mLocker);
+						// A poke or shutdown that came after the failed dequeue ends the wait at once.
+						while (!mPoked && mIsRunning)
+						{
+							Monitor.Wait(mLocker);
+						}
+						mPoked = false;
 					}
 
 				}
