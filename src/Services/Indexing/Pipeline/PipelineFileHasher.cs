@@ -14,10 +14,11 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
 			try
 			{
 				using (var stream = item.FileInfo.OpenRead())
+				using (var sha = SHA256.Create())
 				{
 					// The hash is the Base64 form of the 32-byte SHA-256 digest, which is a
 					// 44-character string.
-					var hash = Convert.ToBase64String(SHA256.Create().ComputeHash(stream));
+					var hash = Convert.ToBase64String(sha.ComputeHash(stream));
 					item.Hash = hash;
 				}
 				item.Status = CreateContentStatus.Success;
