@@ -144,6 +144,7 @@ namespace Hydrogen.Net.Services.Indexing
 					foreach (var item in job.Content)
 					{
 						mResults.Add(item);
+						mItemSavedCount++;
 					}
 				}
 				else
