@@ -247,7 +247,8 @@ namespace Hydrogen.Net.Services.Indexing
 		
 		private async Task<bool> AddContentBulkAsync(IIndexChannel channel, IList<IIndexContent> content)
 		{
-			var result = false;
+			// A job with nothing to add has failed nowhere.
+			var result = true;
 			var total = content.Count();
 			int currentCount = 0;
 			// Working copy so unsent items can be recovered by GetRemainingIndexJob if the job is
