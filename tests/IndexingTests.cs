@@ -58,6 +58,10 @@ namespace Hydrogen.Net.Tests
             job.DynamicPaths.Add(new DynamicPath { Id = pathId, Path = root });
             job.GlobalTags["Project"] = new List<string> { "P1" };
             job.FilterGroups = new List<IContentFilterGroup> { Group(FilterType.EXCLUSION, Filter(FilterFunction.ENDS_WITH, "draft")) };
+            var begun = new ConcurrentQueue<Guid>();
+            var ended = new ConcurrentQueue<Guid>();
+            EventAggregator.GetEvent<ObjectBeginSynchronizingEvent>().Subscribe(s => { if (s.ObjectId == job.DestinationChannel.Id) begun.Enqueue(s.SequenceId); });
+            EventAggregator.GetEvent<ObjectEndSynchronizingEvent>().Subscribe(s => { if (s.ObjectId == job.DestinationChannel.Id) ended.Enqueue(s.SequenceId); });
 
             var items = Run(job);
 
@@ -72,6 +76,9 @@ namespace Hydrogen.Net.Tests
             var statuses = mStatuses[job.ID].Select(s => s.JobStatus + " " + s.PercentComplete);
             Assert.Equal(new[] { "Started 10", "Started 10", "InProcess 100", "Completed 100" }, statuses);
             Assert.True(SpinWait.SpinUntil(() => !Cached(job.ID), 10000), "the done job stayed in the job cache");
+            // The worker ends the sync sequence announced when the job was queued.
+            Assert.True(SpinWait.SpinUntil(() => ended.Any(), 10000), "no sync sequence ended");
+            Assert.Equal(begun, ended);
         }
 
         [Fact]
