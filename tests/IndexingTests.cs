@@ -58,6 +58,10 @@ namespace Hydrogen.Net.Tests
             job.DynamicPaths.Add(new DynamicPath { Id = pathId, Path = root });
             job.GlobalTags["Project"] = new List<string> { "P1" };
             job.FilterGroups = new List<IContentFilterGroup> { Group(FilterType.EXCLUSION, Filter(FilterFunction.ENDS_WITH, "draft")) };
+            var begun = new ConcurrentQueue<Guid>();
+            var ended = new ConcurrentQueue<Guid>();
+            EventAggregator.GetEvent<ObjectBeginSynchronizingEvent>().Subscribe(s => { if (s.ObjectId == job.DestinationChannel.Id) begun.Enqueue(s.SequenceId); });
+            EventAggregator.GetEvent<ObjectEndSynchronizingEvent>().Subscribe(s => { if (s.ObjectId == job.DestinationChannel.Id) ended.Enqueue(s.SequenceId); });
 
             var items = Run(job);
 
@@ -72,6 +76,9 @@ namespace Hydrogen.Net.Tests
             var statuses = mStatuses[job.ID].Select(s => s.JobStatus + " " + s.PercentComplete);
             Assert.Equal(new[] { "Started 10", "Started 10", "InProcess 100", "Completed 100" }, statuses);
             Assert.True(SpinWait.SpinUntil(() => !Cached(job.ID), 10000), "the done job stayed in the job cache");
+            // The worker ends the sync sequence announced when the job was queued.
+            Assert.True(SpinWait.SpinUntil(() => ended.Any(), 10000), "no sync sequence ended");
+            Assert.Equal(begun, ended);
         }
 
         [Fact]
@@ -174,6 +181,56 @@ namespace Hydrogen.Net.Tests
 
             Assert.Equal(10, ChannelItems(job.DestinationChannel.Id).Count);
             Assert.DoesNotContain(mStatuses[job.ID], s => s.JobStatus == IndexJobStatusEnum.Completed);
+        }
+
+        [Fact]
+        public void JobWhoseMiddleBatchIsRefusedIsNotReportedComplete()
+        {
+            var job = Job("Refused", Tree("refused", Enumerable.Range(0, 25).Select(i => i + ".txt").ToArray()));
+            var channelId = job.DestinationChannel.Id;
+            var batches = 0;
+            var completed = false;
+            // The right to index is taken away after the first batch and given back after the second.
+            EventAggregator.GetEvent<ChannelIndexingAlert>().Subscribe(a =>
+            {
+                if (a.Channel.Id == channelId)
+                {
+                    var actions = ++batches == 1 ? new List<string> { "Read" } : new List<string> { "Read", "IndexContent" };
+                    ServerStore.Change(d => d.Channels.Single(c => c.Id == channelId).Permissions[TestHost.UserId.ToString()] = actions);
+                }
+            });
+            EventAggregator.GetEvent<ChannelIndexingCompleteAlert>().Subscribe(a => completed |= a.Channel.Id == channelId);
+
+            Run(job);
+
+            Assert.False(completed);
+        }
+
+        [Fact]
+        public void ItemsACancelledJobLeftUnsentAreNotTheNextJobs()
+        {
+            var context = new IndexExecuteContext(TestHost.Get<IIndexContentService>());
+            var first = Job("Left unsent", Tree("unsent", Enumerable.Range(0, 25).Select(i => i + ".txt").ToArray()));
+            var next = Job("Next", Tree("next", "n.txt"));
+            IIndexJob remaining = null;
+            context.StatusChanged += s =>
+            {
+                if (s.JobID == first.ID && s.PercentComplete == 0.4m)
+                {
+                    context.CancelJob(first.ID);
+                }
+                if (s.JobID == next.ID && s.PercentComplete == 0.1m)
+                {
+                    // What a shutdown during the next job's scan would keep.
+                    remaining = context.GetRemainingIndexJob();
+                }
+            };
+
+            context.Execute(first);
+            context.Execute(next);
+
+            Assert.Null(remaining);
+            Assert.Equal("n.txt", ChannelItems(next.DestinationChannel.Id).Single().Title);
         }
 
         [Fact]

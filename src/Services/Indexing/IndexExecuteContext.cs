@@ -109,6 +109,8 @@ namespace Hydrogen.Net.Services.Indexing
 		{
 			// indexing is done via workflow pipeline
 			mItemSavedCount = 0;
+			// Items a previous job left unsent (cancelled or failed) are not this job's.
+			_queuedContent = new List<IIndexContent>();
 			mJobToProcess = job;
 			_cancellationTokenSource = new CancellationTokenSource();
 			// With no source to scan the pipeline is never built, so such a job must supply its
@@ -142,6 +144,7 @@ namespace Hydrogen.Net.Services.Indexing
 					foreach (var item in job.Content)
 					{
 						mResults.Add(item);
+						mItemSavedCount++;
 					}
 				}
 				else
@@ -244,7 +247,8 @@ namespace Hydrogen.Net.Services.Indexing
 		
 		private async Task<bool> AddContentBulkAsync(IIndexChannel channel, IList<IIndexContent> content)
 		{
-			var result = false;
+			// A job with nothing to add has failed nowhere.
+			var result = true;
 			var total = content.Count();
 			int currentCount = 0;
 			// Working copy so unsent items can be recovered by GetRemainingIndexJob if the job is
@@ -261,9 +265,13 @@ namespace Hydrogen.Net.Services.Indexing
 				var fileToAdd = this._queuedContent.Take(_bulkCount).ToArray();
 				
 				currentCount += fileToAdd.Count();
-				// Only the last batch's result is returned, so an earlier failed batch is not
-				// reported if the final one succeeds.
+				// A failed batch ends the loop with its items and the later ones still queued, so
+				// the job reports the failure.
 				result = await mIndexContentService.ChannelService.AddContentAsync(channel, fileToAdd, CancellationToken.None);
+				if (!result)
+				{
+					break;
+				}
 				foreach (var item in fileToAdd)
 				{
 					this._queuedContent.Remove(item);
