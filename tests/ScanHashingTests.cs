@@ -60,6 +60,24 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
+        public void TwoQueuedScansOfAMovedFileAreBothAnnounced()
+        {
+            var folder = "twice-" + Guid.NewGuid().ToString("N");
+            var oldPath = WriteFile(TestHost.PathOf(folder, "a", "twice.rvt"));
+            var avaid = new Hasher().ComputeHash(new FileInfo(oldPath));
+            var (content, _) = ContentAt("twice", avaid, oldPath);
+            File.Move(oldPath, TestHost.PathOf(folder, "b", "twice.rvt"));
+            var results = Announcements(avaid);
+
+            // The second scan is queued before the first completes.
+            TestHost.Get<IScanService>().BeginScanForContent(content, null);
+            TestHost.Get<IScanService>().BeginScanForContent(content, null);
+
+            Assert.True(results.TryTake(out var first, WAIT) && first.IsFound, "the first scan was not announced found");
+            Assert.True(results.TryTake(out var second, WAIT) && second.IsFound, "the second scan was not announced found");
+        }
+
+        [Fact]
         public void MissingFileIsAnnouncedNotFoundAndRepeatsAreAnsweredFromTheCache()
         {
             var folder = "gone-" + Guid.NewGuid().ToString("N");

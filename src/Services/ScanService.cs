@@ -153,9 +153,8 @@ namespace Hydrogen.Net.Services
                     mAlreadyFoundContent.Add(args.Avaid, value);
                 }
 
-                // Dictionary.Add throws if this bad path is already mapped for the avaid, so a
-                // second found result for the same path raises out of the scan-complete handler.
-                mAlreadyFoundContent[args.Avaid].Add(args.BadPath, args.NewPath);
+                // A second found result for the same bad path replaces the path it maps to.
+                mAlreadyFoundContent[args.Avaid][args.BadPath] = args.NewPath;
             }
             finally
             {
