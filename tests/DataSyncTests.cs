@@ -72,7 +72,7 @@ namespace Hydrogen.Net.Tests
             WorkProcessor.CreateCollectionUpdateWorkUnit(new List<SyncedPanel>(), panel, panel.Id, "Children");
 
             var posts = PostsOf(panel.Id);
-            Assert.Equal(new[] { ActionType.Create, ActionType.Update, ActionType.Delete, ActionType.Create }, posts.Select(p => p.Action).ToArray());
+            Assert.Equal(new[] { ActionType.Create, ActionType.Update, ActionType.Delete, ActionType.Update }, posts.Select(p => p.Action).ToArray());
             Assert.All(posts, p => Assert.Equal("panel-agent", p.AgentId));
             Assert.All(posts, p => Assert.Equal(userId.ToString(), p.UserId));
             Assert.Equal("first", posts[0].Changes["Name"]);

@@ -24,7 +24,7 @@ namespace Hydrogen.Net.Synchronization.Work
         /// SynchronizationAttribute.
         /// </summary>
         public CollectionChangeWorkUnit(IEnumerable collection, object entity, object entityId, WorkType workType, string referencingPropertyName)
-            : base(entity, entityId, workType, new Strategy.PostCreateStrategy())
+            : base(entity, entityId, workType, new Strategy.PostUpdateStrategy())
         {
             _collection = collection;
             _referencingPropertyName = referencingPropertyName;
