@@ -307,6 +307,9 @@ namespace Hydrogen.Net.Tests
             sync.BeginSequence(first, objectId, typeof(Channel));
             sync.BeginSequence(second, objectId, typeof(Channel));
             Assert.Equal(new[] { first, second }, ServerStore.Read(d => d.SyncSequences.Where(s => s.ObjectId == objectId).Select(s => s.SequenceId).ToList()));
+            // Beginning a sequence again is tolerated: it stays tracked once and the server's refusal is not an error.
+            sync.BeginSequence(first, objectId, typeof(Channel));
+            Assert.DoesNotContain(mLog.LoggerEvents.ToList(), e => e.Level == LogLevel.Error && e.MessageObject?.ToString().Contains(first.ToString()) == true);
 
             sync.GetActiveSequences();
             Assert.Equal(new[] { first, second }, begun.Where(s => s.ObjectId == objectId).Select(s => s.SequenceId));

@@ -120,12 +120,12 @@ namespace Hydrogen.Net.Services
             {
                 // Run on the thread pool and wait there so the async save is completed
                 // synchronously without capturing the caller's synchronization context; the ct
-                // argument is never used.
+                // argument is never used. GetResult throws the save's own exception, unwrapped.
                 var task = Task.Run(() =>
                 {
                     return SynchronizationClient.SaveAsync(seqJob);
                 });
-                task.Wait();
+                task.GetAwaiter().GetResult();
             }
             catch (AggregateException e)
             {
@@ -217,9 +217,8 @@ namespace Hydrogen.Net.Services
 
                 if (mActiveSequences.ContainsKey(sequence.ObjectId))
                 {
-                    // Dictionary.Add throws if this sequence id is already tracked for the object,
-                    // so beginning the same sequence twice throws before the save.
-                    mActiveSequences[sequence.ObjectId].Add(sequence.SequenceId, sequence);
+                    // Beginning a sequence already tracked for the object tracks it once.
+                    mActiveSequences[sequence.ObjectId][sequence.SequenceId] = sequence;
                 }
                 else
                 {
