@@ -142,6 +142,15 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
+        public void ThumbnailJobWithoutPreviewsEndsInError()
+        {
+            // Imaging is missing here, so no preview of the file can be made.
+            var job = TestHost.Get<ICloudJobFactory>().CreateThumbnailJob(TestHost.AccountId, new AWSJobContext(Endpoint), NewContent(FileWithText("sheet.dwg")), "source", Guid.NewGuid());
+
+            Assert.Equal(IndexJobStatusEnum.Error, RunJob(job).Last().JobStatusEnum);
+        }
+
+        [Fact]
         public void MissingFileEndsInErrorWithItsLogFileAndChangeLog()
         {
             var sourceId = TestHost.AddChannel("missing source", "Read");

@@ -298,9 +298,10 @@ namespace Hydrogen.Net.Services
                         return;
                     }
 
-                    // On invalid previews for non-Harvest content no status is posted and nothing
-                    // is thrown, so the job gets neither Complete nor Error.
+                    // On invalid previews for non-Harvest content nothing is uploaded: the job ends
+                    // in Error.
                     LOG.ErrorFormat("Large or Small Preview could not be retrieved. contentId: {0}, LargePreview is NULL: {1}, SmallPreview is NULL: {2}", contentId, thumbnailResult.LargePreview.Value == null, thumbnailResult.SmallPreview.Value == null);
+                    this.PostJobStatus(uploadJob, IndexJobStatusEnum.Error, "Error");
                 }
             }
             catch (AmazonS3Exception ex)
