@@ -139,12 +139,9 @@ namespace Hydrogen.Net.Services
                         }
 
                         await PerformUploadAsync(cloudEndpoint, associateFile, objectKey, amazonClient);
+                        // Only an uploaded (.txt) file gets its URL registered.
+                        associatedFileUrls.Add(cloudEndpoint + "/" + objectKey);
                     }
-
-                    // Runs for every associated file, including non-.txt ones that were not
-                    // uploaded; for those the URL added is the last objectKey computed, which is
-                    // the content key or the key of the previous .txt file.
-                    associatedFileUrls.Add(cloudEndpoint + "/" + objectKey);
                 }
 
                 // Add the thumbnail
