@@ -151,6 +151,17 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
+        public void JobsStillRunAfterAFailedJobWhoseErrorCannotBeLogged()
+        {
+            var cloudId = TestHost.AddChannel("unlogged cloud", "Read", "Edit");
+            // The server knows no such source channel, so it refuses the failed job's change log.
+            var failed = NewPublishJob(NewContent(TestHost.PathOf("unlogged", Guid.NewGuid().ToString("N"), "gone.dwg")), Guid.NewGuid(), cloudId, ChannelTypeEnum.INDEX);
+            Assert.Equal(IndexJobStatusEnum.Error, RunJob(failed).Last().JobStatusEnum);
+
+            Assert.Equal(IndexJobStatusEnum.Complete, RunJob(NewPublishJob(NewContent(FileWithText("next.dwg")), Guid.NewGuid(), cloudId, ChannelTypeEnum.INDEX)).Last().JobStatusEnum);
+        }
+
+        [Fact]
         public void MissingFileEndsInErrorWithItsLogFileAndChangeLog()
         {
             var sourceId = TestHost.AddChannel("missing source", "Read");

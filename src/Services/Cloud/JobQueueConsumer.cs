@@ -116,10 +116,17 @@ namespace Hydrogen.Net.Services.Cloud
                     LOG.Error(e.Message);
 
                     // job is null when the dequeue itself failed, so there is nothing to hand the
-                    // error to.
+                    // error to. A failure of the error handling is logged too, so this loop goes on.
                     if (job != null)
                     {
-                        await mContext.ExecuteErrorHandlingAsync(job, e);
+                        try
+                        {
+                            await mContext.ExecuteErrorHandlingAsync(job, e);
+                        }
+                        catch (Exception handlingError)
+                        {
+                            LOG.Error(handlingError.Message);
+                        }
                     }
                 }
 
