@@ -67,6 +67,11 @@ namespace Hydrogen.Net.Services.Cloud
             {
                 for (int i = 0; i < MAX_WORKERS; i++)
                 {
+                    // A worker started by an earlier call keeps consuming; no second one is added.
+                    if (mWorkers[i] != null)
+                    {
+                        continue;
+                    }
                     Thread thWorker = new Thread(Consume)
                     {
                         Name = string.Format("IndexWorker{0} Thread", i),
