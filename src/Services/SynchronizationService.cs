@@ -177,15 +177,17 @@ namespace Hydrogen.Net.Services
             IList<ISynchronizationSequence> activeSeqs = new List<ISynchronizationSequence>();
             try
             {
-                // Iterated without mLocker, so a concurrent begin or finish can make enumeration
-                // throw, which lands in the general catch.
-                foreach (var aSeq in mActiveSequences.Keys)
+                // Iterated under mLocker, so a concurrent begin or finish waits for the listing.
+                lock (mLocker)
                 {
-                    foreach (var kvp in mActiveSequences[aSeq])
+                    foreach (var aSeq in mActiveSequences.Keys)
                     {
-                        // Re-announces each active sequence as beginning; the list returned is
-                        // always empty.
-                        EventAggregator.GetEvent<ObjectBeginSynchronizingEvent>().Publish(kvp.Value);
+                        foreach (var kvp in mActiveSequences[aSeq])
+                        {
+                            // Re-announces each active sequence as beginning and returns it.
+                            activeSeqs.Add(kvp.Value);
+                            EventAggregator.GetEvent<ObjectBeginSynchronizingEvent>().Publish(kvp.Value);
+                        }
                     }
                 }
                 return activeSeqs;
