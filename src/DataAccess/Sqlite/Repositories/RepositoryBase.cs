@@ -72,7 +72,7 @@ namespace Hydrogen.Net.DataAccess.Sqlite.Repositories {
             }
           }
         } catch (Exception e) {
-          LOG.ErrorFormat(e.Message);
+          LOG.Error(e.Message);
         }
       }
     }
