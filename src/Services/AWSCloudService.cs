@@ -86,7 +86,7 @@ namespace Hydrogen.Net.Services
                 }
 
                 Guid accountId = ApplicationContext.LocalCredentials.AccountId.GetValueOrDefault();
-                AmazonS3Client amazonClient = GetAmazonS3Client(accountId.ToString());
+                using AmazonS3Client amazonClient = GetAmazonS3Client(accountId.ToString());
                 bool isMarketplacePublish = publishJob.PublishType == ChannelTypeEnum.Marketplace;
                 bool isHarvestContent = IsHarvestContent(publishJob.Content);
                 Guid contentId = file.Id;
@@ -235,7 +235,7 @@ namespace Hydrogen.Net.Services
                 ThumbnailResult thumbnailResult;
                 string smallThumbObjectKey, largeThumbObjectKey;
                 Guid accountId = uploadThumbnailJob.AccountId;
-                AmazonS3Client amazonClient = GetAmazonS3Client(accountId.ToString());
+                using AmazonS3Client amazonClient = GetAmazonS3Client(accountId.ToString());
                 bool isHarvestContent = IsHarvestContent(uploadThumbnailJob.Content);
                 string contentId = uploadThumbnailJob.Content.Id.ToString();
 
@@ -330,7 +330,7 @@ namespace Hydrogen.Net.Services
         public override async Task PerformChannelPreviewImageJobUpload(IUploadItem uploadJob, System.Threading.CancellationToken ct = default(System.Threading.CancellationToken))
         {
             UploadChannelPreviewImageJob uploadChannelPreviewImageJob = (UploadChannelPreviewImageJob)uploadJob;
-            var amazonClient = GetAmazonS3Client(uploadChannelPreviewImageJob.AccountId.ToString());
+            using var amazonClient = GetAmazonS3Client(uploadChannelPreviewImageJob.AccountId.ToString());
             var previewImageLocation = uploadChannelPreviewImageJob.PreviewImageLocation;
             var cloudEndpoint = uploadChannelPreviewImageJob.JobContext.GetValue<string>(CLOUD_ENDPOINT);
             var channelId = uploadChannelPreviewImageJob.ChannelId;
@@ -392,7 +392,7 @@ namespace Hydrogen.Net.Services
             if (ThumbnailHelper.IsValidImage(thumbnailResult.SmallPreview.Value) && ThumbnailHelper.IsValidImage(thumbnailResult.LargePreview.Value))
             {
                 // The S3 client is created only when there is something to upload.
-                var amazonClient = GetAmazonS3Client(accountId.ToString());
+                using var amazonClient = GetAmazonS3Client(accountId.ToString());
                 await UploadThumbnail(cloudEndpoint, smallThumbObjectKey, thumbnailResult.SmallPreview, amazonClient);
                 await UploadThumbnail(cloudEndpoint, largeThumbObjectKey, thumbnailResult.LargePreview, amazonClient);
 

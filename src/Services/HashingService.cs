@@ -129,8 +129,9 @@ namespace Hydrogen.Net.Services
 
                 var hash = "";
                 using (var hashRunner = new FileInfo(job.Location).OpenRead())
+                using (var sha256 = SHA256.Create())
                 {
-                    hash = Convert.ToBase64String(SHA256.Create().ComputeHash(hashRunner));
+                    hash = Convert.ToBase64String(sha256.ComputeHash(hashRunner));
                 }
                 // The update call is not awaited, so the job is deleted whether or not the hash
                 // reaches the content service.

@@ -11,8 +11,10 @@ namespace Hydrogen.Net.Utilities
         /// </summary>
         public static string ComputeHash(byte[] bytes)
         {
-            var provider = new MD5CryptoServiceProvider();
-            return Convert.ToBase64String(provider.ComputeHash(bytes));
+            using (var provider = new MD5CryptoServiceProvider())
+            {
+                return Convert.ToBase64String(provider.ComputeHash(bytes));
+            }
         }
     }
 }

@@ -52,7 +52,9 @@ namespace Hydrogen.Net.DataAccess.Context {
       var connection = new SQLiteConnection { ConnectionString = Database.Connection.ConnectionString };
       try {
         connection.Open();
-        new SQLiteCommand(_createTableStatement, connection).ExecuteNonQuery();
+        using (var command = new SQLiteCommand(_createTableStatement, connection)) {
+          command.ExecuteNonQuery();
+        }
       } catch (Exception e) {
         LOG.Error(e);
       } finally {
