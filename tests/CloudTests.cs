@@ -142,6 +142,26 @@ namespace Hydrogen.Net.Tests
         }
 
         [Fact]
+        public void ThumbnailJobWithoutPreviewsEndsInError()
+        {
+            // Imaging is missing here, so no preview of the file can be made.
+            var job = TestHost.Get<ICloudJobFactory>().CreateThumbnailJob(TestHost.AccountId, new AWSJobContext(Endpoint), NewContent(FileWithText("sheet.dwg")), "source", Guid.NewGuid());
+
+            Assert.Equal(IndexJobStatusEnum.Error, RunJob(job).Last().JobStatusEnum);
+        }
+
+        [Fact]
+        public void JobsStillRunAfterAFailedJobWhoseErrorCannotBeLogged()
+        {
+            var cloudId = TestHost.AddChannel("unlogged cloud", "Read", "Edit");
+            // The server knows no such source channel, so it refuses the failed job's change log.
+            var failed = NewPublishJob(NewContent(TestHost.PathOf("unlogged", Guid.NewGuid().ToString("N"), "gone.dwg")), Guid.NewGuid(), cloudId, ChannelTypeEnum.INDEX);
+            Assert.Equal(IndexJobStatusEnum.Error, RunJob(failed).Last().JobStatusEnum);
+
+            Assert.Equal(IndexJobStatusEnum.Complete, RunJob(NewPublishJob(NewContent(FileWithText("next.dwg")), Guid.NewGuid(), cloudId, ChannelTypeEnum.INDEX)).Last().JobStatusEnum);
+        }
+
+        [Fact]
         public void MissingFileEndsInErrorWithItsLogFileAndChangeLog()
         {
             var sourceId = TestHost.AddChannel("missing source", "Read");

@@ -86,7 +86,7 @@ namespace Hydrogen.Net.Services
                 }
 
                 Guid accountId = ApplicationContext.LocalCredentials.AccountId.GetValueOrDefault();
-                AmazonS3Client amazonClient = GetAmazonS3Client(accountId.ToString());
+                using AmazonS3Client amazonClient = GetAmazonS3Client(accountId.ToString());
                 bool isMarketplacePublish = publishJob.PublishType == ChannelTypeEnum.Marketplace;
                 bool isHarvestContent = IsHarvestContent(publishJob.Content);
                 Guid contentId = file.Id;
@@ -139,12 +139,9 @@ namespace Hydrogen.Net.Services
                         }
 
                         await PerformUploadAsync(cloudEndpoint, associateFile, objectKey, amazonClient);
+                        // Only an uploaded (.txt) file gets its URL registered.
+                        associatedFileUrls.Add(cloudEndpoint + "/" + objectKey);
                     }
-
-                    // Runs for every associated file, including non-.txt ones that were not
-                    // uploaded; for those the URL added is the last objectKey computed, which is
-                    // the content key or the key of the previous .txt file.
-                    associatedFileUrls.Add(cloudEndpoint + "/" + objectKey);
                 }
 
                 // Add the thumbnail
@@ -238,7 +235,7 @@ namespace Hydrogen.Net.Services
                 ThumbnailResult thumbnailResult;
                 string smallThumbObjectKey, largeThumbObjectKey;
                 Guid accountId = uploadThumbnailJob.AccountId;
-                AmazonS3Client amazonClient = GetAmazonS3Client(accountId.ToString());
+                using AmazonS3Client amazonClient = GetAmazonS3Client(accountId.ToString());
                 bool isHarvestContent = IsHarvestContent(uploadThumbnailJob.Content);
                 string contentId = uploadThumbnailJob.Content.Id.ToString();
 
@@ -298,9 +295,10 @@ namespace Hydrogen.Net.Services
                         return;
                     }
 
-                    // On invalid previews for non-Harvest content no status is posted and nothing
-                    // is thrown, so the job gets neither Complete nor Error.
+                    // On invalid previews for non-Harvest content nothing is uploaded: the job ends
+                    // in Error.
                     LOG.ErrorFormat("Large or Small Preview could not be retrieved. contentId: {0}, LargePreview is NULL: {1}, SmallPreview is NULL: {2}", contentId, thumbnailResult.LargePreview.Value == null, thumbnailResult.SmallPreview.Value == null);
+                    this.PostJobStatus(uploadJob, IndexJobStatusEnum.Error, "Error");
                 }
             }
             catch (AmazonS3Exception ex)
@@ -332,7 +330,7 @@ namespace Hydrogen.Net.Services
         public override async Task PerformChannelPreviewImageJobUpload(IUploadItem uploadJob, System.Threading.CancellationToken ct = default(System.Threading.CancellationToken))
         {
             UploadChannelPreviewImageJob uploadChannelPreviewImageJob = (UploadChannelPreviewImageJob)uploadJob;
-            var amazonClient = GetAmazonS3Client(uploadChannelPreviewImageJob.AccountId.ToString());
+            using var amazonClient = GetAmazonS3Client(uploadChannelPreviewImageJob.AccountId.ToString());
             var previewImageLocation = uploadChannelPreviewImageJob.PreviewImageLocation;
             var cloudEndpoint = uploadChannelPreviewImageJob.JobContext.GetValue<string>(CLOUD_ENDPOINT);
             var channelId = uploadChannelPreviewImageJob.ChannelId;
@@ -394,7 +392,7 @@ namespace Hydrogen.Net.Services
             if (ThumbnailHelper.IsValidImage(thumbnailResult.SmallPreview.Value) && ThumbnailHelper.IsValidImage(thumbnailResult.LargePreview.Value))
             {
                 // The S3 client is created only when there is something to upload.
-                var amazonClient = GetAmazonS3Client(accountId.ToString());
+                using var amazonClient = GetAmazonS3Client(accountId.ToString());
                 await UploadThumbnail(cloudEndpoint, smallThumbObjectKey, thumbnailResult.SmallPreview, amazonClient);
                 await UploadThumbnail(cloudEndpoint, largeThumbObjectKey, thumbnailResult.LargePreview, amazonClient);
 

@@ -120,12 +120,12 @@ namespace Hydrogen.Net.Services
             {
                 // Run on the thread pool and wait there so the async save is completed
                 // synchronously without capturing the caller's synchronization context; the ct
-                // argument is never used.
+                // argument is never used. GetResult throws the save's own exception, unwrapped.
                 var task = Task.Run(() =>
                 {
                     return SynchronizationClient.SaveAsync(seqJob);
                 });
-                task.Wait();
+                task.GetAwaiter().GetResult();
             }
             catch (AggregateException e)
             {
@@ -177,15 +177,17 @@ namespace Hydrogen.Net.Services
             IList<ISynchronizationSequence> activeSeqs = new List<ISynchronizationSequence>();
             try
             {
-                // Iterated without mLocker, so a concurrent begin or finish can make enumeration
-                // throw, which lands in the general catch.
-                foreach (var aSeq in mActiveSequences.Keys)
+                // Iterated under mLocker, so a concurrent begin or finish waits for the listing.
+                lock (mLocker)
                 {
-                    foreach (var kvp in mActiveSequences[aSeq])
+                    foreach (var aSeq in mActiveSequences.Keys)
                     {
-                        // Re-announces each active sequence as beginning; the list returned is
-                        // always empty.
-                        EventAggregator.GetEvent<ObjectBeginSynchronizingEvent>().Publish(kvp.Value);
+                        foreach (var kvp in mActiveSequences[aSeq])
+                        {
+                            // Re-announces each active sequence as beginning and returns it.
+                            activeSeqs.Add(kvp.Value);
+                            EventAggregator.GetEvent<ObjectBeginSynchronizingEvent>().Publish(kvp.Value);
+                        }
                     }
                 }
                 return activeSeqs;
@@ -217,9 +219,8 @@ namespace Hydrogen.Net.Services
 
                 if (mActiveSequences.ContainsKey(sequence.ObjectId))
                 {
-                    // Dictionary.Add throws if this sequence id is already tracked for the object,
-                    // so beginning the same sequence twice throws before the save.
-                    mActiveSequences[sequence.ObjectId].Add(sequence.SequenceId, sequence);
+                    // Beginning a sequence already tracked for the object tracks it once.
+                    mActiveSequences[sequence.ObjectId][sequence.SequenceId] = sequence;
                 }
                 else
                 {

@@ -67,6 +67,11 @@ namespace Hydrogen.Net.Services.Cloud
             {
                 for (int i = 0; i < MAX_WORKERS; i++)
                 {
+                    // A worker started by an earlier call keeps consuming; no second one is added.
+                    if (mWorkers[i] != null)
+                    {
+                        continue;
+                    }
                     Thread thWorker = new Thread(Consume)
                     {
                         Name = string.Format("IndexWorker{0} Thread", i),
@@ -116,10 +121,17 @@ namespace Hydrogen.Net.Services.Cloud
                     LOG.Error(e.Message);
 
                     // job is null when the dequeue itself failed, so there is nothing to hand the
-                    // error to.
+                    // error to. A failure of the error handling is logged too, so this loop goes on.
                     if (job != null)
                     {
-                        await mContext.ExecuteErrorHandlingAsync(job, e);
+                        try
+                        {
+                            await mContext.ExecuteErrorHandlingAsync(job, e);
+                        }
+                        catch (Exception handlingError)
+                        {
+                            LOG.Error(handlingError.Message);
+                        }
                     }
                 }
 
