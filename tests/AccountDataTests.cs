@@ -18,7 +18,7 @@ using Xunit;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Jobs 12 to 19: channel groups, add-in applications, dynamic paths, key cards, links, recent
+    /// Channel groups, add-in applications, dynamic paths, key cards, links, recent
     /// searches, settings and sync sequences, through the services as the start composes them.
     /// </summary>
     public class AccountDataTests

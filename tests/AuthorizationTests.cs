@@ -17,7 +17,7 @@ using Xunit;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Job 4: the providers of the authorization service from AddAvail answer from the channel's
+    /// The providers of the authorization service from AddAvail answer from the channel's
     /// and the user's claims with the error codes of their code.
     /// </summary>
     public class AuthorizationTests

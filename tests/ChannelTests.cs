@@ -12,7 +12,7 @@ using Xunit;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Job 5: channels come from the server with the signed-in user's claims and are cached.
+    /// Channels come from the server with the signed-in user's claims and are cached.
     /// </summary>
     public class ChannelTests
     {

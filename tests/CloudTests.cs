@@ -20,7 +20,7 @@ using Xunit;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Job 26: publish jobs made by the cloud job factory, pushed on the message queue and run by
+    /// Publish jobs made by the cloud job factory, pushed on the message queue and run by
     /// the consumer that the sign-in started, upload to S3 (moto) and add the item to the cloud
     /// channel of the server stand-in.
     /// </summary>

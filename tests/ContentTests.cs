@@ -20,7 +20,7 @@ using Xunit;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Jobs 6 to 11: reading content, comments, tags, flags, related content and categories, content
+    /// Reading content, comments, tags, flags, related content and categories, content
     /// upkeep and the content cache, through the services as AddAvail joins them, against the server
     /// stand-in.
     /// </summary>

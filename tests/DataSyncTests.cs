@@ -55,7 +55,7 @@ namespace Hydrogen.Net.Tests
     }
 
     /// <summary>
-    /// Job 28: WorkProcessor posts a synchronized entity's changes to the data-sync store.
+    /// WorkProcessor posts a synchronized entity's changes to the data-sync store.
     /// </summary>
     public class DataSyncTests
     {

@@ -26,7 +26,7 @@ using Xunit;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Jobs 22 and 23: index jobs given to IIndexContentService.ProcessIndexJob run through the
+    /// Index jobs given to IIndexContentService.ProcessIndexJob run through the
     /// dataflow pipeline and leave their items in the server's channel.
     /// </summary>
     public class IndexingTests

@@ -26,7 +26,7 @@ using Xunit;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Jobs 20 and 21: toasts through the notification service, and the plug-in bridge over the named pipe that the
+    /// Toasts through the notification service, and the plug-in bridge over the named pipe that the
     /// start's PluginService serves, talked to by a pipe client as the plug-in would.
     /// </summary>
     public class PluginTests : IDisposable

@@ -17,7 +17,7 @@ using Xunit;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Jobs 24 and 25: ScanService finds moved content by its hash; HashingService hashes queued
+    /// ScanService finds moved content by its hash; HashingService hashes queued
     /// files from its SQLite job table and sends the hashes to the server.
     /// </summary>
     public class ScanHashingTests

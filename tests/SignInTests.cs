@@ -16,7 +16,7 @@ using LocalDatabase = Hydrogen.Net.DataAccess.Clients.AvailClient;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Jobs 2 and 3: sign-in through the login service LoginServiceFactory chooses, against the
+    /// Sign-in through the login service LoginServiceFactory chooses, against the
     /// server and sign-in service stand-ins. Each test starts on an empty avail.db (a first start of
     /// its own) and ends with the test user of <see cref="TestHost"/> signed in again.
     /// </summary>

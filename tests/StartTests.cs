@@ -16,7 +16,7 @@ using Xunit;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Job 1: the start composes the services, starts the self-running parts, signs in and stops
+    /// The start composes the services, starts the self-running parts, signs in and stops
     /// when its standard input closes.
     /// </summary>
     public class StartTests

@@ -19,7 +19,7 @@ using Xunit;
 namespace Hydrogen.Net.Tests
 {
     /// <summary>
-    /// Job 27: the thumbnail provider chain, the channel preview provider, palette thumbnails and
+    /// The thumbnail provider chain, the channel preview provider, palette thumbnails and
     /// the loopback that ThumbnailService starts. WPF is absent under Mono: loaded images are null.
     /// </summary>
     public class ThumbnailTests
