@@ -112,8 +112,7 @@ namespace Hydrogen.Net.Services.Indexing
 			// wanted.
 			crawler.LinkTo(DataflowBlock.NullTarget<IndexPipelineItem<FileInfo, DirectoryInfo>>());
 			crawler.Complete();
-			var t = crawler.AccumulaterCompletion;
-			t.Wait();
+			crawler.AccumulatorCompletion.Wait();
 			
 			// A copy is returned so the caller does not share the crawler's own dictionary.
 			return new Dictionary<string, int>(crawler.Extensions);
@@ -172,19 +171,19 @@ namespace Hydrogen.Net.Services.Indexing
 		}
 		private void CheckJobCache()
 		{
-			var pjobs = IndexJobsFileHelper.Read();
-			if (pjobs.RemainingIndexJob != null)
+			var jobsState = IndexJobsFileHelper.Read();
+			if (jobsState.RemainingIndexJob != null)
 			{
 				// The interrupted job is enqueued before the pending ones so it runs first. Each
 				// Enqueue pokes the worker, so jobs may start while this loop is still running.
-				mWorkQueue.Enqueue(pjobs.RemainingIndexJob);
+				mWorkQueue.Enqueue(jobsState.RemainingIndexJob);
 			}
-			if (pjobs.PendingIndexJobs.Any())
+			if (jobsState.PendingIndexJobs.Any())
 			{
-				foreach (var qjob in pjobs.PendingIndexJobs)
+				foreach (var pendingJob in jobsState.PendingIndexJobs)
 				{
-					mWorkQueue.Enqueue(qjob);
-					var status = new IndexStatusChangeEventArgs(qjob);
+					mWorkQueue.Enqueue(pendingJob);
+					var status = new IndexStatusChangeEventArgs(pendingJob);
 					StatusChanged(status);
 				}
 			}

@@ -19,12 +19,12 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
 
         int ContentThreshold { get; }
 
-        Task AccumulaterCompletion { get; }
+        Task AccumulatorCompletion { get; }
 
         IndexPipelineItem<TTransformFile, TTransformDir> CreatePipelineItem(TTransformFile fileInfo);
 
         void AccumulateResults(IndexPipelineItem<TTransformFile, TTransformDir> item);
 
-        void PropogateExtension(TTransformFile fi);
+        void PropagateExtension(TTransformFile fi);
     }
 }

@@ -18,7 +18,7 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
     public abstract class PipelineCrawler<TInput, TTransformFile, TTransformDir> : IPipelineCrawler<TInput, TTransformFile, TTransformDir>, IPropagatorBlock<TInput, IndexPipelineItem<TTransformFile, TTransformDir>>
     {
         /// <summary>
-        /// This is a plain Dictionary, so any subclass updating it from PropogateExtension has to
+        /// This is a plain Dictionary, so any subclass updating it from PropagateExtension has to
         /// keep the updates single-threaded; the ActionBlock's default parallelism of 1 does that.
         /// </summary>
         Dictionary<string, int> mExtensions = new Dictionary<string, int>();
@@ -33,7 +33,7 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
         BufferBlock<TInput> mTargetBlock;
         BroadcastBlock<IndexPipelineItem<TTransformFile, TTransformDir>> mBroadcastBlock;
         TransformBlock<IndexPipelineItem<TTransformFile, TTransformDir>, IndexPipelineItem<TTransformFile, TTransformDir>> mFileCounterBlock;
-        ActionBlock<IndexPipelineItem<TTransformFile, TTransformDir>> mAccumulaterBlock;
+        ActionBlock<IndexPipelineItem<TTransformFile, TTransformDir>> mAccumulatorBlock;
         BufferBlock<IndexPipelineItem<TTransformFile, TTransformDir>> mSourceBlock;
 
         public BufferBlock<TInput> TargetBlock
@@ -44,9 +44,9 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
         {
             get { return mBroadcastBlock; }
         }
-        public ActionBlock<IndexPipelineItem<TTransformFile, TTransformDir>> AccumulaterBlock
+        public ActionBlock<IndexPipelineItem<TTransformFile, TTransformDir>> AccumulatorBlock
         {
-            get { return mAccumulaterBlock; }
+            get { return mAccumulatorBlock; }
         }
         public TransformBlock<IndexPipelineItem<TTransformFile, TTransformDir>, IndexPipelineItem<TTransformFile, TTransformDir>> FileCounterBlock
         {
@@ -84,7 +84,7 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
             // than a copy.
             mBroadcastBlock = new BroadcastBlock<IndexPipelineItem<TTransformFile, TTransformDir>>(null);
             mFileCounterBlock = new TransformBlock<IndexPipelineItem<TTransformFile, TTransformDir>, IndexPipelineItem<TTransformFile, TTransformDir>>(CountFiles);
-            mAccumulaterBlock = new ActionBlock<IndexPipelineItem<TTransformFile, TTransformDir>>(AccumulateResults);
+            mAccumulatorBlock = new ActionBlock<IndexPipelineItem<TTransformFile, TTransformDir>>(AccumulateResults);
             mSourceBlock = new BufferBlock<IndexPipelineItem<TTransformFile, TTransformDir>>();
         }
 
@@ -127,9 +127,9 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
         {
             get { return SourceBlock.Completion; }
         }
-        public Task AccumulaterCompletion
+        public Task AccumulatorCompletion
         {
-            get { return AccumulaterBlock.Completion; }
+            get { return AccumulatorBlock.Completion; }
         }
         /// <summary>
         /// A fault reaches only the target block; the other blocks fault only if their links
@@ -195,8 +195,8 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
         /// </summary>
         public void AccumulateResults(IndexPipelineItem<TTransformFile, TTransformDir> item)
         {
-            PropogateExtension(item.FileInfo);
+            PropagateExtension(item.FileInfo);
         }
-        public abstract void PropogateExtension(TTransformFile fi);
+        public abstract void PropagateExtension(TTransformFile fi);
     }
 }

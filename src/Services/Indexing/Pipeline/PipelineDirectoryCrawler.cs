@@ -56,7 +56,7 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
 			return ret.ToString();
 		}
 
-		public override void PropogateExtension(FileInfo fi)
+		public override void PropagateExtension(FileInfo fi)
 		{
 			// Zero-byte files are not counted, matching the crawler, which never emits them.
 			if (fi.Length == 0) { return; }
@@ -107,7 +107,7 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
 			// The merged link completes BroadcastBlock only after both the single-file and the
 			// directory branch have completed.
 			new ISourceBlock<IndexPipelineItem<FileInfo, DirectoryInfo>>[] { mFileTransformer, mDirectoryToFilesInfo }.LinkTo(BroadcastBlock, true);
-			BroadcastBlock.LinkTo(AccumulaterBlock, linkOptions);
+			BroadcastBlock.LinkTo(AccumulatorBlock, linkOptions);
 			BroadcastBlock.LinkTo(FileCounterBlock, linkOptions);
 
 			// Excluded files are still counted and accumulated, but only non-excluded ones reach
@@ -203,8 +203,7 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
 
 			if (Directory.Exists(path))
 			{
-				var di = new DirectoryInfo(path);
-				return di;
+				return new DirectoryInfo(path);
 			}
 
 			// A path that is neither an existing file nor a directory faults mTransformer, and

@@ -16,7 +16,7 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
 
 		private void BuildIntermediatePipeline()
 		{
-			var folderStructureHarvester = PipelineHavestFolderStructure.BuildBlock();
+			var folderStructureHarvester = PipelineHarvestFolderStructure.BuildBlock();
 
 			var linkOptions = new DataflowLinkOptions { PropagateCompletion = true };
 

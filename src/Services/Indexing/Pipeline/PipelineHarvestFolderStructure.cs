@@ -11,7 +11,7 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
     /// Adds a "Folder" tag for each folder between the crawled root and the file, e.g. a file
     /// root\a\b\f.txt gets the tags a and b.
     /// </summary>
-    public class PipelineHavestFolderStructure
+    public class PipelineHarvestFolderStructure
     {
         private static readonly ILog LOG = LogManager.GetLogger("Hydrogen.Net");
 
@@ -21,7 +21,7 @@ namespace Hydrogen.Net.Services.Indexing.Pipeline
         {
             return new TransformBlock<IndexPipelineItem<FileInfo, DirectoryInfo>,
                     IndexPipelineItem<FileInfo, DirectoryInfo>>(
-                        new PipelineHavestFolderStructure().HarvestFolders,
+                        new PipelineHarvestFolderStructure().HarvestFolders,
                         new ExecutionDataflowBlockOptions
                         {
                             NameFormat = "Transform Folder Tags",
