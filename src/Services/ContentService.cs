@@ -49,7 +49,7 @@ namespace Hydrogen.Net.Services
                 // The cache lookup may return a different instance, so the result is reassigned
                 // and later steps work on that instance.
                 content = this.DownloadService.GetContentFromCache(content);
-                var temp = new List<IChannel>();
+                var cachedChannels = new List<IChannel>();
                 // Keeps only channels already in the channel memory cache; a channel not yet
                 // cached is dropped from the item's list rather than kept in its uncached form.
                 foreach (var channel in content.Channels)
@@ -58,10 +58,10 @@ namespace Hydrogen.Net.Services
                     Hydrogen.Net.Cache.MemoryCache.Channels.Get<IChannel>(channel.Id.ToString(), out cached);
                     if (cached != null)
                     {
-                        temp.Add(cached);
+                        cachedChannels.Add(cached);
                     }
                 }
-                content.Channels = temp;
+                content.Channels = cachedChannels;
                 ret = content;
 
                 // Claims come from the cached channels just attached, so this must run after the
@@ -243,8 +243,7 @@ namespace Hydrogen.Net.Services
 
             // Exceptions from this call are not caught here and reach the caller of
             // UpdateContentAsync.
-            var result = await (new AvailClient(AuthenticationService, ApplicationContext.LocalCredentials.ClaimsIdentity)).Content.UpdateAsync(content, ct);
-            return result;
+            return await (new AvailClient(AuthenticationService, ApplicationContext.LocalCredentials.ClaimsIdentity)).Content.UpdateAsync(content, ct);
         }
 
         public async Task AddContentToPublishedChannelAsync(Guid channelId, IContent file, List<string> associatedFiles, System.Threading.CancellationToken ct = default(System.Threading.CancellationToken))
@@ -307,17 +306,17 @@ namespace Hydrogen.Net.Services
                 IContent content = await (new AvailClient(AuthenticationService, ApplicationContext.LocalCredentials.ClaimsIdentity)).Content.GetAsync(id, relatedContentId, ct);
                 content.ThumbnailProvider = this.ChannelService.BuildThumbnailChain();
                 content = this.DownloadService.GetContentFromCache(content);
-                var temp = new List<IChannel>();
+                var cachedChannels = new List<IChannel>();
                 foreach (var channel in content.Channels)
                 {
                     IChannel cached;
                     Hydrogen.Net.Cache.MemoryCache.Channels.Get<IChannel>(channel.Id.ToString(), out cached);
                     if (cached != null)
                     {
-                        temp.Add(cached);
+                        cachedChannels.Add(cached);
                     }
                 }
-                content.Channels = temp;
+                content.Channels = cachedChannels;
                 ret = content;
 
                 ret.DeriveClaims(Constants.CLAIMS_CONTENT);

@@ -29,7 +29,7 @@ namespace Hydrogen.Net.Core.Models
 
         public void SetIdentity(ILocalCredentials credentials)
         {
-            mIdentity = (IIdentity)credentials?.ClaimsIdentity ?? ANONYMOUS;
+            mIdentity = credentials?.ClaimsIdentity ?? ANONYMOUS;
         }
     }
 }

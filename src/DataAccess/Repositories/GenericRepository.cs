@@ -26,8 +26,7 @@ namespace Hydrogen.Net.DataAccess.Repositories {
         return _dbSet.Where(filter);
       }
 
-      IQueryable<TEntity> query = _dbSet;
-      return query;
+      return _dbSet;
     }
 
     public void Insert(params TEntity[] entities) {

@@ -17,8 +17,7 @@ namespace Hydrogen.Net.DataAccess.Sqlite {
     }
     
     public string CreateConnectionString(IRepository repo) {
-      var databasePath = repo.DatabasePath;
-      return $"Data Source={databasePath};";
+      return $"Data Source={repo.DatabasePath};";
     }
   }
 }

@@ -20,17 +20,15 @@ namespace Hydrogen.Net.Services.Authorizations
         {
             OpenContentAuthArgs context = ((OpenContentAuthArgs) args);
 
-            this.CheckClaims(context as ChannelAuthorizationArgs);
+            this.CheckClaims(context);
 
-            var ret = this.IsAuthorized(context);
-
-            return ret;
+            return this.IsAuthorized(context);
         }
 
         public override async Task<IAuthorizationResult> AuthorizeAsync(IAuthorizationArgs args, CancellationToken ct = new CancellationToken())
         {
             OpenContentAuthArgs contextArgs = ((OpenContentAuthArgs) args);
-            await CheckClaimsAsync(contextArgs as ChannelAuthorizationArgs);
+            await CheckClaimsAsync(contextArgs);
             return this.IsAuthorized(contextArgs);
         }
 

@@ -109,7 +109,7 @@ namespace Hydrogen.Net.Services.Cloud
             {
                 // timeout is in milliseconds; for example 1000 gives a one second wait.
                 Message message = viewingMethod(new TimeSpan(0, 0, 0, 0, timeout));
-                Job job = (Job)((Message)message).Body;
+                Job job = (Job)message.Body;
                 uploadItem = (IUploadItem)job.GetObject();
                 // The cloud service is not part of the serialized payload, so it is attached again
                 // after deserializing.

@@ -31,8 +31,7 @@ namespace Hydrogen.Net.DataAccess.Sqlite.Repositories {
     }
 
     public SQLiteConnection GetConnection() {
-      var connection = new SQLiteConnection(_client.CreateConnectionString(this));
-      return connection;
+      return new SQLiteConnection(_client.CreateConnectionString(this));
     }
 
     private void InitInternal() {

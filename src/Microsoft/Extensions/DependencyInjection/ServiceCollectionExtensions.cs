@@ -38,8 +38,7 @@ namespace Microsoft.Extensions.DependencyInjection
                 // service. Because all of these are singletons, each resolve shares one instance.
                 var loginService = sp.GetRequiredService<ILoginService>();
                 var hostChannel = sp.GetRequiredService<IChannelService>();
-                var authService = AuthorizationServiceFactory.GetAuthorizationService(loginService, hostChannel);
-                return authService;
+                return AuthorizationServiceFactory.GetAuthorizationService(loginService, hostChannel);
             });
             services.AddSingleton<AVAIL.Infrastructure.Interfaces.ISettingsService, SettingsService>();
             services.AddSingleton<IChannelService, ChannelService>();
