@@ -81,7 +81,7 @@ namespace Hydrogen.Net.Services
             // without any rescan.
             if (IsContentAlreadyNotFound(avaid, origPath))
             {
-                SendBackAlreadyScannnedContent(avaid, origPath, false);
+                SendBackAlreadyScannedContent(avaid, origPath, false);
                 return;
             }
 
@@ -92,7 +92,7 @@ namespace Hydrogen.Net.Services
                 // announcing the result.
                 var job = CreateScanJob(content, channel, true, scanPath);
                 ProcessScanJob(job);
-                SendBackAlreadyScannnedContent(avaid, scanPath, true);
+                SendBackAlreadyScannedContent(avaid, scanPath, true);
                 return;
             }
 
@@ -130,8 +130,7 @@ namespace Hydrogen.Net.Services
             {
                 if (!mNotFoundContent.ContainsKey(avaid))
                 {
-                    var value = new HashSet<String>();
-                    mNotFoundContent.Add(avaid, value);
+                    mNotFoundContent.Add(avaid, new HashSet<String>());
                 }
 
                 mNotFoundContent[avaid].Add(path);
@@ -149,8 +148,7 @@ namespace Hydrogen.Net.Services
             {
                 if (!mAlreadyFoundContent.ContainsKey(args.Avaid))
                 {
-                    var value = new Dictionary<string, string>();
-                    mAlreadyFoundContent.Add(args.Avaid, value);
+                    mAlreadyFoundContent.Add(args.Avaid, new Dictionary<string, string>());
                 }
 
                 // A second found result for the same bad path replaces the path it maps to.
@@ -188,13 +186,13 @@ namespace Hydrogen.Net.Services
             }
         }
 
-        private bool ValidateFoundPath(string hash1, string goodPath)
+        private bool ValidateFoundPath(string expectedHash, string goodPath)
         {
             var file = new FileInfo(goodPath);
-            var hash2 = string.Empty;
+            var actualHash = string.Empty;
             try
             {
-                hash2 = mHasher.ComputeHash(file);
+                actualHash = mHasher.ComputeHash(file);
             }
             catch (HashException he)
             {
@@ -202,9 +200,9 @@ namespace Hydrogen.Net.Services
                     file.FullName, he.InnerException.Message);
 
             }
-            // A failed hash leaves hash2 empty, which makes the comparison false and treats the
+            // A failed hash leaves actualHash empty, which makes the comparison false and treats the
             // found path as no longer valid.
-            return hash1.Equals(hash2);
+            return expectedHash.Equals(actualHash);
         }
 
         private IScanJob CreateScanJob(IContent content, IChannel channel)
@@ -241,7 +239,7 @@ namespace Hydrogen.Net.Services
             EventAggregator.GetEvent<ContentScanComplete>().Publish(args);
         }
 
-        private void SendBackAlreadyScannnedContent(string avaid, string path, bool isFound)
+        private void SendBackAlreadyScannedContent(string avaid, string path, bool isFound)
         {
             var args = new ContentEventArgs
                 {
@@ -308,13 +306,13 @@ namespace Hydrogen.Net.Services
 
         private bool IsContentAlreadyNotFound(string avaid, string path)
         {
-            var isAlreadyNotFoundString = false;
+            var isAlreadyNotFound = false;
             mNotFoundLock.EnterReadLock();
             try
             {
                 if (mNotFoundContent.ContainsKey(avaid) && mNotFoundContent[avaid].Contains(path))
                 {
-                    isAlreadyNotFoundString = true;
+                    isAlreadyNotFound = true;
                 }
             }
             finally
@@ -322,7 +320,7 @@ namespace Hydrogen.Net.Services
                 mNotFoundLock.ExitReadLock();
             }
 
-            return isAlreadyNotFoundString;
+            return isAlreadyNotFound;
         }
 
         private void ProcessScanJob(IScanJob job)
