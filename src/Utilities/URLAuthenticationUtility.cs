@@ -13,7 +13,7 @@ namespace Hydrogen.Net.Utilities
 {
     public class UrlAuthenticationUtility
     {
-        static int _socket = 0;
+        static int _port = 0;
         static HttpListener _listener;
         static ThumbnailService _thumbnailService;
         static readonly ILog LOG = LogManager.GetLogger("VerboseLogging");
@@ -39,11 +39,11 @@ namespace Hydrogen.Net.Utilities
         {
             get
             {
-                if (_socket == 0)
+                if (_port == 0)
                 {
-                    _socket = FreeTcpPort();
+                    _port = FreeTcpPort();
                 }
-                return _socket;
+                return _port;
             }
         }
 
@@ -108,15 +108,15 @@ namespace Hydrogen.Net.Utilities
         /// </summary>
         private static int FreeTcpPort()
         {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            TcpListener tcpListener = new TcpListener(IPAddress.Loopback, 0);
+            tcpListener.Start();
+            int port = ((IPEndPoint)tcpListener.LocalEndpoint).Port;
+            tcpListener.Stop();
             return port;
         }
 
         /// <summary>
-        /// Start thread pooling Windows.Net.Listener request continously in the background
+        /// Start thread pooling HttpListener requests continously in the background
         /// </summary>
         private static void Run()
         {
