@@ -36,17 +36,17 @@ namespace Hydrogen.Net.Helpers
                 string format = CLOUD_ASSOCIATE_NONIMAGE_FORMATS[i];
                 try
                 {
-                    string audioDirectory = Path.GetDirectoryName(filepath);
+                    string directory = Path.GetDirectoryName(filepath);
                     string filename = Path.GetFileNameWithoutExtension(filepath);
                     // "photo.jpg" becomes "photo.txt" in the same folder; searchOption is not
                     // used.
-                    string audioFilename = Path.ChangeExtension(filepath, format);
+                    string associatedFilename = Path.ChangeExtension(filepath, format);
 
                     //if we dont get some exception means that we have the file
-                    using (File.OpenRead(audioFilename)) { }
+                    using (File.OpenRead(associatedFilename)) { }
                     // Added only if it could be opened; a missing file, locked file or bad path is
                     // silently skipped.
-                    returnValue.Add(audioFilename);
+                    returnValue.Add(associatedFilename);
                 }
                 catch
                 {

@@ -271,12 +271,12 @@ namespace Hydrogen.Net.Services
                 {
                     // Both thumbnails upload concurrently on one client; each call uses its own
                     // stream and TransferUtility.
-                    Task t = UploadThumbnail(cloudEndpoint, smallThumbObjectKey, thumbnailResult.SmallPreview, amazonClient);
+                    Task smallUpload = UploadThumbnail(cloudEndpoint, smallThumbObjectKey, thumbnailResult.SmallPreview, amazonClient);
                     string smallPreview = cloudEndpoint + "/" + smallThumbObjectKey;
-                    Task tsecond = UploadThumbnail(cloudEndpoint, largeThumbObjectKey, thumbnailResult.LargePreview, amazonClient);
+                    Task largeUpload = UploadThumbnail(cloudEndpoint, largeThumbObjectKey, thumbnailResult.LargePreview, amazonClient);
                     string largePreview = cloudEndpoint + "/" + largeThumbObjectKey;
 
-                    await Task.WhenAll(t, tsecond);
+                    await Task.WhenAll(smallUpload, largeUpload);
 
                     var thumbnails = new Core.Models.Thumbnail { LargePreview = largePreview, SmallPreview = smallPreview };
 
@@ -450,16 +450,16 @@ namespace Hydrogen.Net.Services
             return new AmazonS3Client(internalAccessKey, internalSecretKey, internalSessionToken, RegionEndpoint.USEast1);
         }
         /// <summary>
-        /// filepath decides the root folder id and the root length to strip; filepath2 is the file
-        /// actually named in the key. E.g. root "C:\", filepath2 "C:\a\b.txt" gives
+        /// contentPath decides the root folder id and the root length to strip; filePath is the file
+        /// actually named in the key. E.g. root "C:\", filePath "C:\a\b.txt" gives
         /// "Content/{accountId}/{rootId}/a/b.txt".
         /// </summary>
-        private async Task<string> GetObjectKeyWithFilePath(string prefix, string filepath, string filepath2, Guid accountId)
+        private async Task<string> GetObjectKeyWithFilePath(string prefix, string contentPath, string filePath, Guid accountId)
         {
-            string nestedFolderpath = await ContentService.GetFileRootFolderIdAsync(filepath);
+            string rootFolderId = await ContentService.GetFileRootFolderIdAsync(contentPath);
             // Backslashes become '/' and leading/trailing slashes are trimmed so the key has no
             // empty segments.
-            return string.Format("{0}{1}/{2}/{3}", prefix, accountId, nestedFolderpath, filepath2.Substring(Path.GetPathRoot(filepath).Length).Replace('\\', '/').Trim('/'));
+            return string.Format("{0}{1}/{2}/{3}", prefix, accountId, rootFolderId, filePath.Substring(Path.GetPathRoot(contentPath).Length).Replace('\\', '/').Trim('/'));
         }
         /// <summary>
         /// E.g. "Thumbnails/" + account + "/" + content id + ".jpg"; no separator is added before

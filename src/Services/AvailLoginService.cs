@@ -168,8 +168,8 @@ namespace Hydrogen.Net.Services
             if (result == null)
             {
                 ApplicationContext.IdToken = string.Empty;
-                var callStatusMessage = await LoginAsync(localCredentials);
-                return callStatusMessage as CallStatus;
+                var callStatus = await LoginAsync(localCredentials);
+                return callStatus as CallStatus;
             }
 
             var authDTO = new SSOLoginDTO

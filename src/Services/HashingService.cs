@@ -128,10 +128,10 @@ namespace Hydrogen.Net.Services
                 HashingLOG.DebugFormat("-- Hashing file {0}...", job.Location);
 
                 var hash = "";
-                using (var hashRunner = new FileInfo(job.Location).OpenRead())
+                using (var fileStream = new FileInfo(job.Location).OpenRead())
                 using (var sha256 = SHA256.Create())
                 {
-                    hash = Convert.ToBase64String(sha256.ComputeHash(hashRunner));
+                    hash = Convert.ToBase64String(sha256.ComputeHash(fileStream));
                 }
                 // The update call is not awaited, so the job is deleted whether or not the hash
                 // reaches the content service.

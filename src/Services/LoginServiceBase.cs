@@ -84,11 +84,11 @@ namespace Hydrogen.Net.Services
             if (!ApplicationContext.LocalCredentials.IsAnonymous)
             {
                 CurrentPrincipalFacade.Instance.SetIdentity(ApplicationContext.LocalCredentials);
-                var mClient = new AvailClient(this, ((LocalCredentials)ApplicationContext.LocalCredentials).ClaimsIdentity, true);
+                var client = new AvailClient(this, ((LocalCredentials)ApplicationContext.LocalCredentials).ClaimsIdentity, true);
                 // The cast to Guid throws if AccountId has no value. The surrounding method has no
                 // catch, so the exception reaches the caller.
-                var flagConfigurations = await mClient.Plans.GetFlagConfigurationsAsync((Guid)ApplicationContext.LocalCredentials.AccountId);
-                ApplicationContext.Configurations = await mClient.ApplicationConfiguration.GetApplicationConfigurationAsync();
+                var flagConfigurations = await client.Plans.GetFlagConfigurationsAsync((Guid)ApplicationContext.LocalCredentials.AccountId);
+                ApplicationContext.Configurations = await client.ApplicationConfiguration.GetApplicationConfigurationAsync();
                 ApplicationContext.FlagConfigurations = flagConfigurations.Cast<IFlagConfiguration>().ToList();
             }
             // This returns false on every path. Callers cannot use the result to detect success.

@@ -479,8 +479,7 @@ namespace Hydrogen.Net.Services
                         {
                             if (_harvestCache.ContainsKey(parentId))
                             {
-                                var fileLocation = _harvestCache[parentId];
-                                item.Filepath = fileLocation;
+                                item.Filepath = _harvestCache[parentId];
                             }
                             else
                             {
@@ -488,9 +487,9 @@ namespace Hydrogen.Net.Services
 
                                 if (revitParentContent != null)
                                 {
-                                    var filapath = revitParentContent.Locations.FirstOrDefault()?.Value;
-                                    _harvestCache[parentId] = filapath;
-                                    item.Filepath = filapath;
+                                    var filePath = revitParentContent.Locations.FirstOrDefault()?.Value;
+                                    _harvestCache[parentId] = filePath;
+                                    item.Filepath = filePath;
                                 }
                             }
                         }

@@ -180,9 +180,9 @@ namespace Hydrogen.Net.Services
                 // Iterated under mLocker, so a concurrent begin or finish waits for the listing.
                 lock (mLocker)
                 {
-                    foreach (var aSeq in mActiveSequences.Keys)
+                    foreach (var objectId in mActiveSequences.Keys)
                     {
-                        foreach (var kvp in mActiveSequences[aSeq])
+                        foreach (var kvp in mActiveSequences[objectId])
                         {
                             // Re-announces each active sequence as beginning and returns it.
                             activeSeqs.Add(kvp.Value);

@@ -186,15 +186,15 @@ namespace Hydrogen.Net.Strategies
             var file = FirstFile();
             if (file != null)
             {
-                string value;
-                if (GetImageFile(file.FullName, out value))
+                string imageFile;
+                if (GetImageFile(file.FullName, out imageFile))
                 {
                     try
                     {
                         // The task is returned directly, so the catch only sees exceptions thrown
                         // before LoadImageAsync returns its task. Failures inside the task reach
                         // the awaiting caller.
-                        return LoadImageAsync(value, token);
+                        return LoadImageAsync(imageFile, token);
                     }
                     catch (Exception ex)
                     {

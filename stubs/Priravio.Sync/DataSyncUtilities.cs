@@ -143,11 +143,11 @@ namespace Priravio.Sync.Utlities
                 return collectionType.GetElementType();
             }
 
-            foreach (Type face in collectionType.GetInterfaces())
+            foreach (Type interfaceType in collectionType.GetInterfaces())
             {
-                if (face.IsGenericType && face.GetGenericTypeDefinition() == typeof(IEnumerable<>))
+                if (interfaceType.IsGenericType && interfaceType.GetGenericTypeDefinition() == typeof(IEnumerable<>))
                 {
-                    return face.GetGenericArguments()[0];
+                    return interfaceType.GetGenericArguments()[0];
                 }
             }
 

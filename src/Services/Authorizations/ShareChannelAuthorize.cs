@@ -18,17 +18,17 @@ namespace Hydrogen.Net.Services.Authorizations
         {
             // The "as" cast gives null for any other args type, and that null is passed on to
             // CheckClaims and IsAuthorized.
-            ShareChannelAuthArgs resyncChannelAuthArgs = args as ShareChannelAuthArgs;
-            CheckClaims(resyncChannelAuthArgs);
-            return IsAuthorized(resyncChannelAuthArgs);
+            ShareChannelAuthArgs shareChannelAuthArgs = args as ShareChannelAuthArgs;
+            CheckClaims(shareChannelAuthArgs);
+            return IsAuthorized(shareChannelAuthArgs);
         }
 
         public override async Task<IAuthorizationResult> AuthorizeAsync(IAuthorizationArgs args, 
             CancellationToken ct)
         {
-            ShareChannelAuthArgs resyncChannelAuthArgs = args as ShareChannelAuthArgs;
-            await CheckClaimsAsync(resyncChannelAuthArgs);
-            return IsAuthorized(resyncChannelAuthArgs);
+            ShareChannelAuthArgs shareChannelAuthArgs = args as ShareChannelAuthArgs;
+            await CheckClaimsAsync(shareChannelAuthArgs);
+            return IsAuthorized(shareChannelAuthArgs);
         }
 
         private IAuthorizationResult IsAuthorized(ShareChannelAuthArgs args)

@@ -33,8 +33,8 @@ namespace Hydrogen.Net.Services.Factories
                 {
                     string version = ExternalLoginService.GetAdfsVersion();
 
-                    var method = ADFSLoginServices[version];
-                    var instance = (ILoginService)Activator.CreateInstance(method);
+                    var serviceType = ADFSLoginServices[version];
+                    var instance = (ILoginService)Activator.CreateInstance(serviceType);
                     loginService.SetWorker(instance);
                 }
                 else

@@ -275,9 +275,9 @@ namespace Hydrogen.Net.Services.Indexing
 				foreach (var item in fileToAdd)
 				{
 					this._queuedContent.Remove(item);
-					foreach( var rch in item.ChannelsToRemove)
+					foreach( var channelToRemove in item.ChannelsToRemove)
 					{
-						mRemovedChannels.Add(rch.Id);
+						mRemovedChannels.Add(channelToRemove.Id);
 					}
 				}
 				// Progress is a 0 to 1 fraction; StatusChanged multiplies it by 100.
