@@ -1,4 +1,4 @@
-// The first commit's files import these Hydrogen.Net.Core namespaces without using a type from
+// The service layer's files import these Hydrogen.Net.Core namespaces without using a type from
 // them (Pipeline/Extensions.cs, ChannelThumbnailProvider.cs, IndexContentService.cs). A namespace
 // exists only while a type is declared in it, so each holds this one empty marker.
 

@@ -1,7 +1,7 @@
 namespace AVAIL.Infrastructure.Interfaces.Models
 {
     /// <summary>
-    /// The first commit's files import this namespace but use no type of it; this declaration
+    /// The service layer's files import this namespace but use no type of it; this declaration
     /// only makes the namespace exist.
     /// </summary>
     internal static class NamespaceAnchor
